@@ -190,7 +190,7 @@ namespace DBUtil
             }
             else if (node.Data.Equals(item))
             {
-                IsSelected = true;
+                node.IsSelected = true;
                 found = true;
             }
             return found;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using DBUtil;
 using Microsoft.Win32;
-using Application = System.Windows.Application;
 
 namespace DBUtil
 {
