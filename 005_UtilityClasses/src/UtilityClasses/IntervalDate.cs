@@ -178,7 +178,7 @@ namespace UtilityClasses
         public static string StrDate(DateTime dt, FrequencyType freq)
         {
             string monthName = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(dt.Month);
-            string yearString = ((LocalisedBase)LocalisedText.Current)["14680", Constants.LocalisationPrefix] + (dt.Year - BaseYear + 1);
+            string yearString = ((LocalisedBase)LocalisedText.Current)["14680", Constants.LocalisationPrefix] + " " + (dt.Year - BaseYear + 1);
             switch (freq)
             {
                 case FrequencyType.TimeStep:
