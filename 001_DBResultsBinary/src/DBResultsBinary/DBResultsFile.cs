@@ -164,7 +164,7 @@ namespace DBResultsBinary
                     if (version == 4)
                     {
                         var sourceType = (DRBSourceType)_resultsIn.ReadInt16();
-                        tw.Write($"  Source File type: {sourceType}");
+                        tw.WriteLine($"  Source File type: {sourceType}");
                     }
                     _resultsIn.BaseStream.Position = DrbConstants.GetOffsetForFrequencyBlock(version);
                     tw.Write("Frequency offsets: ");
@@ -852,9 +852,10 @@ namespace DBResultsBinary
                 }
             }
 
-            public void WriteHeader(BinaryWriter bw)
+            public void WriteHeader(BinaryWriter bw, string fileName)
             {
                 Offset = bw.BaseStream.Position;
+                bw.Write(fileName);
                 bw.Write(_resultIds.Count);
                 bw.Write(IntervalCount);
                 // The data size is written as 8, the byte size of a double. GetVariableResults
@@ -1237,10 +1238,7 @@ namespace DBResultsBinary
                 expFields = span2[1].Split(new[] {','}).Length;
             }
             schedule = schedule.Trim();
-            if (schedule != "")
-            {
-                _schedules.Add(schedule);
-            }
+            _schedules.Add(schedule);
 
             // This is a whitelist of interval names. Enum.IsDefined is case-sensitive, and the ESO
             // text must match a FrequencyType name that it then parses to.
@@ -1286,7 +1284,7 @@ namespace DBResultsBinary
                 if (!wd.IsRequired)
                     continue;
 
-                wd.WriteHeader(_resultsOut);
+                wd.WriteHeader(_resultsOut, Path.GetFileName(FileName));
 
                 // Every value is prefilled with double.MinValue, so an interval that gets no value
                 // reads back as missing. The dump shows these as "MV".
@@ -1294,15 +1292,15 @@ namespace DBResultsBinary
                 {
                     _resultsOut.Write(double.MinValue); // Result values
                 }
-                // Only area, report type and unit indexes are written here, while the version 4
-                // reader also reads a schedule index for each variable. Keep writer and reader in
-                // step when this layout changes.
+                // Area, report type, unit and schedule indexes, as the version 4 reader reads them.
+                // Keep writer and reader in step when this layout changes.
                 for (var j = 0; j < wd.ResultVariableCount; j++)
                 {
                     var rv = wd.GetResultByIndex(j);
                     _resultsOut.Write(rv.AreaIndex); // variables expected
                     _resultsOut.Write(rv.ReportTypeIndex); // variables expected
                     _resultsOut.Write(rv.UnitIndex); // variables expected
+                    _resultsOut.Write(rv.ScheduleIndex); // variables expected
                 }
             }
             var savedPos = _resultsOut.BaseStream.Position;
