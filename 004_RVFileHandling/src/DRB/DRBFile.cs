@@ -416,7 +416,7 @@ namespace RVFileHandling.DRB
         private void WriteIntervalData(BackgroundWorker worker, string filename)
         {
             _overallResultsCount = _timestepResults.Count + _hourlyResults.Count + _dailyResults.Count + _monthlyResults.Count + _runPeriodResults.Count + _annualResults.Count;
-                _overallResultsIndex = 1;
+                _overallResultsIndex = 0;
 
                 //TimeStep
                 Status = $@"Generating DRB file {filename} : Writing TimeStep results";

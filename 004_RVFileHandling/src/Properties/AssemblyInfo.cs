@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("DBResults")]
+[assembly: InternalsVisibleTo("DBResults.Tests")]
