@@ -19,6 +19,7 @@ using Gigasoft.ProEssentials.Structs;
 using Microsoft.Win32;
 using UtilityClasses;
 using Log = UtilityClasses.Log;
+using Settings = DBResultsGraph.Entry.Settings;
 
 namespace DBResultsGraph
 {
@@ -685,6 +686,11 @@ namespace DBResultsGraph
 		{
 			if (_myPesgo.RestoreDefaults(_convertedGraphSet))
 			{
+				// The shown set is rebuilt from _graphSet on every Display, so its titles are
+				// reset too, or the next Display would bring the old ones back.
+				_graphSet.MainTitle = "";
+				_graphSet.SubTitle = "";
+				IsDirty = true;
 				// also inform the client
 				DisplayRestoredToDefault?.Invoke(this, null);
 			}
@@ -903,7 +909,7 @@ namespace DBResultsGraph
 
 				// The converter can change powerOrEnergyUnits (for example from energy to power).
 				// Every later unit test uses that updated value, not the original units.
-				double convertedResult = uc.ConvertToPowerOrEnergy(year, month, day, wantPowerPlot, orignalUnits, result, timestepsPerHour, plot.Interval, ref powerOrEnergyUnits);
+				double convertedResult = uc.ConvertToPowerOrEnergy(year, month, day, wantPowerPlot, orignalUnits, result, timestepsPerHour, plot.Interval, out powerOrEnergyUnits);
 				convertedResults.Add(convertedResult);
 				c++;
 			}
@@ -1292,10 +1298,11 @@ namespace DBResultsGraph
 			int? clickedGraphIndex = 0;
 			Point mousePos = _myPesgo.PeUserInterface.Cursor.LastMouseMove;
 			int workingAxisIndex = 0;
-			foreach(GraphData graph in _graphSet.MyGraphs)
+			foreach(GraphData graph in _convertedGraphSet.MyGraphs)
 			{
 				// Each graph owns several Y axes, so the working axis index advances by that
-				// graph's axis count to reach the next graph's first axis.
+				// graph's axis count to reach the next graph's first axis. The chart's axes are
+				// those of the displayed set, where an empty graph holds one placeholder axis.
 				_myPesgo.PeGrid.WorkingAxis = workingAxisIndex;
 				Rectangle axis = _myPesgo.PeFunction.GetRectAxis();
 				int y = mousePos.Y;

@@ -77,13 +77,14 @@ namespace DBResultsGraph
         public int MarkDataPointsThreshold { get; set; }
         public bool MarkDataPointsSet { get; set; }
 
-        public double CalibrationThresholdHourlyCVRMSE { get; set; }
-        public double CalibrationThresholdMonthlyCVRMSE { get; set; }
-        public double CalibrationThresholdHourlyNMBE { get; set; }
-        public double CalibrationThresholdMonthlyNMBE { get; set; }
-        public double CalibrationThresholdR2 { get; set; }
+        // The thresholds start from the user's settings; a host may still set them.
+        public double CalibrationThresholdHourlyCVRMSE { get; set; } = Entry.Settings.CalibrationThresholdHourlyCVRMSE;
+        public double CalibrationThresholdMonthlyCVRMSE { get; set; } = Entry.Settings.CalibrationThresholdMonthlyCVRMSE;
+        public double CalibrationThresholdHourlyNMBE { get; set; } = Entry.Settings.CalibrationThresholdHourlyNMBE;
+        public double CalibrationThresholdMonthlyNMBE { get; set; } = Entry.Settings.CalibrationThresholdMonthlyNMBE;
+        public double CalibrationThresholdR2 { get; set; } = Entry.Settings.CalibrationThresholdR2;
 
-        public double CalibrationThresholdGOF { get; set; }
+        public double CalibrationThresholdGOF { get; set; } = Entry.Settings.CalibrationThresholdGOF;
 
         public bool FadeEnabled { get; set; }
         public int FadePercentage { get; set; }
@@ -318,9 +319,10 @@ namespace DBResultsGraph
             PeAnnotation.Show = false;
             var start = MyGraphSet.DstStart;
             var end = MyGraphSet.DstEnd;
-            // DST markers are only drawn for hourly and daily frequencies. Coarser frequencies
-            // leave them hidden.
-            if (MyGraphSet.Frequency == FrequencyType.Hourly ||
+            // DST markers are only drawn for sub-hourly, hourly and daily frequencies. Coarser
+            // frequencies leave them hidden.
+            if (MyGraphSet.Frequency == FrequencyType.TimeStep ||
+                MyGraphSet.Frequency == FrequencyType.Hourly ||
                 MyGraphSet.Frequency == FrequencyType.Daily)
             {
                 if (start != null || end != null)
@@ -1067,12 +1069,12 @@ namespace DBResultsGraph
                 if (mya.Plots.Count != 0)
                 {
                     PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
-                    PeAnnotation.Table.Working++;
+                    // On past the spare table to the crosshair readout table, the block's last.
+                    PeAnnotation.Table.Working += 2;
                     PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                 }
-                // This extra step covers the last slot of the block for every graph, empty graphs
-                // included.
-                PeAnnotation.Table.Working++;
+                // The next graph's block is 4 tables on (3 without titles), empty graphs too.
+                PeAnnotation.Table.Working = (MyGraphSet.MyGraphs.IndexOf(mya) + 1) * (DisplayGraphTitles ? 4 : 3);
             }
             PeAnnotation.Table.Working = 0;
         }
@@ -1170,9 +1172,8 @@ namespace DBResultsGraph
                 var threshold = MyGraphSet.Frequency == FrequencyType.Hourly
                     ? CalibrationThresholdHourlyNMBE
                     : CalibrationThresholdMonthlyNMBE;
-                // NMBE is compared using its signed value, so a large negative bias still shows
-                // green.
-                PeAnnotation.Table.Color[row, 1] = NMBE > threshold ? Color.OrangeRed : Color.Green;
+                // NMBE is compared by its size, so a large negative bias fails as well.
+                PeAnnotation.Table.Color[row, 1] = Math.Abs(NMBE) > threshold ? Color.OrangeRed : Color.Green;
             }
             row++;
             PeAnnotation.Table.Text[row, 0] = "R²";

@@ -566,8 +566,8 @@ namespace DBResultsBinary
             // The DST dates sit at a version-specific absolute position, so the stream is
             // repositioned after reading the string tables.
             _resultsIn.BaseStream.Position = DrbConstants.GetOffsetForDstBlock(2);
-            DstStartDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
-            DstEndDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
+            DstStartDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
+            DstEndDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
         }
 
         /// <summary>
@@ -588,8 +588,8 @@ namespace DBResultsBinary
             if (_schedules.Count == 0) _schedules.Add(string.Empty); // NOSONAR
 
             _resultsIn.BaseStream.Position = DrbConstants.GetOffsetForDstBlock(3);
-            DstStartDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
-            DstEndDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
+            DstStartDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
+            DstEndDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
         }
         /// <summary>
         /// Version 4 makes all dataset file-per-processor binary compatible with serial version.
@@ -608,8 +608,8 @@ namespace DBResultsBinary
             ReadStringTable(_schedules);
 
             _resultsIn.BaseStream.Position = DrbConstants.GetOffsetForDstBlock(4);
-            DstStartDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
-            DstEndDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
+            DstStartDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
+            DstEndDate = new IntervalDate(FrequencyType.Hourly, _resultsIn);
         }
 
         private void DumpStringTable(TextWriter output, string name, long offset)

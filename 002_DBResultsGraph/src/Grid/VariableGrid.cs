@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using UtilityClasses;
+using Settings = DBResultsGraph.Entry.Settings;
 
 #endregion Using directives
 
@@ -581,7 +582,6 @@ namespace DBResultsGraph.Grid
                 switch (column.Name)
                 {
                     case "Selected":
-                        column.SortMode = DataGridViewColumnSortMode.Automatic;
                         ((DataGridViewImageColumn)column).DefaultCellStyle.NullValue = null;
                         column.Resizable = DataGridViewTriState.False;
                         // The Selected column is fixed at 30 pixels and cannot be resized. Its
@@ -619,6 +619,9 @@ namespace DBResultsGraph.Grid
                 // Every column ends up with no auto-sizing, so SetDataGridColumnWidths alone
                 // controls the widths.
                 column.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+                // OnColumnHeaderMouseClick sorts the bound list and sets the glyph itself; an
+                // automatic column would also have the grid flip the glyph first.
+                column.SortMode = DataGridViewColumnSortMode.Programmatic;
             }
 
             // Then set up localisable strings.
@@ -1211,7 +1214,6 @@ namespace DBResultsGraph.Grid
             contextMenuStrip1DeleteVariables.Size = new System.Drawing.Size(395, 22);
             contextMenuStrip1DeleteVariables.Text = "Remove selected variables from the grid";
             contextMenuStrip1DeleteVariables.Click += MenuDeleteSelectedVariablesClick;
-            SuspendLayout();
             _contextMenuStrip1.Name = "_contextMenuStrip1";
             ((ISupportInitialize)this).EndInit();
             _contextMenuStrip1.ResumeLayout(false);
