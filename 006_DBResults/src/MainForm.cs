@@ -145,6 +145,7 @@ namespace DBResults
         public void OpenFile(string path)
         {
             var extension = Path.GetExtension(path).ToLowerInvariant();
+            _graph.ProjectPath = path;
             if (extension == ".drb")
             {
                 OpenDrb(path);
