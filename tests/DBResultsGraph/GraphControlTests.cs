@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -196,9 +197,18 @@ namespace DBResults.Tests.DBResultsGraph
                     var plot = AddPlot(control, "Run1", "Heating", "W", Hourly(0, 2), 0, 0);
                     plot.MyAxis.UseDefaultRange = false;
                     plot.MyAxis.RangeMax = 10;
-                    // Writes the MinimalRange event, whose text comes from the library's resources.
+                    // Mono keeps a real event log in a folder; the MinimalRange text comes from
+                    // the library's resources.
+                    Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Disc.CreateNewTempFolder(Path.GetTempPath()));
+                    EventLog.CreateEventSource("DBResultsGraph", "Application");
                     control.Display();
                     Assert.Equal(0, control.GraphSet.MyGraphs[0].Axes[0].RangeMax);
+                    var log = new EventLog("Application");
+                    for (var i = 0; i < 50 && log.Entries.Count == 0; i++) Thread.Sleep(100);
+                    var entry = log.Entries.Cast<EventLogEntry>().Single();
+                    Assert.Equal(EventLogEntryType.Warning, entry.EntryType);
+                    Assert.Equal(2000, entry.InstanceId);
+                    Assert.Contains("'Heating' (Zone 1 [W])", entry.Message);
                 }
             });
         }
