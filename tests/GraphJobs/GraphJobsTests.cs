@@ -30,22 +30,12 @@ namespace DBResults.Tests.GraphJobs
     [Collection("GraphJobs")]
     public class GraphJobsTests
     {
-        private static void Sta(Action body)
-        {
-            Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error != null) throw new Exception(error.ToString());
-        }
-
         /// <summary>
         /// A shown host form holding the control with one empty graph, and the chart inside it.
         /// </summary>
         private static void WithHost(FrequencyType frequency, Action<DBResultsGraphControl, PESGOGraph> body)
         {
-            Sta(() =>
+            DBResultsGraph.GraphControlTests.RunSta(() =>
             {
                 using (var form = new Form { Size = new Size(900, 700) })
                 {
