@@ -347,8 +347,6 @@ namespace Gigasoft.ProEssentials
                 for (var p = 0; p < Points; p++)
                 {
                     if (!TryY(s, p, out var v)) continue;
-                    var x = X(s, p);
-                    if (x < geo.MinX || x > geo.MaxX) continue;
                     lo = Math.Min(lo, v);
                     hi = Math.Max(hi, v);
                 }
