@@ -17,19 +17,16 @@ namespace DBResultsGraph.Entry
         public static int ScheduleVisibility
         {
             get => GetInt("ResultsScheduleVisibility", 2);
-            set => Set("ResultsScheduleVisibility", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static bool GridUnitsVisible
         {
             get => GetBool("ResultsGridUnitsVisible", false);
-            set => Set("ResultsGridUnitsVisible", value.ToString());
         }
 
         public static bool DisplayTimestepAsPower
         {
             get => GetBool("ResultsDisplayTimestepAsPower", true);
-            set => Set("ResultsDisplayTimestepAsPower", value.ToString());
         }
 
         public static bool DisplayHourlyAsPower
@@ -41,7 +38,6 @@ namespace DBResultsGraph.Entry
         public static bool DisplayDailyAsPower
         {
             get => GetBool("ResultsDisplayDailyAsPower", false);
-            set => Set("ResultsDisplayDailyAsPower", value.ToString());
         }
 
         public static bool DisplayMonthlyAsPower
@@ -53,7 +49,6 @@ namespace DBResultsGraph.Entry
         public static bool DisplayYearlyAsPower
         {
             get => GetBool("ResultsDisplayYearlyAsPower", false);
-            set => Set("ResultsDisplayYearlyAsPower", value.ToString());
         }
 
         /// <summary>
@@ -91,37 +86,31 @@ namespace DBResultsGraph.Entry
         public static double CalibrationThresholdHourlyCVRMSE
         {
             get => GetDouble("ResultsCalibrationThresholdHourlyCVRMSE", 30);
-            set => Set("ResultsCalibrationThresholdHourlyCVRMSE", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static double CalibrationThresholdHourlyNMBE
         {
             get => GetDouble("ResultsCalibrationThresholdHourlyNMBE", 10);
-            set => Set("ResultsCalibrationThresholdHourlyNMBE", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static double CalibrationThresholdMonthlyCVRMSE
         {
             get => GetDouble("ResultsCalibrationThresholdMonthlyCVRMSE", 15);
-            set => Set("ResultsCalibrationThresholdMonthlyCVRMSE", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static double CalibrationThresholdMonthlyNMBE
         {
             get => GetDouble("ResultsCalibrationThresholdMonthlyNMBE", 5);
-            set => Set("ResultsCalibrationThresholdMonthlyNMBE", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static double CalibrationThresholdR2
         {
             get => GetDouble("ResultsCalibrationThresholdR2", 0.75);
-            set => Set("ResultsCalibrationThresholdR2", value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static double CalibrationThresholdGOF
         {
             get => GetDouble("ResultsCalibrationThresholdGOF", 22.36);
-            set => Set("ResultsCalibrationThresholdGOF", value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
