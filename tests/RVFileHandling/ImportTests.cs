@@ -14,6 +14,7 @@ using Xunit;
 
 namespace DBResults.Tests.RVFileHandling
 {
+    [Collection("WinForms")]
     public class ImportTests : IDisposable
     {
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rvimport" + Guid.NewGuid().ToString("N"))).FullName;
