@@ -12,15 +12,20 @@ namespace DBResults.Tests.BinaryResults
 {
     public class DBResultsFileTests
     {
-        // Two hours across the DST change (indicator 0 then 1), one scheduled variable, one daily.
-        private const string Eso =
+        /// <summary>
+        /// An ESO file's version line and the report-time lines of its data dictionary.
+        /// </summary>
+        internal const string EsoHeader =
             "Program Version,EnergyPlus, Version 9.4.0-998c4b761e, YMD=2021.01.01 12:00\n" +
             "1,5,Environment Title[],Latitude[deg],Longitude[deg],Time Zone[],Elevation[m]\n" +
             "2,8,Day of Simulation[],Month[],Day of Month[],DST Indicator[1=yes 0=no],Hour[],StartMinute[],EndMinute[],DayType\n" +
             "3,5,Cumulative Day of Simulation[],Month[],Day of Month[],DST Indicator[1=yes 0=no],DayType  ! When Daily Report Variables Requested\n" +
             "4,2,Cumulative Days of Simulation[],Month[]  ! When Monthly Report Variables Requested\n" +
             "5,1,Cumulative Days of Simulation[] ! When Run Period Report Variables Requested\n" +
-            "6,1,Calendar Year of Simulation[] ! When Annual Report Variables Requested\n" +
+            "6,1,Calendar Year of Simulation[] ! When Annual Report Variables Requested\n";
+
+        // Two hours across the DST change (indicator 0 then 1), one scheduled variable, one daily.
+        private const string Eso = EsoHeader +
             "7,1,Environment,Site Outdoor Air Drybulb Temperature [C] !Hourly\n" +
             "8,1,ZONE ONE,Zone Mean Air Temperature [C] !Hourly,ON PERIODS\n" +
             "9,7,ZONE ONE,Zone Mean Air Temperature [C] !Daily [Value,Min,Hour,Minute,Max,Hour,Minute]\n" +

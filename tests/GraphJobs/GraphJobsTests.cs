@@ -20,14 +20,9 @@ namespace DBResults.Tests.GraphJobs
 {
     /// <summary>
     /// The graph control's jobs, driven as a host window and its user drive them. They change the
-    /// shared unit settings, so they run apart from the other collections.
+    /// shared unit settings, so they run with the other windows, apart from the parallel tests.
     /// </summary>
-    [CollectionDefinition("GraphJobs", DisableParallelization = true)]
-    public class GraphJobsCollection
-    {
-    }
-
-    [Collection("GraphJobs")]
+    [Collection("WinForms")]
     public class GraphJobsTests
     {
         /// <summary>
@@ -407,14 +402,7 @@ namespace DBResults.Tests.GraphJobs
             });
         }
 
-        private const string Eso =
-            "Program Version,EnergyPlus, Version 9.4.0-998c4b761e, YMD=2021.01.01 12:00\n" +
-            "1,5,Environment Title[],Latitude[deg],Longitude[deg],Time Zone[],Elevation[m]\n" +
-            "2,8,Day of Simulation[],Month[],Day of Month[],DST Indicator[1=yes 0=no],Hour[],StartMinute[],EndMinute[],DayType\n" +
-            "3,5,Cumulative Day of Simulation[],Month[],Day of Month[],DST Indicator[1=yes 0=no],DayType  ! When Daily Report Variables Requested\n" +
-            "4,2,Cumulative Days of Simulation[],Month[]  ! When Monthly Report Variables Requested\n" +
-            "5,1,Cumulative Days of Simulation[] ! When Run Period Report Variables Requested\n" +
-            "6,1,Calendar Year of Simulation[] ! When Annual Report Variables Requested\n" +
+        private const string Eso = BinaryResults.DBResultsFileTests.EsoHeader +
             "7,1,Environment,Site Outdoor Air Drybulb Temperature [C] !Hourly\n" +
             "End of Data Dictionary\n" +
             "1,RUN PERIOD 1,  51.15,  -0.18,   0.00,  62.00\n" +
