@@ -152,26 +152,26 @@ namespace DBResults
                 return;
             }
             var importer = new Importer { Owner = this };
-            var destination = Path.Combine(Disc.CreateNewTempFolder(null), Disc.GetFileNameWithoutExtension(path) + ".drb");
-            List<string> written;
+            Func<string, string, List<string>> import;
             switch (extension)
             {
                 case ".eso":
-                    written = importer.ImportEso(path, destination);
+                    import = importer.ImportEso;
                     break;
                 case ".epw":
-                    written = importer.ImportEpw(path, destination);
+                    import = importer.ImportEpw;
                     break;
                 case ".csv":
-                    written = importer.ImportCsv(path, destination);
+                    import = importer.ImportCsv;
                     break;
                 case ".sql":
-                    written = importer.ImportSql(path, destination);
+                    import = importer.ImportSql;
                     break;
                 default:
                     Utils.Failed("Unknown results file: " + path);
                     return;
             }
+            var written = import(path, Path.Combine(Disc.CreateNewTempFolder(null), Disc.GetFileNameWithoutExtension(path) + ".drb"));
             ImportedFiles.AddRange(written);
             written.ForEach(OpenDrb);
         }

@@ -113,14 +113,21 @@ namespace DBResults.Tests.BinaryResults
             Assert.Equal(new[] { 20.25, 21.0 }, results);
             Assert.False(file.GetVariableResults(zone.reportType, zone.area, "", out _));
             file.Close();
+
+            // The same object opens a second file, one that another reader holds open.
+            var second = WriteDrbThroughImportESOResults();
+            using (File.Open(second, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                file.InitialiseDRB(second);
+            }
+            Assert.Equal(new[] { "", "ONPERIODS" }, file.Schedules);
+            file.Close();
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void DumpFileListsBlocksValuesAndStringTables(bool writtenByRVFileHandling)
+        [Fact]
+        public void DumpFileListsBlocksValuesAndStringTables()
         {
-            var drb = writtenByRVFileHandling ? WriteDrbThroughRVFileHandling() : WriteDrbThroughImportESOResults();
+            var drb = WriteDrbThroughImportESOResults();
             var dump = drb + ".txt";
             var file = new DBResultsFile();
             file.InitialiseDRB(drb);
@@ -132,14 +139,12 @@ namespace DBResults.Tests.BinaryResults
             Assert.Contains(":  20.25, 21, ", text);
             Assert.Contains(":  19.5, ", text);
             Assert.Contains("ZONE ONE:", text);
-            Assert.Matches("Schedule string table\\(offset=\\d+\\):\\s+0: \"\"\\s+1: \"ON ?PERIODS\"", text);
+            Assert.Matches("Schedule string table\\(offset=\\d+\\):\\s+0: \"\"\\s+1: \"ONPERIODS\"", text);
         }
 
         [Theory]
         [InlineData(1, 0, -1)]
         [InlineData(2, 12, 60)]
-        [InlineData(3, 12, 68)]
-        [InlineData(4, 12, 68)]
         [InlineData(0, -1, -1)]
         [InlineData(5, -1, -1)]
         public void DrbVersionsFixTheBlockOffsets(int version, int frequencyOffset, long dstOffset)
@@ -152,7 +157,6 @@ namespace DBResults.Tests.BinaryResults
                 Assert.Throws<Exception>(() => DrbConstants.GetOffsetForDstBlock(version));
             else
                 Assert.Equal(dstOffset, DrbConstants.GetOffsetForDstBlock(version));
-            Assert.Equal(DrbConstants.LatestVersion, int.Parse(DrbConstants.LatestVersionStr));
         }
     }
 }

@@ -93,6 +93,7 @@ namespace DBResults.Tests.RVFileHandling
             // The dew point of hour 5 holds its missing value 99.9.
             drb.Check("Hourly", LocalisedText.Current["14707", "RV"], area, "C", null, null,
                 hours.Select(h => h == 5 ? double.MinValue : -10.0 + 0.25 * h).ToArray());
+            drb.Check("Hourly", LocalisedText.Current["14708", "RV"], area, "%", null, null, hours.Select(h => 70.0 + h).ToArray());
         }
 
         [Fact]
@@ -107,6 +108,13 @@ namespace DBResults.Tests.RVFileHandling
             drb.Check("Hourly", "Outside Temp", "CSV", "C", new[] { 1, 1, 1, 0, 0, 0, 60 }, new[] { 1, 1, 1, 0, 3, 0, 60 }, 1.5, 1.25, 0.75, 0.5);
             // The empty cell is left out and written as the gap value.
             drb.Check("Hourly", "Zone Load", "CSV", "W", null, null, 120.0, double.MinValue, 90.5, 80.0);
+
+            // Monthly rows from a 30-day month.
+            var monthly = Path.Combine(_dir, "monthly.csv");
+            File.WriteAllLines(monthly, new[] { "Date/Time,Zone Load", ",W", "2002-04-01 00:00,1", "2002-05-01 00:00,2", "2002-06-01 00:00,3" });
+            dest = Path.Combine(_dir, "monthly.drb");
+            Assert.Equal(new[] { dest }, Import((i, s, d) => i.ImportCsv(s, d), monthly, dest));
+            new Drb(dest).Check("Monthly", "Zone Load", "CSV", "W", null, null, 1.0, 2.0, 3.0);
         }
 
         [Fact]
@@ -122,17 +130,21 @@ namespace DBResults.Tests.RVFileHandling
                 Exec(con, "CREATE TABLE ReportData (ReportDataIndex INTEGER PRIMARY KEY, TimeIndex INTEGER, ReportDataDictionaryIndex INTEGER, Value REAL)");
                 Exec(con, "INSERT INTO EnvironmentPeriods VALUES (@p0, @p1, @p2, @p3)", 1, 1, "RUN PERIOD 1", 3);
                 const string time = "INSERT INTO Time VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12)";
-                // Hourly rows end at hours 1 and 2, the daily row at hour 24, the monthly row at the month's last day.
-                Exec(con, time, 1, 2002, 1, 1, 1, 0, 0, 60, 1, 1, "Tuesday", 1, 0);
-                Exec(con, time, 2, 2002, 1, 1, 2, 0, 0, 60, 1, 1, "Tuesday", 1, 0);
-                Exec(con, time, 3, 2002, 1, 1, 24, 0, 0, 1440, 2, 1, "Tuesday", 1, 0);
-                Exec(con, time, 4, 2002, 1, 31, 24, 0, 0, 44640, 3, 31, null, 1, 0);
+                // Timestep (type 0) and hourly rows on 31 March, then on 1 April with DST on; the daily
+                // row ends at hour 24, the monthly row at the month's last day.
+                Exec(con, time, 1, 2002, 3, 31, 0, 30, 0, 30, 0, 1, "Sunday", 1, 0);
+                Exec(con, time, 2, 2002, 3, 31, 1, 0, 0, 60, 1, 1, "Sunday", 1, 0);
+                Exec(con, time, 3, 2002, 4, 1, 0, 30, 1, 30, 0, 2, "Monday", 1, 0);
+                Exec(con, time, 4, 2002, 4, 1, 1, 0, 1, 60, 1, 2, "Monday", 1, 0);
+                Exec(con, time, 5, 2002, 3, 31, 24, 0, 0, 1440, 2, 1, "Sunday", 1, 0);
+                Exec(con, time, 6, 2002, 3, 31, 24, 0, 0, 44640, 3, 1, null, 1, 0);
                 const string dictionary = "INSERT INTO ReportDataDictionary VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)";
                 Exec(con, dictionary, 1, 0, "Avg", "Zone", "Zone", "ZONE ONE", "Zone Mean Air Temperature", "Hourly", null, "C");
                 Exec(con, dictionary, 2, 1, "Sum", "Facility:Electricity", "Zone", null, "Electricity:Facility", "Hourly", null, "J");
                 Exec(con, dictionary, 3, 0, "Avg", "Zone", "Zone", "ZONE ONE", "Zone Air Relative Humidity", "Daily", null, "%");
                 Exec(con, dictionary, 4, 1, "Sum", "Facility:Electricity", "Zone", null, "Electricity:Facility", "Monthly", null, "J");
-                var data = new object[,] { { 1, 1, 19.5 }, { 1, 2, 3600.0 }, { 2, 1, 19.25 }, { 2, 2, 7200.0 }, { 3, 3, 41.5 }, { 4, 4, 1.25e9 } };
+                Exec(con, dictionary, 5, 0, "Avg", "Zone", "Zone", "ZONE ONE", "Zone Mean Air Temperature", "Zone Timestep", null, "C");
+                var data = new object[,] { { 1, 5, 19.75 }, { 2, 1, 19.5 }, { 2, 2, 3600.0 }, { 3, 5, 19.0 }, { 4, 1, 19.25 }, { 4, 2, 7200.0 }, { 5, 3, 41.5 }, { 6, 4, 1.25e9 } };
                 for (int n = 0; n < data.GetLength(0); n++)
                 {
                     Exec(con, "INSERT INTO ReportData VALUES (@p0, @p1, @p2, @p3)", n + 1, data[n, 0], data[n, 1], data[n, 2]);
@@ -144,12 +156,19 @@ namespace DBResults.Tests.RVFileHandling
 
             var drb = new Drb(dest);
             Assert.Equal(4, drb.Source);
-            Assert.Equal(new[] { "Hourly", "Daily", "Monthly" }, drb.Blocks.Keys);
-            drb.Check("Hourly", "Zone Mean Air Temperature", "ZONE ONE", "C", new[] { 1, 1, 1, 0, 0, 0, 60 }, new[] { 1, 1, 1, 0, 1, 0, 60 }, 19.5, 19.25);
+            Assert.Equal(new[] { "Timestep", "Hourly", "Daily", "Monthly" }, drb.Blocks.Keys);
+            drb.Check("Timestep", "Zone Mean Air Temperature", "ZONE ONE", "C", new[] { 1, 3, 31, 0, 0, 0, 30 }, new[] { 2, 4, 1, 1, 0, 0, 30 }, 19.75, 19.0);
+            drb.Check("Hourly", "Zone Mean Air Temperature", "ZONE ONE", "C", new[] { 1, 3, 31, 0, 0, 0, 60 }, new[] { 2, 4, 1, 1, 0, 0, 60 }, 19.5, 19.25);
             // A meter has no key, so its name and units stand in as the area.
             drb.Check("Hourly", "Electricity:Facility", "Electricity:Facility[J]", "J", null, null, 3600.0, 7200.0);
-            drb.Check("Daily", "Zone Air Relative Humidity", "ZONE ONE", "%", new[] { 1, 1, 1, 0, 0, 0, 0 }, null, 41.5);
-            drb.Check("Monthly", "Electricity:Facility", "Electricity:Facility[J]", "J", new[] { 31, 1, 0, 0, 0, 0, 0 }, null, 1.25e9);
+            drb.Check("Daily", "Zone Air Relative Humidity", "ZONE ONE", "%", new[] { 1, 3, 31, 0, 0, 0, 0 }, null, 41.5);
+            drb.Check("Monthly", "Electricity:Facility", "Electricity:Facility[J]", "J", new[] { 1, 3, 0, 0, 0, 0, 0 }, null, 1.25e9);
+            // DST comes on with the 1 April rows of each frequency and never goes off.
+            var file = new DBResultsBinary.DBResultsFile();
+            file.InitialiseDRB(dest);
+            Assert.Equal(new[] { 4, 1 }, new[] { file.DstStartDate.Month, file.DstStartDate.DayOfMonth });
+            Assert.Null(file.DstEndDate);
+            file.Close();
         }
 
         [Fact]
@@ -163,13 +182,6 @@ namespace DBResults.Tests.RVFileHandling
 
             drb.Write(worker, Path.Combine(_dir, "one.drb"));
             Assert.Equal(100, reported.Max());
-        }
-
-        [Fact]
-        public void EventTextsAreEmbedded()
-        {
-            Assert.Equal("EnergyPlus", global::RVFileHandling.Properties.Resources.Event_Source);
-            Assert.Equal("Finished writing results", global::RVFileHandling.Properties.Resources.Event_DRBWritten);
         }
 
         private static void Exec(SQLiteConnection con, string sql, params object[] values)

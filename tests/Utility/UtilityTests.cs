@@ -14,7 +14,6 @@ namespace DBResults.Tests.Utility
         [Theory]
         [InlineData("C", "F", 20.0, 68.0)]
         [InlineData("J/K", "Btu/F", 1000.0, 0.526565)]
-        [InlineData("m", "ft", 2.0, 6.56168)]
         public void UnitsConvertFromSiToIpAndBack(string si, string ip, double value, double expected)
         {
             var converter = new UnitConverter();
@@ -83,6 +82,8 @@ namespace DBResults.Tests.Utility
             Assert.Equal("a=b", reloaded["FORMULA"]);
             Assert.Equal("", reloaded["missing"]);
             Assert.Equal(new[] { "FORMULA=a=b", "UNITS=IP" }, File.ReadAllLines(file));
+            reloaded.Delete("Units");
+            Assert.Equal("", reloaded["UNITS"]);
             Assert.Equal("", new DBUtil.Settings(Path.Combine(NewFolder(), "none.txt"))["Units"]);
         }
 

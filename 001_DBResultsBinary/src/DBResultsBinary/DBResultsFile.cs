@@ -134,11 +134,17 @@ namespace DBResultsBinary
                 _resultsIn.Close();
                 _resultsIn = null;
             }
+            // A later InitialiseDRB on this object reads its file afresh.
+            _readerDatasets.Clear();
+            _areas.Clear();
+            _reportTypes.Clear();
+            _units.Clear();
+            _schedules.Clear();
         }
 
         public void DumpFile(string dumpFile)
         {
-            _resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open));
+            _resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open, FileAccess.Read));
             try
             {
                 _resultsIn.BaseStream.Position = 0L;
@@ -307,7 +313,7 @@ namespace DBResultsBinary
             {
                 return false;
             }
-            using (_resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open)))
+            using (_resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open, FileAccess.Read)))
             {
                 // The values are laid out variable-major: each variable owns IntervalCount
                 // consecutive values of DataSize bytes. Example: variable 2 with 100 intervals of
@@ -482,7 +488,7 @@ namespace DBResultsBinary
         {
             Version = 1;  // NOSONAR
 
-            _resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open));
+            _resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open, FileAccess.Read));
             try
             {
                 PossibleRFs = null;

@@ -38,6 +38,12 @@ namespace DBResultsBinary
             }
         }
 
+        public void Clear()
+        {
+            _dict.Clear();
+            _indexer.Clear();
+        }
+
         public int GetIndex(string item)
         {
             return _dict.TryGetValue(item, out var index) ? index : -1;

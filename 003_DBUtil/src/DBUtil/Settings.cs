@@ -61,8 +61,8 @@ namespace DBUtil
 
         public void Delete(string name)
         {
-            if (_settings.ContainsKey(name))
-                _settings.Remove(name);
+            if (_settings.ContainsKey(name.ToUpper()))
+                _settings.Remove(name.ToUpper());
         }
 
         public string this[string name]

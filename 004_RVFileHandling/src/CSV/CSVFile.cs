@@ -167,7 +167,7 @@ namespace RVFileHandling.CSV
       else if (timeSpan >= new TimeSpan(32, 0, 0, 0))
         CSVInterval = DRB.IntervalType.Annual;
 
-      else if (timeSpan >= new TimeSpan(31, 0, 0, 0))
+      else if (timeSpan >= new TimeSpan(28, 0, 0, 0))
         CSVInterval = DRB.IntervalType.Monthly;
         
     }

@@ -100,7 +100,7 @@ namespace RVFileHandling.EPW
 			// 9
 			new EPWField
 			{
-				ColumnName = "RelativeHumidity", MissingValue = "999",
+				ColumnName = "RelativeHumidity", Units = "%", MissingValue = "999",
 				Min = 0, Max = 110
 			},
 			// 10

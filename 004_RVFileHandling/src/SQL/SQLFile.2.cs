@@ -76,6 +76,9 @@ public class SQLFile
         {
             foreach (var intervalType in intervalTypes)
             {
+                // DST switches are taken from one frequency's rows in time order, so the state
+                // starts afresh for each frequency.
+                _data._currentDST = null;
                 foreach (var interval in _data.IntervalsEnumerator(env.Index, intervalType))
                 {
                     switch (intervalType)

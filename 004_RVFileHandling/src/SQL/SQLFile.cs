@@ -179,7 +179,7 @@ namespace RVFileHandling.SQL
             return result;
         }
 
-        bool? _currentDST;
+        internal bool? _currentDST;
         /// <summary>
         /// The first interval seen only records its DST state. Afterwards, the first switch to on
         /// and the first switch to off are each recorded once; later switches are logged nowhere

@@ -1,12 +1,13 @@
 namespace RVFileHandling.SQL
 {
     /// <summary>
-    /// TimeStep is -1 so that None is 0, and the other values follow from there.
+    /// The Time table's IntervalType values: None is -1, the HVAC each-call rows, which are not
+    /// imported; TimeStep is 0, and the other values follow from there.
     /// </summary>
     public enum SQLIntervalType
     {
-        TimeStep = -1,
-        None,
+        None = -1,
+        TimeStep,
         Hourly,
         Daily,
         Monthly,

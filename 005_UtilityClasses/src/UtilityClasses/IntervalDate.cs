@@ -173,7 +173,7 @@ namespace UtilityClasses
 
         /// <summary>
         /// Labels a date at the given frequency. Year 2003 shows as the localised text for key
-        /// 14680 followed by 2.
+        /// 14680, a space and 2.
         /// </summary>
         public static string StrDate(DateTime dt, FrequencyType freq)
         {
