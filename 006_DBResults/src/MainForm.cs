@@ -23,14 +23,10 @@ namespace DBResults
         private readonly List<DBResultsFile> _datasets = new List<DBResultsFile>();
         private readonly ListBox _datasetList = new ListBox { Dock = DockStyle.Top, Height = 90 };
         private readonly ComboBox _frequencyList = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true };
-        private readonly VariableGrid _grid = new VariableGrid { Dock = DockStyle.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
+        private readonly VariableGrid _grid = new VariableGrid { Dock = DockStyle.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, ReadOnly = true };
         private readonly DBResultsGraphControl _graph = new DBResultsGraphControl();
         private readonly Bitmap _tick = new Bitmap(12, 12);
-
-        /// <summary>
-        /// The DRB files that the imports wrote.
-        /// </summary>
-        public List<string> ImportedFiles { get; } = new List<string>();
+        private readonly ToolStripMenuItem _calibration;
 
         public MainForm(string startFile)
         {
@@ -44,26 +40,38 @@ namespace DBResults
             file.DropDownItems.Add("E&xit", null, (s, e) => Close());
             menu.Items.Add(file);
             var graph = new ToolStripMenuItem("&Graph");
-            graph.DropDownItems.Add("&New graph", null, (s, e) => Redisplay(_graph.GraphSet != null && AddGraph(true)));
-            graph.DropDownItems.Add("&Graph mode", null, (s, e) => Redisplay(_graph.GraphMode = true));
+            graph.DropDownItems.Add("&New graph", null, (s, e) =>
+            {
+                Redisplay(_graph.GraphSet != null && AddGraph(true));
+                MarkPlottedVariables();
+            });
+            graph.DropDownItems.Add("&Graph mode", null, (s, e) =>
+            {
+                _graph.GraphMode = true;
+                _graph.Display();
+            });
             graph.DropDownItems.Add(new ToolStripMenuItem("&Crosshair", null, (s, e) =>
             {
                 var item = (ToolStripMenuItem)s;
-                _graph.IsShowCrosshairEnabled = item.Checked = !item.Checked;
+                item.Checked = !item.Checked;
+                _graph.IsShowCrosshairEnabled = item.Checked;
                 _graph.CrosshairShownChanged(item.Checked);
             }));
             graph.DropDownItems.Add("&Undo zoom", null, (s, e) => { _graph.UndoZoom(); Redisplay(!_graph.GraphMode); });
             graph.DropDownItems.Add("&SI units", null, (s, e) => SetUnits("SI", "kWh", "kW"));
             graph.DropDownItems.Add("&IP units", null, (s, e) => SetUnits("IP", "kBtu", "kBtu/h"));
-            graph.DropDownItems.Add(new ToolStripMenuItem("C&alibration", null, (s, e) =>
+            _calibration = new ToolStripMenuItem("C&alibration", null, (s, e) =>
             {
                 var item = (ToolStripMenuItem)s;
-                _graph.SetCalibration(item.Checked = !item.Checked);
-            }));
-            graph.DropDownItems.Add(new ToolStripMenuItem("&Outliers", null, (s, e) =>
+                item.Checked = !item.Checked;
+                _graph.SetCalibration(item.Checked);
+            });
+            graph.DropDownItems.Add(_calibration);
+            var outliers = new ToolStripMenuItem("&Outliers", null, (s, e) =>
             {
                 var item = (ToolStripMenuItem)s;
-                if (item.Checked = !item.Checked)
+                item.Checked = !item.Checked;
+                if (item.Checked)
                 {
                     _graph.ShowOutliers();
                 }
@@ -71,8 +79,14 @@ namespace DBResults
                 {
                     _graph.HideOutliers();
                 }
-            }));
-            graph.DropDownItems.Add("&Toggle reference", null, (s, e) => _graph.ToggleCalibrationReference());
+            });
+            graph.DropDownItems.Add(outliers);
+            var reference = graph.DropDownItems.Add("&Toggle reference", null, (s, e) => _graph.ToggleCalibrationReference());
+            graph.DropDownOpening += (s, e) =>
+            {
+                outliers.Enabled = _graph.IsCalibrationHeatMapVisible;
+                reference.Enabled = _graph.IsCalibrationHeatMapVisible;
+            };
             menu.Items.Add(graph);
 
             var left = new Panel { Dock = DockStyle.Left, Width = 420 };
@@ -84,6 +98,8 @@ namespace DBResults
             DBResultsGraphControl.Owner = this;
             _graph.Initialise();
             _graph.Locale = 1;
+            _graph.CalibrationMetricsX = -1;
+            _graph.CalibrationMetricsY = -1;
             Controls.Add(_graph);
             Controls.Add(left);
             Controls.Add(menu);
@@ -98,7 +114,9 @@ namespace DBResults
                 g.DrawLines(new Pen(Color.Green, 2), new[] { new Point(1, 6), new Point(4, 10), new Point(11, 1) });
             }
             _grid.InitializeVariableGrid();
-            _grid.AddSelectedRowsEnabled = _grid.AddRowToNewGraphEnabled = _grid.DeleteSelectedRowsEnabled = true;
+            _grid.AddSelectedRowsEnabled = true;
+            _grid.AddRowToNewGraphEnabled = true;
+            _grid.DeleteSelectedRowsEnabled = true;
             _grid.AddRowClicked += (s, e) => AddSelectedVariable(false);
             _grid.GridRowDoubleClicked += (s, e) => AddSelectedVariable(false);
             _grid.AddRowToNewGraphClicked += (s, e) => AddSelectedVariable(true);
@@ -172,7 +190,6 @@ namespace DBResults
                     Utils.Failed("Unknown results file: " + path);
                     return;
             }
-            ImportedFiles.AddRange(written);
             written.ForEach(OpenDrb);
         }
 
@@ -214,6 +231,8 @@ namespace DBResults
                 _grid.DataSource = CurrentDataset.GetResultsVariableLabels(frequency)
                     .Select(v => new VariableColumns(v.reportType, v.area, v.unit, v.Schedule)).ToList();
                 _grid.UpdateFromOptions(frequency);
+                _graph.SetCalibration(false);
+                _calibration.Checked = false;
                 _graph.GraphSet = new CGraphSet(frequency);
                 _graph.GraphSet.Add(false);
                 _graph.Display();
@@ -228,7 +247,7 @@ namespace DBResults
             var dataset = CurrentDataset;
             var area = _grid.SelectedArea.Replace("[" + _grid.SelectedUnits + "]", "[" + _grid.SelectedSourceUnits + "]");
             if (dataset == null || _grid.SelectedGridRow == null || _graph.GraphSet == null ||
-                newGraph && !AddGraph(true) ||
+                (newGraph || _graph.GraphSet.CurrentGraph == null) && !AddGraph(newGraph) ||
                 !dataset.GetVariableResults(_grid.SelectedReportType, area, _grid.SelectedSchedule, out var results))
             {
                 return;
@@ -285,6 +304,7 @@ namespace DBResults
             Settings.EnergyUnits = energyUnits;
             Settings.PowerUnits = powerUnits;
             ApplyUnitSettings();
+            _graph.NewCalibrationCalcRequired();
             Redisplay(_graph.GraphSet != null);
             if (_frequencyList.SelectedItem is FrequencyType frequency)
             {
@@ -298,11 +318,10 @@ namespace DBResults
         private void CopyGraphs()
         {
             var chart = _graph.Controls.OfType<PESGOGraph>().Single();
-            using (var picture = new Bitmap(chart.Width, chart.Height))
-            {
-                chart.DrawToBitmap(picture, chart.ClientRectangle);
-                Clipboard.SetImage(picture);
-            }
+            // Not disposed: the clipboard hands the picture over only when another program asks.
+            var picture = new Bitmap(chart.Width, chart.Height);
+            chart.DrawToBitmap(picture, chart.ClientRectangle);
+            Clipboard.SetImage(picture);
         }
 
         private void ApplyUnitSettings()

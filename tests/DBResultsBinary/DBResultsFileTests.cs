@@ -25,7 +25,7 @@ namespace DBResults.Tests.BinaryResults
             "6,1,Calendar Year of Simulation[] ! When Annual Report Variables Requested\n";
 
         // Two hours across the DST change (indicator 0 then 1), one scheduled variable, one daily.
-        private const string Eso = EsoHeader +
+        internal const string Eso = EsoHeader +
             "7,1,Environment,Site Outdoor Air Drybulb Temperature [C] !Hourly\n" +
             "8,1,ZONE ONE,Zone Mean Air Temperature [C] !Hourly,ON PERIODS\n" +
             "9,7,ZONE ONE,Zone Mean Air Temperature [C] !Daily [Value,Min,Hour,Minute,Max,Hour,Minute]\n" +

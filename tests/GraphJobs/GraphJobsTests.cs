@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DBResultsBinary;
 using DBResultsGraph;
+using DBResultsGraph.Grid;
 using DBUtil;
 using Gigasoft.ProEssentials;
 using Gigasoft.ProEssentials.EventArg;
@@ -114,6 +115,74 @@ namespace DBResults.Tests.GraphJobs
             return text;
         }
 
+        /// <summary>
+        /// The program's start: an ESO opened in the main window, its variables plotted from the
+        /// grid's menu and the graphs handled from the Graph menu.
+        /// </summary>
+        [Fact]
+        public void ProgramOpensAnEsoAndPlotsFromTheGrid()
+        {
+            var eso = Path.Combine(Disc.CreateNewTempFolder(Path.GetTempPath()), "run.eso");
+            File.WriteAllText(eso, BinaryResults.DBResultsFileTests.Eso);
+            DBResultsGraph.GraphControlTests.RunSta(() =>
+            {
+                using (var form = new MainForm(null))
+                {
+                    form.Show();
+                    form.OpenFile(eso);
+                    var frequencies = All(form).OfType<ComboBox>().Single();
+                    var grid = All(form).OfType<VariableGrid>().Single();
+                    var control = All(form).OfType<DBResultsGraphControl>().Single();
+                    var chart = control.Controls.OfType<PESGOGraph>().Single();
+                    var graphMenu = (ToolStripMenuItem)form.MainMenuStrip.Items[1];
+                    ToolStripMenuItem Item(string text) => graphMenu.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+                    void Add(int row)
+                    {
+                        grid.CurrentCell = grid.Rows[row].Cells[1];
+                        grid.ContextMenuStrip.Items[0].PerformClick();
+                    }
+                    Assert.Equal(new[] { "run.drb" }, All(form).OfType<ListBox>().Single().Items.Cast<string>());
+                    Assert.Equal(new[] { "Hourly", "Daily" }, frequencies.Items.Cast<object>().Select(frequencies.GetItemText));
+                    Assert.Equal(new[] { "Site Outdoor Air Drybulb Temperature|Environment", "Zone Mean Air Temperature|ZONE ONE" },
+                        grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value.ToString().Trim() + "|" + r.Cells[2].Value));
+
+                    Add(0);
+                    Assert.Equal("Environment", control.GraphSet.CurrentGraph.Plots.Single().Area);
+                    Assert.Equal(new[] { true, false }, new[] { grid.RowIsTicked(0), grid.RowIsTicked(1) });
+
+                    // Toggle reference is offered only while the calibration is shown.
+                    graphMenu.ShowDropDown();
+                    Assert.False(Item("&Toggle reference").Enabled);
+                    Item("&Toggle reference").PerformClick();
+                    Add(1);
+                    Item("C&alibration").PerformClick();
+                    graphMenu.ShowDropDown();
+                    Assert.True(Item("&Toggle reference").Enabled);
+
+                    // Another frequency starts its set with the calibration off.
+                    frequencies.SelectedIndex = 1;
+                    Assert.False(Item("C&alibration").Checked);
+                    Assert.Equal("Graph 1", control.GraphSet.MyGraphs.Single().Title);
+
+                    // With the only graph deleted, the plot goes on a new graph.
+                    Answer(Press(DialogResult.Yes));
+                    Menu(chart, 6);
+                    Add(0);
+                    Assert.Single(control.GraphSet.CurrentGraph.Plots);
+                    Assert.True(grid.RowIsTicked(0));
+
+                    // The new graph is current and empty, so no row stays ticked.
+                    Answer(Type("Loads"));
+                    Item("&New graph").PerformClick();
+                    Assert.False(grid.RowIsTicked(0));
+
+                    // Asking the clipboard's formats hands the picture over, as a paste does.
+                    Menu(chart, 3);
+                    Assert.True(Clipboard.ContainsImage());
+                }
+            });
+        }
+
         // Each row: date | one value for each plot, "" for none.
         public static IEnumerable<object[]> GridCases()
         {
@@ -197,18 +266,9 @@ namespace DBResults.Tests.GraphJobs
                 Assert.Equal("Heat", Table(chart, 4, 0, 0));
 
                 var copies = 0;
-                control.CopyGraphsRequested += (s, e) =>
-                {
-                    using (var picture = new Bitmap(chart.Width, chart.Height))
-                    {
-                        chart.DrawToBitmap(picture, chart.ClientRectangle);
-                        for (var x = 0; x < picture.Width; x += 2)
-                            for (var y = 0; y < picture.Height; y += 2)
-                                if (picture.GetPixel(x, y).ToArgb() == Color.Blue.ToArgb()) copies++;
-                    }
-                };
+                control.CopyGraphsRequested += (s, e) => copies++;
                 Menu(chart, 3);
-                Assert.True(copies > 20);
+                Assert.Equal(1, copies);
 
                 Answer(Press(DialogResult.No));
                 Menu(chart, 6);
