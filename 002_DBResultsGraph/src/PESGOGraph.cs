@@ -77,14 +77,13 @@ namespace DBResultsGraph
         public int MarkDataPointsThreshold { get; set; }
         public bool MarkDataPointsSet { get; set; }
 
-        // The thresholds start from the user's settings; a host may still set them.
-        public double CalibrationThresholdHourlyCVRMSE { get; set; } = Entry.Settings.CalibrationThresholdHourlyCVRMSE;
-        public double CalibrationThresholdMonthlyCVRMSE { get; set; } = Entry.Settings.CalibrationThresholdMonthlyCVRMSE;
-        public double CalibrationThresholdHourlyNMBE { get; set; } = Entry.Settings.CalibrationThresholdHourlyNMBE;
-        public double CalibrationThresholdMonthlyNMBE { get; set; } = Entry.Settings.CalibrationThresholdMonthlyNMBE;
-        public double CalibrationThresholdR2 { get; set; } = Entry.Settings.CalibrationThresholdR2;
+        public double CalibrationThresholdHourlyCVRMSE { get; set; }
+        public double CalibrationThresholdMonthlyCVRMSE { get; set; }
+        public double CalibrationThresholdHourlyNMBE { get; set; }
+        public double CalibrationThresholdMonthlyNMBE { get; set; }
+        public double CalibrationThresholdR2 { get; set; }
 
-        public double CalibrationThresholdGOF { get; set; } = Entry.Settings.CalibrationThresholdGOF;
+        public double CalibrationThresholdGOF { get; set; }
 
         public bool FadeEnabled { get; set; }
         public int FadePercentage { get; set; }
@@ -319,10 +318,9 @@ namespace DBResultsGraph
             PeAnnotation.Show = false;
             var start = MyGraphSet.DstStart;
             var end = MyGraphSet.DstEnd;
-            // DST markers are only drawn for sub-hourly, hourly and daily frequencies. Coarser
-            // frequencies leave them hidden.
-            if (MyGraphSet.Frequency == FrequencyType.TimeStep ||
-                MyGraphSet.Frequency == FrequencyType.Hourly ||
+            // DST markers are only drawn for hourly and daily frequencies. Coarser frequencies
+            // leave them hidden.
+            if (MyGraphSet.Frequency == FrequencyType.Hourly ||
                 MyGraphSet.Frequency == FrequencyType.Daily)
             {
                 if (start != null || end != null)

@@ -334,6 +334,12 @@ namespace DBResults
             _graph.DisplayDailyAsPower = Settings.DisplayDailyAsPower;
             _graph.DisplayMonthlyAsPower = Settings.DisplayMonthlyAsPower;
             _graph.DisplayYearlyAsPower = Settings.DisplayYearlyAsPower;
+            _graph.CalibrationThresholdHourlyCVRMSE = Settings.CalibrationThresholdHourlyCVRMSE;
+            _graph.CalibrationThresholdMonthlyCVRMSE = Settings.CalibrationThresholdMonthlyCVRMSE;
+            _graph.CalibrationThresholdHourlyNMBE = Settings.CalibrationThresholdHourlyNMBE;
+            _graph.CalibrationThresholdMonthlyNMBE = Settings.CalibrationThresholdMonthlyNMBE;
+            _graph.CalibrationThresholdR2 = Settings.CalibrationThresholdR2;
+            _graph.CalibrationThresholdGOF = Settings.CalibrationThresholdGOF;
         }
     }
 }

@@ -27,8 +27,6 @@ namespace DBResults.Tests.DBResultsGraph
             Settings.SelectedUnits = "SI";
             Settings.EnergyUnits = "kWh";
             Settings.PowerUnits = "kW";
-            Settings.DisplayHourlyAsPower = true;
-            Settings.DisplayMonthlyAsPower = false;
             // Hosted on a borderless panel: the grid sizes itself to its parent's outer size.
             var panel = new Panel { Dock = DockStyle.Fill };
             form.Controls.Add(panel);

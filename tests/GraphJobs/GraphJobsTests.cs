@@ -353,6 +353,11 @@ namespace DBResults.Tests.GraphJobs
             {
                 Plot(control, "Measured", "C", Dates(FrequencyType.Hourly, measured.Length), measured);
                 Plot(control, "Simulated", "C", Dates(FrequencyType.Hourly, measured.Length), simulated);
+                // As the program sets them from the user's settings.
+                control.CalibrationThresholdHourlyCVRMSE = Settings.CalibrationThresholdHourlyCVRMSE;
+                control.CalibrationThresholdHourlyNMBE = Settings.CalibrationThresholdHourlyNMBE;
+                control.CalibrationThresholdR2 = Settings.CalibrationThresholdR2;
+                control.CalibrationThresholdGOF = Settings.CalibrationThresholdGOF;
                 control.SetCalibration(true);
 
                 Assert.Equal(values, string.Join("|", Enumerable.Range(2, 4).Select(row => Table(chart, 59, row, 1))));
@@ -472,10 +477,8 @@ namespace DBResults.Tests.GraphJobs
             "2,2,10,27, 0, 2, 0.00,60.00,Sunday\n7,4.5\n" +
             "End of Data\n";
 
-        [Theory]
-        [InlineData(FrequencyType.Hourly)]
-        [InlineData(FrequencyType.TimeStep)]
-        public void DaylightSavingLinesOfAFileFallOnItsChangeDays(FrequencyType frequency)
+        [Fact]
+        public void DaylightSavingLinesOfAFileFallOnItsChangeDays()
         {
             var folder = Disc.CreateNewTempFolder(Path.GetTempPath());
             File.WriteAllText(Path.Combine(folder, "run.eso"), Eso);
@@ -488,9 +491,9 @@ namespace DBResults.Tests.GraphJobs
             var dstEnd = file.DstEndDate;
             file.Close();
 
-            WithHost(frequency, (control, chart) =>
+            WithHost(FrequencyType.Hourly, (control, chart) =>
             {
-                var dates = Dates(frequency, 4, frequency == FrequencyType.Hourly ? 60 : 15);
+                var dates = Dates(FrequencyType.Hourly, 4);
                 Plot(control, "Air Temperature", "C", dates, 1.5, 2.5, 3.5, 4.5);
                 control.GraphSet.DstStart = dstStart;
                 control.GraphSet.DstEnd = dstEnd;

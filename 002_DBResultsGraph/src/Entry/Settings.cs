@@ -32,7 +32,6 @@ namespace DBResultsGraph.Entry
         public static bool DisplayHourlyAsPower
         {
             get => GetBool("ResultsDisplayHourlyAsPower", true);
-            set => Set("ResultsDisplayHourlyAsPower", value.ToString());
         }
 
         public static bool DisplayDailyAsPower
@@ -43,7 +42,6 @@ namespace DBResultsGraph.Entry
         public static bool DisplayMonthlyAsPower
         {
             get => GetBool("ResultsDisplayMonthlyAsPower", false);
-            set => Set("ResultsDisplayMonthlyAsPower", value.ToString());
         }
 
         public static bool DisplayYearlyAsPower
