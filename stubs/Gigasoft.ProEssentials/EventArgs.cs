@@ -24,54 +24,74 @@ namespace Gigasoft.ProEssentials.EventArg
 
     public class GridNumberEventArgs : EventArgs
     {
-        public GridNumberEventArgs(GridNumberType gridType, bool doubleClick) { GridType = gridType; DoubleClick = doubleClick; }
+        public GridNumberEventArgs(GridNumberType gridType, bool doubleClick)
+        {
+            GridType = gridType;
+            DoubleClick = doubleClick;
+        }
+
         public GridNumberType GridType { get; }
         public bool DoubleClick { get; }
     }
 
     public class YAxisEventArgs : EventArgs
     {
-        public YAxisEventArgs(bool doubleClick) { DoubleClick = doubleClick; }
+        public YAxisEventArgs(bool doubleClick)
+        {
+            DoubleClick = doubleClick;
+        }
+
         public bool DoubleClick { get; }
     }
 
     public class YAxisLabelEventArgs : EventArgs
     {
-        public YAxisLabelEventArgs(bool doubleClick) { DoubleClick = doubleClick; }
+        public YAxisLabelEventArgs(bool doubleClick)
+        {
+            DoubleClick = doubleClick;
+        }
+
         public bool DoubleClick { get; }
     }
 
     /// <summary>A hot-spot cell of table annotation WorkingTable was clicked.</summary>
     public class TableAnnotationEventArgs : EventArgs
     {
-        public TableAnnotationEventArgs(int workingTable, int rowIndex, int columnIndex, bool doubleClick)
+        public TableAnnotationEventArgs(int workingTable, int rowIndex, bool doubleClick)
         {
             WorkingTable = workingTable;
             RowIndex = rowIndex;
-            ColumnIndex = columnIndex;
             DoubleClick = doubleClick;
         }
 
         public int WorkingTable { get; }
         public int RowIndex { get; }
-        public int ColumnIndex { get; }
         public bool DoubleClick { get; }
     }
 
     /// <summary>
-    /// A custom menu item was chosen. MenuIndex is the CustomMenuText index; SubmenuIndex is the
-    /// position of the item in that text split at '|' (the title is 0, so items start at 1).
+    /// A custom menu item was chosen. SubmenuIndex is the position of the item in its
+    /// CustomMenuText split at '|' (the title is 0, so items start at 1).
     /// </summary>
     public class CustomMenuEventArgs : EventArgs
     {
-        public CustomMenuEventArgs(int menuIndex, int submenuIndex) { MenuIndex = menuIndex; SubmenuIndex = submenuIndex; }
-        public int MenuIndex { get; }
+        public CustomMenuEventArgs(int submenuIndex)
+        {
+            SubmenuIndex = submenuIndex;
+        }
+
         public int SubmenuIndex { get; }
     }
 
+    /// <summary>Table annotation tableIndex was moved; movement type 0 is a drag with the mouse.</summary>
     public class TAMovedEventArgs : EventArgs
     {
-        public TAMovedEventArgs(int tableMovementType, int tableIndex) { this.tableMovementType = tableMovementType; this.tableIndex = tableIndex; }
+        public TAMovedEventArgs(int tableMovementType, int tableIndex)
+        {
+            this.tableMovementType = tableMovementType;
+            this.tableIndex = tableIndex;
+        }
+
         public int tableMovementType { get; }
         public int tableIndex { get; }
     }

@@ -33,7 +33,10 @@ namespace Gigasoft.ProEssentials
             if (chart == null || data == null || (property != XData && property != YData)) return 0;
             var copy = new double[Math.Max(0, Math.Min(count, data.Length))];
             Array.Copy(data, copy, copy.Length);
-            if (property == XData) chart.XValues = copy; else chart.YValues = copy;
+            if (property == XData)
+                chart.XValues = copy;
+            else
+                chart.YValues = copy;
             chart.Invalidate();
             return 1;
         }
@@ -327,9 +330,22 @@ namespace Gigasoft.ProEssentials
                     hi = Math.Max(hi, x);
                 }
             }
-            if (lo > hi) { lo = 0; hi = 1; }
-            if (bars) { var w = BarWidthData(lo, hi) / 2; lo -= w; hi += w; }
-            if (hi - lo < 1e-9) { lo -= 0.5; hi += 0.5; }
+            if (lo > hi)
+            {
+                lo = 0;
+                hi = 1;
+            }
+            if (bars)
+            {
+                var w = BarWidthData(lo, hi) / 2;
+                lo -= w;
+                hi += w;
+            }
+            if (hi - lo < 1e-9)
+            {
+                lo -= 0.5;
+                hi += 0.5;
+            }
             geo.MinX = lo;
             geo.MaxX = hi;
         }
@@ -337,8 +353,18 @@ namespace Gigasoft.ProEssentials
         private void MeasureY(Geom geo, AxisGeom a)
         {
             var st = Axis(a.Index);
-            if (st.ScaleY == ManualScaleControl.MinMax && st.MaxY > st.MinY) { a.MinY = st.MinY; a.MaxY = st.MaxY; return; }
-            if (st.ScaleRY == ManualScaleControl.MinMax && st.MaxRY > st.MinRY) { a.MinY = st.MinRY; a.MaxY = st.MaxRY; return; }
+            if (st.ScaleY == ManualScaleControl.MinMax && st.MaxY > st.MinY)
+            {
+                a.MinY = st.MinY;
+                a.MaxY = st.MaxY;
+                return;
+            }
+            if (st.ScaleRY == ManualScaleControl.MinMax && st.MaxRY > st.MinRY)
+            {
+                a.MinY = st.MinRY;
+                a.MaxY = st.MaxRY;
+                return;
+            }
             double lo = double.MaxValue, hi = double.MinValue;
             var bars = false;
             for (var s = a.First; s < a.First + a.Count; s++)
@@ -351,9 +377,22 @@ namespace Gigasoft.ProEssentials
                     hi = Math.Max(hi, v);
                 }
             }
-            if (lo > hi) { lo = 0; hi = 1; }
-            if (bars) { lo = Math.Min(lo, 0); hi = Math.Max(hi, 0); }
-            if (hi - lo < 1e-12) { var d = Math.Abs(hi) * 0.1 + 1; lo -= d; hi += d; }
+            if (lo > hi)
+            {
+                lo = 0;
+                hi = 1;
+            }
+            if (bars)
+            {
+                lo = Math.Min(lo, 0);
+                hi = Math.Max(hi, 0);
+            }
+            if (hi - lo < 1e-12)
+            {
+                var d = Math.Abs(hi) * 0.1 + 1;
+                lo -= d;
+                hi += d;
+            }
             var pad = (hi - lo) * 0.05;
             a.MinY = bars && lo == 0 ? 0 : lo - pad;
             a.MaxY = hi + pad;
@@ -404,7 +443,12 @@ namespace Gigasoft.ProEssentials
             public int[] ColWidths;
             public int RowHeight;
             public Font Font, BoldFont;
-            public void Dispose() { Font.Dispose(); BoldFont.Dispose(); }
+
+            public void Dispose()
+            {
+                Font.Dispose();
+                BoldFont.Dispose();
+            }
         }
 
         /// <summary>
@@ -471,14 +515,14 @@ namespace Gigasoft.ProEssentials
         }
 
         /// <summary>The topmost table hot-spot cell under (x, y).</summary>
-        private bool TableHotSpotAt(Geom geo, int x, int y, out int table, out int row, out int col)
+        private bool TableHotSpotAt(Geom geo, int x, int y, out int table, out int row)
         {
-            table = row = col = -1;
+            table = row = -1;
             var boxes = LayoutTables(geo);
             try
             {
                 foreach (var box in Enumerable.Reverse(boxes))
-                    if (CellAt(box, x, y, out row, out col) && box.T.HotSpot[row, col])
+                    if (CellAt(box, x, y, out row, out var col) && box.T.HotSpot[row, col])
                     {
                         table = box.Index;
                         return true;
@@ -497,7 +541,7 @@ namespace Gigasoft.ProEssentials
         {
             var geo = Measure();
             HotSpot = new HotSpotData { Type = HotSpotType.None };
-            if (TableHotSpotAt(geo, x, y, out var table, out var row, out _))
+            if (TableHotSpotAt(geo, x, y, out var table, out var row))
             {
                 HotSpot = new HotSpotData { Type = HotSpotType.TableAnnotation, Data1 = table, Data2 = row };
                 return;
@@ -584,7 +628,11 @@ namespace Gigasoft.ProEssentials
             var zoom = _grid.Zoom;
             zoom.MinX = geo.DataX(Clip(Math.Min(start, x)));
             zoom.MaxX = geo.DataX(Clip(Math.Max(start, x)));
-            if (geo.Axes.Count > 0) { zoom.MinY = geo.Axes[0].MinY; zoom.MaxY = geo.Axes[0].MaxY; }
+            if (geo.Axes.Count > 0)
+            {
+                zoom.MinY = geo.Axes[0].MinY;
+                zoom.MaxY = geo.Axes[0].MaxY;
+            }
             zoom.Mode = true;
             PeZoomIn?.Invoke(this, EventArgs.Empty);
             return true;
@@ -592,15 +640,15 @@ namespace Gigasoft.ProEssentials
 
         private void RaiseTableAnnotation(MouseEventArgs e, bool doubleClick)
         {
-            if (PeTableAnnotation != null && TableHotSpotAt(Measure(), e.X, e.Y, out var table, out var row, out var col))
-                PeTableAnnotation(this, new TableAnnotationEventArgs(table, row, col, doubleClick));
+            if (PeTableAnnotation != null && TableHotSpotAt(Measure(), e.X, e.Y, out var table, out var row))
+                PeTableAnnotation(this, new TableAnnotationEventArgs(table, row, doubleClick));
         }
 
         /// <summary>
         /// Shows PeUserInterface.Menu.CustomMenuText as a context menu: "title|a|b" is a submenu whose
-        /// items raise PeCustomMenu with MenuIndex = the text's index and SubmenuIndex = the item's
-        /// position in the split text (title 0, so a = 1, b = 2); text without '|' is a plain item
-        /// raising SubmenuIndex 0; "|" (all parts empty) is a separator.
+        /// items raise PeCustomMenu with SubmenuIndex = the item's position in the split text
+        /// (title 0, so a = 1, b = 2); text without '|' is a plain item raising SubmenuIndex 0; "|"
+        /// (all parts empty) is a separator.
         /// </summary>
         private void ShowCustomMenu(Point at)
         {
@@ -620,12 +668,12 @@ namespace Gigasoft.ProEssentials
                 }
                 if (parts.Length == 1)
                 {
-                    _menu.Items.Add(MenuItem(text, index, 0));
+                    _menu.Items.Add(MenuItem(text, 0));
                     continue;
                 }
                 var sub = new ToolStripMenuItem(parts[0]);
                 for (var k = 1; k < parts.Length; k++)
-                    sub.DropDownItems.Add(parts[k].Length == 0 ? new ToolStripSeparator() : (ToolStripItem)MenuItem(parts[k], index, k));
+                    sub.DropDownItems.Add(parts[k].Length == 0 ? new ToolStripSeparator() : (ToolStripItem)MenuItem(parts[k], k));
                 _menu.Items.Add(sub);
             }
             while (_menu.Items.Count > 0 && _menu.Items[_menu.Items.Count - 1] is ToolStripSeparator)
@@ -633,10 +681,10 @@ namespace Gigasoft.ProEssentials
             if (_menu.Items.Count > 0) _menu.Show(this, at);
         }
 
-        private ToolStripMenuItem MenuItem(string text, int menuIndex, int submenuIndex)
+        private ToolStripMenuItem MenuItem(string text, int submenuIndex)
         {
             var item = new ToolStripMenuItem(text);
-            item.Click += (s, e) => PeCustomMenu?.Invoke(this, new CustomMenuEventArgs(menuIndex, submenuIndex));
+            item.Click += (s, e) => PeCustomMenu?.Invoke(this, new CustomMenuEventArgs(submenuIndex));
             return item;
         }
 
@@ -850,7 +898,11 @@ namespace Gigasoft.ProEssentials
                             using (var pen = new Pen(colour, 2)) g.DrawLine(pen, x + 3, y + box.RowHeight / 2, x + 19, y + box.RowHeight / 2);
                         else if (t.Type[r, c] == LegendAnnotationType.PointAnnotate)
                             using (var brush = new SolidBrush(colour)) g.FillEllipse(brush, x + 8, y + box.RowHeight / 2 - 3, 6, 6);
-                        if (t.Type[r, c] != 0) { cell.X += 22; cell.Width -= 22; }
+                        if (t.Type[r, c] != 0)
+                        {
+                            cell.X += 22;
+                            cell.Width -= 22;
+                        }
                         var text = t.Text[r, c];
                         if (string.IsNullOrEmpty(text)) continue;
                         var align = t.Justification[r, c] == TAJustification.Center ? TextFormatFlags.HorizontalCenter

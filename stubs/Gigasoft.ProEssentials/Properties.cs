@@ -18,23 +18,16 @@ namespace Gigasoft.ProEssentials
     public sealed class OneDimensionalArray<T>
     {
         private readonly Dictionary<int, T> _items = new Dictionary<int, T>();
-        private readonly T _default;
-
-        public OneDimensionalArray(T defaultValue = default) { _default = defaultValue; }
 
         public T this[int index]
         {
-            get => _items.TryGetValue(index, out var v) ? v : _default;
+            get => _items.TryGetValue(index, out var v) ? v : default;
             set => _items[index] = value;
         }
-
-        /// <summary>One past the highest index set.</summary>
-        public int Count => _items.Count == 0 ? 0 : _items.Keys.Max() + 1;
 
         public void Clear() => _items.Clear();
 
         internal IEnumerable<int> Indices => _items.Keys.OrderBy(k => k);
-        internal bool IsSet(int index) => _items.ContainsKey(index);
     }
 
     /// <summary>Sparse [i, j]-indexed values; unset cells read as the default.</summary>
@@ -47,8 +40,6 @@ namespace Gigasoft.ProEssentials
             get => _items.TryGetValue((i, j), out var v) ? v : default;
             set => _items[(i, j)] = value;
         }
-
-        public void Clear() => _items.Clear();
     }
 
     /// <summary>Settings the chart keeps for each Y axis (chosen by PeGrid.WorkingAxis).</summary>
@@ -118,22 +109,110 @@ namespace Gigasoft.ProEssentials
             }
         }
 
-        public int Working { get => _working; set => _working = value; }
-        public bool Show { get => Cur.Show; set => Cur.Show = value; }
-        public int Rows { get => Cur.Rows; set => Cur.Rows = value; }
-        public int Columns { get => Cur.Columns; set => Cur.Columns = value; }
-        public int HeaderRows { get => Cur.HeaderRows; set => Cur.HeaderRows = value; }
-        public TABorder Border { get => Cur.Border; set => Cur.Border = value; }
-        public Color BackColor { get => Cur.BackColor; set => Cur.BackColor = value; }
-        public Color ForeColor { get => Cur.ForeColor; set => Cur.ForeColor = value; }
-        public string Font { get => Cur.Font; set => Cur.Font = value; }
-        public int TextSize { get => Cur.TextSize; set => Cur.TextSize = value; }
-        public bool FontSizeFixed { get => Cur.FontSizeFixed; set => Cur.FontSizeFixed = value; }
-        public SGraphTALocation Location { get => Cur.Location; set => Cur.Location = value; }
-        public SGraphTAAxisLocation AxisLocation { get => Cur.AxisLocation; set => Cur.AxisLocation = value; }
-        public TAMoveable Moveable { get => Cur.Moveable; set => Cur.Moveable = value; }
-        public int X { get => Cur.X; set { Cur.X = value; Cur.HasX = true; } }
-        public int Y { get => Cur.Y; set { Cur.Y = value; Cur.HasY = true; } }
+        public int Working
+        {
+            get => _working;
+            set => _working = value;
+        }
+
+        public bool Show
+        {
+            get => Cur.Show;
+            set => Cur.Show = value;
+        }
+
+        public int Rows
+        {
+            get => Cur.Rows;
+            set => Cur.Rows = value;
+        }
+
+        public int Columns
+        {
+            get => Cur.Columns;
+            set => Cur.Columns = value;
+        }
+
+        public int HeaderRows
+        {
+            get => Cur.HeaderRows;
+            set => Cur.HeaderRows = value;
+        }
+
+        public TABorder Border
+        {
+            get => Cur.Border;
+            set => Cur.Border = value;
+        }
+
+        public Color BackColor
+        {
+            get => Cur.BackColor;
+            set => Cur.BackColor = value;
+        }
+
+        public Color ForeColor
+        {
+            get => Cur.ForeColor;
+            set => Cur.ForeColor = value;
+        }
+
+        public string Font
+        {
+            get => Cur.Font;
+            set => Cur.Font = value;
+        }
+
+        public int TextSize
+        {
+            get => Cur.TextSize;
+            set => Cur.TextSize = value;
+        }
+
+        public bool FontSizeFixed
+        {
+            get => Cur.FontSizeFixed;
+            set => Cur.FontSizeFixed = value;
+        }
+
+        public SGraphTALocation Location
+        {
+            get => Cur.Location;
+            set => Cur.Location = value;
+        }
+
+        public SGraphTAAxisLocation AxisLocation
+        {
+            get => Cur.AxisLocation;
+            set => Cur.AxisLocation = value;
+        }
+
+        public TAMoveable Moveable
+        {
+            get => Cur.Moveable;
+            set => Cur.Moveable = value;
+        }
+
+        public int X
+        {
+            get => Cur.X;
+            set
+            {
+                Cur.X = value;
+                Cur.HasX = true;
+            }
+        }
+
+        public int Y
+        {
+            get => Cur.Y;
+            set
+            {
+                Cur.Y = value;
+                Cur.HasY = true;
+            }
+        }
+
         public TwoDimensionalArray<string> Text => Cur.Text;
         public TwoDimensionalArray<bool> Bold => Cur.Bold;
         public TwoDimensionalArray<Color> Color => Cur.Color;
@@ -150,16 +229,29 @@ namespace Gigasoft.ProEssentials
     public class ColorItems
     {
         private readonly Pesgo _owner;
-        internal ColorItems(Pesgo owner) { _owner = owner; }
+        internal ColorItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         public OneDimensionalArray<Color> SubsetColors { get; } = new OneDimensionalArray<Color>();
         public TwoDimensionalArray<Color> PointColors { get; } = new TwoDimensionalArray<Color>();
         public Color GraphBackground { get; set; } = Color.White;
         public Color Desk { get; set; } = Color.White;
         /// <summary>Colour of the working axis when it is a left axis.</summary>
-        public Color YAxis { get => _owner.CurrentAxis.YColor; set => _owner.CurrentAxis.YColor = value; }
+        public Color YAxis
+        {
+            get => _owner.CurrentAxis.YColor;
+            set => _owner.CurrentAxis.YColor = value;
+        }
+
         /// <summary>Colour of the working axis when it is a right axis.</summary>
-        public Color RYAxis { get => _owner.CurrentAxis.RYColor; set => _owner.CurrentAxis.RYColor = value; }
+        public Color RYAxis
+        {
+            get => _owner.CurrentAxis.RYColor;
+            set => _owner.CurrentAxis.RYColor = value;
+        }
+
         public bool BitmapGradientMode { get; set; }
         public QuickStyle QuickStyle { get; set; }
         public ViewingStyle ViewingStyle { get; set; }
@@ -204,7 +296,10 @@ namespace Gigasoft.ProEssentials
 
     public class SpecialItems
     {
-        internal SpecialItems(System.IntPtr hObject) { HObject = hObject; }
+        internal SpecialItems(System.IntPtr hObject)
+        {
+            HObject = hObject;
+        }
 
         public int DpiX { get; set; }
         public int DpiY { get; set; }
@@ -230,13 +325,26 @@ namespace Gigasoft.ProEssentials
     public class StringItems
     {
         private readonly Pesgo _owner;
-        internal StringItems(Pesgo owner) { _owner = owner; }
+        internal StringItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         public string MainTitle { get; set; } = "";
         public string SubTitle { get; set; } = "";
         public string XAxisLabel { get; set; } = "";
-        public string YAxisLabel { get => _owner.CurrentAxis.YLabel; set => _owner.CurrentAxis.YLabel = value; }
-        public string RYAxisLabel { get => _owner.CurrentAxis.RYLabel; set => _owner.CurrentAxis.RYLabel = value; }
+        public string YAxisLabel
+        {
+            get => _owner.CurrentAxis.YLabel;
+            set => _owner.CurrentAxis.YLabel = value;
+        }
+
+        public string RYAxisLabel
+        {
+            get => _owner.CurrentAxis.RYLabel;
+            set => _owner.CurrentAxis.RYLabel = value;
+        }
+
         public OneDimensionalArray<string> SubsetLabels { get; } = new OneDimensionalArray<string>();
     }
 
@@ -269,17 +377,50 @@ namespace Gigasoft.ProEssentials
     public class GridConfigureItems
     {
         private readonly Pesgo _owner;
-        internal GridConfigureItems(Pesgo owner) { _owner = owner; }
+        internal GridConfigureItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         public double ManualMinX { get; set; }
         public double ManualMaxX { get; set; }
         public ManualScaleControl ManualScaleControlX { get; set; }
-        public double ManualMinY { get => _owner.CurrentAxis.MinY; set => _owner.CurrentAxis.MinY = value; }
-        public double ManualMaxY { get => _owner.CurrentAxis.MaxY; set => _owner.CurrentAxis.MaxY = value; }
-        public ManualScaleControl ManualScaleControlY { get => _owner.CurrentAxis.ScaleY; set => _owner.CurrentAxis.ScaleY = value; }
-        public double ManualMinRY { get => _owner.CurrentAxis.MinRY; set => _owner.CurrentAxis.MinRY = value; }
-        public double ManualMaxRY { get => _owner.CurrentAxis.MaxRY; set => _owner.CurrentAxis.MaxRY = value; }
-        public ManualScaleControl ManualScaleControlRY { get => _owner.CurrentAxis.ScaleRY; set => _owner.CurrentAxis.ScaleRY = value; }
+        public double ManualMinY
+        {
+            get => _owner.CurrentAxis.MinY;
+            set => _owner.CurrentAxis.MinY = value;
+        }
+
+        public double ManualMaxY
+        {
+            get => _owner.CurrentAxis.MaxY;
+            set => _owner.CurrentAxis.MaxY = value;
+        }
+
+        public ManualScaleControl ManualScaleControlY
+        {
+            get => _owner.CurrentAxis.ScaleY;
+            set => _owner.CurrentAxis.ScaleY = value;
+        }
+
+        public double ManualMinRY
+        {
+            get => _owner.CurrentAxis.MinRY;
+            set => _owner.CurrentAxis.MinRY = value;
+        }
+
+        public double ManualMaxRY
+        {
+            get => _owner.CurrentAxis.MaxRY;
+            set => _owner.CurrentAxis.MaxRY = value;
+        }
+
+        public ManualScaleControl ManualScaleControlRY
+        {
+            get => _owner.CurrentAxis.ScaleRY;
+            set => _owner.CurrentAxis.ScaleRY = value;
+        }
+
         public bool XAxisWholeNumbers { get; set; }
         public bool AutoPadBeyondZeroY { get; set; }
         public int AutoMinMaxPaddingX { get; set; }
@@ -288,7 +429,10 @@ namespace Gigasoft.ProEssentials
     public class GridOptionItems
     {
         private readonly Pesgo _owner;
-        internal GridOptionItems(Pesgo owner) { _owner = owner; }
+        internal GridOptionItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         public DayLabelType DayLabelType { get; set; }
         public bool DayLightSavings { get; set; }
@@ -298,7 +442,12 @@ namespace Gigasoft.ProEssentials
         public bool CustomGridNumbersX { get; set; }
         public ShowAxis ShowXAxis { get; set; }
         /// <summary>Per working axis.</summary>
-        public ShowAxis ShowYAxis { get => _owner.CurrentAxis.ShowY; set => _owner.CurrentAxis.ShowY = value; }
+        public ShowAxis ShowYAxis
+        {
+            get => _owner.CurrentAxis.ShowY;
+            set => _owner.CurrentAxis.ShowY = value;
+        }
+
         public MultiAxisStyle MultiAxisStyle { get; set; }
         public MultiAxesSeparators MultiAxesSeparators { get; set; }
         public bool YAxisVertGridNumbers { get; set; }
@@ -352,7 +501,10 @@ namespace Gigasoft.ProEssentials
 
     public class UserInterfaceItems
     {
-        internal UserInterfaceItems(Pesgo owner) { Cursor = new CursorItems(owner); }
+        internal UserInterfaceItems(Pesgo owner)
+        {
+            Cursor = new CursorItems(owner);
+        }
 
         public AllowItems Allow { get; set; } = new AllowItems();
         public HotSpotItems HotSpot { get; set; } = new HotSpotItems();
@@ -409,7 +561,10 @@ namespace Gigasoft.ProEssentials
     public class CursorItems
     {
         private readonly Pesgo _owner;
-        internal CursorItems(Pesgo owner) { _owner = owner; }
+        internal CursorItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         public int Subset { get; set; }
         public int Point { get; set; }
@@ -426,7 +581,10 @@ namespace Gigasoft.ProEssentials
     public class FunctionItems
     {
         private readonly Pesgo _owner;
-        internal FunctionItems(Pesgo owner) { _owner = owner; }
+        internal FunctionItems(Pesgo owner)
+        {
+            _owner = owner;
+        }
 
         /// <summary>Puts every property, the data and the zoom back to their defaults.</summary>
         public void Reset() => _owner.ResetAll();

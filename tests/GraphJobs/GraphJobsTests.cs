@@ -64,7 +64,7 @@ namespace DBResults.Tests.GraphJobs
         {
             var handler = (EventHandler<CustomMenuEventArgs>)typeof(Pesgo)
                 .GetField("PeCustomMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chart);
-            handler(chart, new CustomMenuEventArgs(0, item));
+            handler(chart, new CustomMenuEventArgs(item));
         }
 
         /// <summary>Answers the next modal dialogs in turn, from a timer of the dialogs' loop.</summary>
