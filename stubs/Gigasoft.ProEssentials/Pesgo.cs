@@ -1,7 +1,8 @@
 // Stand-in for the Gigasoft ProEssentials chart library, which cannot be had from any package
 // registry. Written from what this project's callers (002_DBResultsGraph) need: the Pesgo
 // scientific graph control, drawn plainly (polylines/bars per subset, titles, table and line
-// annotations), with hot spots, a right-click custom menu and horizontal drag zoom; and
+// annotations), with hot spots, a right-click custom menu, horizontal drag zoom, a crosshair
+// moved by the arrow keys or a click, Y axis clicks and dragged Moveable tables; and
 // Api.PEvsetW, which hands it the X/Y data.
 using System;
 using System.Collections.Generic;
@@ -71,6 +72,10 @@ namespace Gigasoft.ProEssentials
         private ContextMenuStrip _menu;
         private int? _dragStartX;
         private int _dragX;
+        private TableState _dragTable;
+        private int _dragTableIndex;
+        private Point _dragTableGrab;
+        private bool _dragTableMoved;
 
         internal double[] XValues = new double[0];
         internal double[] YValues = new double[0];
@@ -154,6 +159,7 @@ namespace Gigasoft.ProEssentials
             YValues = new double[0];
             HotSpot = default;
             _dragStartX = null;
+            _dragTable = null;
             Invalidate();
         }
 
@@ -574,10 +580,23 @@ namespace Gigasoft.ProEssentials
 
         // ---- mouse ------------------------------------------------------------------------------
 
+        // A left press on a shown Moveable table drags the table; elsewhere in the graph it starts a zoom.
         protected override void OnMouseDown(MouseEventArgs e)
         {
             LastMouse = e.Location;
-            if (e.Button == MouseButtons.Left && _ui.Allow.Zooming != 0 && GraphRect().Contains(e.Location))
+            Focus();
+            _dragTable = null;
+            if (e.Button == MouseButtons.Left)
+                foreach (var kv in _annotation.Table.All.Reverse())
+                    if (kv.Value.Show && kv.Value.Moveable != 0 && kv.Value.LastRect.Contains(e.Location))
+                    {
+                        _dragTable = kv.Value;
+                        _dragTableIndex = kv.Key;
+                        _dragTableGrab = new Point(e.X - kv.Value.LastRect.X, e.Y - kv.Value.LastRect.Y);
+                        _dragTableMoved = false;
+                        break;
+                    }
+            if (_dragTable == null && e.Button == MouseButtons.Left && _ui.Allow.Zooming != 0 && GraphRect().Contains(e.Location))
                 _dragStartX = _dragX = e.X;
             base.OnMouseDown(e);
         }
@@ -590,26 +609,54 @@ namespace Gigasoft.ProEssentials
                 _dragX = e.X;
                 Invalidate();
             }
+            if (_dragTable != null && e.Button == MouseButtons.Left)
+            {
+                // Moveable Region: the table stays inside the graph.
+                var graph = GraphRect();
+                var size = _dragTable.LastRect.Size;
+                _dragTable.X = Math.Max(graph.Left, Math.Min(graph.Right - size.Width, e.X - _dragTableGrab.X));
+                _dragTable.Y = Math.Max(graph.Top, Math.Min(graph.Bottom - size.Height, e.Y - _dragTableGrab.Y));
+                _dragTable.HasX = true;
+                _dragTable.HasY = true;
+                _dragTableMoved = true;
+                Invalidate();
+            }
             base.OnMouseMove(e);
         }
 
         // WinForms raises MouseClick before MouseUp, so a drag is finished in whichever comes
-        // first: the zoom (and PeZoomIn) then happens before 002's MouseClick handler runs.
+        // first: the zoom (and PeZoomIn) then happens before 002's MouseClick handler runs. A
+        // table drag ends there too, and is no click. With MouseCursorControl on, a click on a
+        // data point moves the crosshair to it.
         protected override void OnMouseClick(MouseEventArgs e)
         {
             LastMouse = e.Location;
-            if (!FinishDrag(e.X) && e.Button == MouseButtons.Left) RaiseTableAnnotation(e, false);
+            if (FinishTableDrag())
+                return;
+            if (!FinishDrag(e.X) && e.Button == MouseButtons.Left)
+            {
+                RaiseTableAnnotation(e, false);
+                RaiseYAxis(e, false);
+                FindHotSpot(e.X, e.Y);
+                if (_ui.Cursor.MouseCursorControl && HotSpot.Type == HotSpotType.DataPoint)
+                    MoveCursor(HotSpot.Data1, HotSpot.Data2);
+            }
             base.OnMouseClick(e);
         }
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
-            if (e.Button == MouseButtons.Left) RaiseTableAnnotation(e, true);
+            if (e.Button == MouseButtons.Left)
+            {
+                RaiseTableAnnotation(e, true);
+                RaiseYAxis(e, true);
+            }
             base.OnMouseDoubleClick(e);
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
+            FinishTableDrag();
             FinishDrag(e.X);
             base.OnMouseUp(e);
             if (e.Button == MouseButtons.Right) ShowCustomMenu(e.Location);
@@ -642,6 +689,73 @@ namespace Gigasoft.ProEssentials
         {
             if (PeTableAnnotation != null && TableHotSpotAt(Measure(), e.X, e.Y, out var table, out var row))
                 PeTableAnnotation(this, new TableAnnotationEventArgs(table, row, doubleClick));
+        }
+
+        /// <summary>
+        /// A click by a Y axis: on the axis line raises PeYAxis, on its numbers PeGridNumber, on
+        /// its label PeYAxisLabel.
+        /// </summary>
+        private void RaiseYAxis(MouseEventArgs e, bool doubleClick)
+        {
+            foreach (var a in Measure().Axes)
+            {
+                var d = a.Slot == 0 ? a.Rect.Left - e.X : e.X - a.Rect.Right;
+                if (e.Y < a.Rect.Top || e.Y > a.Rect.Bottom || d < -3 || d > 58 + Font.Height || Axis(a.Index).ShowY == ShowAxis.Empty)
+                    continue;
+                if (d <= 3)
+                    PeYAxis?.Invoke(this, new YAxisEventArgs(doubleClick));
+                else if (d <= 54)
+                    PeGridNumber?.Invoke(this, new GridNumberEventArgs(a.Slot == 0 ? GridNumberType.YAxis : GridNumberType.YAxisRight, doubleClick));
+                else
+                    PeYAxisLabel?.Invoke(this, new YAxisLabelEventArgs(doubleClick));
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Moves the crosshair: PePreCursorMove sees the new place in Cursor.Subset/Point and may
+        /// change it, then PeCursorMoved follows.
+        /// </summary>
+        private void MoveCursor(int subset, int point)
+        {
+            var cursor = _ui.Cursor;
+            if (subset == cursor.Subset && point == cursor.Point)
+                return;
+            cursor.Subset = subset;
+            cursor.Point = point;
+            PePreCursorMove?.Invoke(this, EventArgs.Empty);
+            Invalidate();
+            PeCursorMoved?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override bool IsInputKey(Keys keyData)
+        {
+            var arrow = keyData == Keys.Left || keyData == Keys.Right || keyData == Keys.Up || keyData == Keys.Down;
+            return arrow && _ui.Cursor.Mode == CursorMode.DataCross || base.IsInputKey(keyData);
+        }
+
+        /// <summary>With the crosshair on, Left/Right move it a point and Up/Down a subset, round the subsets.</summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            var cursor = _ui.Cursor;
+            var subsets = Subsets;
+            if (cursor.Mode == CursorMode.DataCross && subsets > 0 && Points > 0)
+            {
+                var point = cursor.Point + (e.KeyCode == Keys.Right ? 1 : e.KeyCode == Keys.Left ? -1 : 0);
+                var subset = cursor.Subset + (e.KeyCode == Keys.Down ? 1 : e.KeyCode == Keys.Up ? -1 : 0);
+                MoveCursor((subset % subsets + subsets) % subsets, Math.Max(0, Math.Min(Points - 1, point)));
+            }
+            base.OnKeyDown(e);
+        }
+
+        /// <summary>Ends a drag of a Moveable table; one that moved raises PeTAMoved. True if it moved.</summary>
+        private bool FinishTableDrag()
+        {
+            var moved = _dragTable != null && _dragTableMoved;
+            _dragTable = null;
+            if (moved)
+                PeTAMoved?.Invoke(this, new TAMovedEventArgs(0, _dragTableIndex));
+            return moved;
         }
 
         /// <summary>
@@ -766,18 +880,27 @@ namespace Gigasoft.ProEssentials
                     var r = a.Slot == 0
                         ? new Rectangle(a.Rect.Left - 54, y - 8, 50, 16)
                         : new Rectangle(a.Rect.Right + 4, y - 8, 54, 16);
-                    TextRenderer.DrawText(g, text, Font, r, labelColour,
-                        (a.Slot == 0 ? TextFormatFlags.Right : TextFormatFlags.Left) | TextFormatFlags.VerticalCenter);
+                    if (_grid.Option.YAxisVertGridNumbers)
+                        DrawUpwards(g, text, labelColour, a.Slot == 0 ? a.Rect.Left - 4 - Font.Height : a.Rect.Right + 4, y);
+                    else
+                        TextRenderer.DrawText(g, text, Font, r, labelColour,
+                            (a.Slot == 0 ? TextFormatFlags.Right : TextFormatFlags.Left) | TextFormatFlags.VerticalCenter);
                 }
             var unit = a.Slot == 0 ? st.YLabel : st.RYLabel;
             if (st.ShowY == ShowAxis.Empty || string.IsNullOrEmpty(unit)) return;
-            var state = g.Save();
             var cx = a.Slot == 0 ? a.Rect.Left - 56 - Font.Height : a.Rect.Right + 58 - Font.Height;
-            g.TranslateTransform(cx, a.Rect.Top + a.Rect.Height / 2f);
+            DrawUpwards(g, unit, labelColour, cx, a.Rect.Top + a.Rect.Height / 2f);
+        }
+
+        /// <summary>Text reading upwards, centred on y, one line high to the right of x.</summary>
+        private void DrawUpwards(Graphics g, string text, Color colour, float x, float y)
+        {
+            var state = g.Save();
+            g.TranslateTransform(x, y);
             g.RotateTransform(-90);
-            using (var brush = new SolidBrush(labelColour))
+            using (var brush = new SolidBrush(colour))
             using (var format = new StringFormat { Alignment = StringAlignment.Center })
-                g.DrawString(unit, Font, brush, 0, 0, format);
+                g.DrawString(text, Font, brush, 0, 0, format);
             g.Restore(state);
         }
 

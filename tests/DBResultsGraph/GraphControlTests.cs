@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -209,6 +210,35 @@ namespace DBResults.Tests.DBResultsGraph
                     Assert.Equal(EventLogEntryType.Warning, entry.EntryType);
                     Assert.Equal(2000, entry.InstanceId);
                     Assert.Contains("'Heating' (Zone 1 [W])", entry.Message);
+                }
+            });
+        }
+
+        [Fact]
+        public void ArrowKeysMoveTheCrosshairToAnotherGraphsPlotAndPoint()
+        {
+            RunSta(() =>
+            {
+                using (var form = new Form { Size = new Size(800, 600) })
+                {
+                    var control = NewControl(form);
+                    form.Show();
+                    control.AddNewGraph(false);
+                    AddPlot(control, "Run1", "Air Temperature", "C", Hourly(0, 4), 20, 21, 22, 23);
+                    control.AddNewGraph(false);
+                    AddPlot(control, "Run2", "Air Temperature", "C", Hourly(0, 4), 18, 19, 20, 21);
+                    control.Display();
+                    control.IsShowCrosshairEnabled = true;
+                    control.CrosshairShownChanged(true);
+                    control.SetCrosshairPosition(1, 0);
+
+                    var chart = control.Controls.OfType<PESGOGraph>().Single();
+                    var keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                    keyDown.Invoke(chart, new object[] { new KeyEventArgs(Keys.Up) });
+                    keyDown.Invoke(chart, new object[] { new KeyEventArgs(Keys.Right) });
+                    Assert.Same(control.GraphSet.MyGraphs[0], control.GraphSet.CurrentGraph);
+                    Assert.Equal("Run1", control.ConvertedGraphSet.CurrentGraph.SelectedPlot.ResultsSetId);
+                    Assert.Equal(new[] { 1, 1 }, control.GraphSet.MyGraphs.Select(g => g.SelectedPlotXIndex));
                 }
             });
         }
