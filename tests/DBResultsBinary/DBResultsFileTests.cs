@@ -85,13 +85,23 @@ namespace DBResults.Tests.BinaryResults
             Assert.True(file.GetVariableResults("Zone Mean Air Temperature", "ZONE ONE", "", out var daily));
             Assert.Equal(new[] { 19.5 }, daily);
             file.Close();
+
+            // One object converts two ESO files, the second with another zone and no DST change.
+            var eso = WriteEso(out var folder);
+            file.ImportESOResults(eso, Path.Combine(folder, "first.drb"));
+            File.WriteAllText(eso, Eso.Replace("27, 1, 2,", "27, 0, 2,").Replace(" ONE", " TWO"));
+            file.ImportESOResults(eso, Path.Combine(folder, "second.drb"));
+            Assert.Null(file.DstStartDate);
+            Assert.Equal(new[] { "Environment", "ZONE TWO" }, file.Areas);
+            file.Close();
         }
 
         [Fact]
         public void DrbWrittenByRVFileHandlingReadsThroughDBResultsFile()
         {
             var file = new DBResultsFile();
-            file.InitialiseDRB(WriteDrbThroughRVFileHandling());
+            var first = WriteDrbThroughRVFileHandling();
+            file.InitialiseDRB(first);
 
             Assert.Equal(new[] { "Environment", "ZONE ONE" }, file.Areas);
             Assert.Equal(new[] { "Site Outdoor Air Drybulb Temperature", "Zone Mean Air Temperature" }, file.ReportTypes.Select(s => s.Trim()));
@@ -121,6 +131,9 @@ namespace DBResults.Tests.BinaryResults
                 file.InitialiseDRB(second);
             }
             Assert.Equal(new[] { "", "ONPERIODS" }, file.Schedules);
+            // Opened again with no Close between, it holds only that file's tables.
+            file.InitialiseDRB(first);
+            Assert.Equal(new[] { "", "ON PERIODS" }, file.Schedules);
             file.Close();
         }
 

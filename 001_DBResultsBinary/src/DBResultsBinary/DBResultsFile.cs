@@ -457,9 +457,7 @@ namespace DBResultsBinary
         /// <returns>List of E+ result variables with their output data types, areas and units</returns>
         public List<ResultVar> GetResultsVariableLabels(FrequencyType freq)
         {
-            // The current Frequency is checked, not freq, so an out-of-range freq still fails when
-            // it indexes _readerDatasets.
-            if (!FrequencyIsValid)
+            if (freq < FrequencyType.TimeStep || freq > FrequencyType.Annual)
             {
                 throw new Exception("Invalid frequency supplied");
             }
@@ -486,6 +484,8 @@ namespace DBResultsBinary
 
         private void InitialiseDRB()
         {
+            // Whatever an earlier file loaded into this object is dropped first.
+            Close();
             Version = 1;  // NOSONAR
 
             _resultsIn = new BinaryReader(new FileStream(FileName, FileMode.Open, FileAccess.Read));
@@ -943,6 +943,10 @@ namespace DBResultsBinary
         // ReSharper disable once InconsistentNaming
         public void ImportESOResults(string inFile, string outFile)
         {
+            // Nothing of an earlier file read or converted by this object goes into this one.
+            Close();
+            _dstStartInterval = null;
+            _dstEndInterval = null;
             FileName = outFile;
             try
             {
@@ -1066,6 +1070,7 @@ namespace DBResultsBinary
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                _epInput.Close();
                 throw;
             }
         }
@@ -1327,7 +1332,6 @@ namespace DBResultsBinary
 
         private int StrToInt32(string text)
         {
-            // When UIAvailable is false, a parse failure quietly yields 0.
             if (!int.TryParse(text.Trim(), out var result))
             {
                 DisplayConversionError(text);
@@ -1346,14 +1350,14 @@ namespace DBResultsBinary
 
         private void DisplayConversionError(string text)
         {
+            var msg = DBUtil.LocalisedText.Current["14696", "RV"] + " " + _currentEsoLine + " : \r\n" +
+                      DBUtil.LocalisedText.Current["14697", "RV"]
+                + " \"" + text + "\" " + DBUtil.LocalisedText.Current["14698", "RV"];
             if (UIAvailable)
             {
-                var msg = DBUtil.LocalisedText.Current["14696", "RV"] + " " + _currentEsoLine + " : \r\n" +
-                          DBUtil.LocalisedText.Current["14697", "RV"]
-                    + " \"" + text + "\" " + DBUtil.LocalisedText.Current["14698", "RV"];
                 MessageBox.Show(msg, DBUtil.LocalisedText.Current["14695", "RV"]);
-                throw new LoadFailedException(msg);
             }
+            throw new LoadFailedException(msg);
         }
 
         private IntervalDate GetIntervalDate(string[] fields)

@@ -85,7 +85,7 @@ namespace DBResultsBinary
                 throw new Exception("DrbConstants : GetOffsetForDstBlock : Bad DRB version");
             }
 
-            // For example, version 2 returns 68, while a version 1 slot would give 0.
+            // For example, version 2 returns 60, while a version 1 slot would give 0.
             return OffsetDstBlocks[version - 1];
         }
     }
