@@ -36,6 +36,9 @@ namespace DBResults.Tests.Utility
             Assert.Equal(5.0, converter.ConvertToPowerOrEnergy(2002, 2, 28, true, "C", 5.0, 1, monthly, out units));
             Assert.Equal("C", units);
             Assert.Equal("J", converter.ConvertUnitsToPowerOrEnergy(false, "W"));
+            Assert.Equal("J", converter.ConvertUnitsToPowerOrEnergy(false, "kW"));
+            Assert.Equal(0.001, converter.GetScaleFactor(true, "kW", "MW", out units), 10);
+            Assert.Equal("MW", units);
         }
 
         [Fact]
@@ -84,6 +87,8 @@ namespace DBResults.Tests.Utility
             Assert.Equal(new[] { "FORMULA=a=b", "UNITS=IP" }, File.ReadAllLines(file));
             reloaded.Delete("Units");
             Assert.Equal("", reloaded["UNITS"]);
+            File.WriteAllLines(file, new[] { "NOTE", "UNITS=SI" });
+            Assert.Equal("SI", new DBUtil.Settings(file)["Units"]);
             Assert.Equal("", new DBUtil.Settings(Path.Combine(NewFolder(), "none.txt"))["Units"]);
         }
 

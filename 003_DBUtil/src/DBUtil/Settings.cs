@@ -30,12 +30,12 @@ namespace DBUtil
                     while (!sr.EndOfStream)
                     {
                         var line = sr.ReadLine();
-                        if (string.IsNullOrEmpty(line))
+                        if (string.IsNullOrEmpty(line) || line.IndexOf('=') < 0)
                             continue;
                         // Splitting at the first '=' only keeps any later '=' in the value. For
-                        // example, "A=b=c" gives key "A" and value "b=c".
+                        // example, "a=b=c" gives key "A" and value "b=c".
                         var parts = line.Split(new[] { '=' }, 2);
-                        _settings[parts[0]] = parts[1];
+                        _settings[parts[0].ToUpper()] = parts[1];
                     }
                 }
             }

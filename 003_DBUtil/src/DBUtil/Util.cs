@@ -101,8 +101,8 @@ namespace DBUtil
                     Directory.CreateDirectory(outFolder);
                 }
 
-                // The name changes only once a second and uses the 12-hour hh format.
-                var file      = outFolder + Path.DirectorySeparatorChar + string.Format("error_{0:dd-MM-yyyy_hh-mm-ss}.txt", DateTime.Now);
+                // The name changes only once a second and uses the 24-hour HH format.
+                var file      = outFolder + Path.DirectorySeparatorChar + string.Format("error_{0:dd-MM-yyyy_HH-mm-ss}.txt", DateTime.Now);
                 using (var fe = new StreamWriter(file))
                 {
                     fe.WriteLine(msg + fe.NewLine);

@@ -37,7 +37,13 @@ namespace UtilityClasses
                     // Don't want to delay processing while waiting for the event log to become available.
                     new Thread(() =>
                     {
-                        EventLog.WriteEntry(source, string.Format(Messages[assemblyName][id], args), level, (int)(object)id);
+                        try
+                        {
+                            EventLog.WriteEntry(source, string.Format(Messages[assemblyName][id], args), level, (int)(object)id);
+                        }
+                        catch
+                        {
+                        }
                     }).Start();
                 }
             }

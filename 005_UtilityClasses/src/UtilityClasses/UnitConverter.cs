@@ -239,15 +239,15 @@ namespace UtilityClasses
         /// <summary>
         /// This returns the factor that moves a value from the prefix in units to the prefix in
         /// targetUnits. For units "kW" and target "MW" the result is (1 / 0.001) * 0.000001 =
-        /// 0.001, with scaledUnits "MW". The factor stays 1.0 unless units itself is listed in
-        /// _scalableUnits.
+        /// 0.001, with scaledUnits "MW". The factor stays 1.0 unless units, without its prefix,
+        /// is one of the physical units wanted and ends targetUnits.
         /// </summary>
         public double GetScaleFactor(bool wantPower, string units, string targetUnits, out string scaledUnits)
         {
             var newUnits = units;
             scaledUnits = units;
             double scaleFactor = 1.0;
-            if (_scalableUnits.Contains(units))
+            if (_scalableUnits.Any(units.EndsWith))
             {
                 var thisPhysicalUnitsToBeScaled = wantPower ? _scalablePowerUnits : _scalableEnergyUnits;
 
@@ -265,7 +265,7 @@ namespace UtilityClasses
 
                 // apply scaling only to physical units requested -- it is possible to report some scalable
                 // units as non-physical quantities
-                if (thisPhysicalUnitsToBeScaled.Contains(newUnits))
+                if (thisPhysicalUnitsToBeScaled.Contains(newUnits) && targetUnits.EndsWith(newUnits))
                 {
                     // remove scaling prefix from target units since we're going to create them
                     // from current units and not the target
@@ -276,6 +276,10 @@ namespace UtilityClasses
                     {
                         scaleFactor = _scales[targetPrefix] * scaleFactor;
                     }
+                }
+                else
+                {
+                    scaleFactor = 1.0;
                 }
             }
 
@@ -418,6 +422,7 @@ namespace UtilityClasses
                         }
                         break;
                     }
+                case Constants.PowerUnits.kW:
                 case Constants.PowerUnits.W:
                     {
                         if (!asPower)
