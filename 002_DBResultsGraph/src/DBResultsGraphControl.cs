@@ -61,7 +61,7 @@ namespace DBResultsGraph
 			Name = "DBResultsGraphControl" + DBControlIndex;
 
 			// this is required because otherwise Pesgo controls inside a user control do not work at design time
-			if (!DesignMode)
+			if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 			{
 				// The chart is created only at run time, so every member that uses _myPesgo
 				// assumes it is not in design mode.
@@ -79,7 +79,7 @@ namespace DBResultsGraph
 
 		~DBResultsGraphControl()
 		{
-			DisposePesgo();
+			Dispose(false);
 		}
 
 		#region Fields
@@ -888,8 +888,8 @@ namespace DBResultsGraph
 					IntervalDate endIntervalDate = plot.End;
 					int endYear = endIntervalDate?.EndDate.Year ?? year;
 					// For a partial first month, the length is the number of simulated days up to
-					// the start date.
-					if(month == startIntervalDate.Month)
+					// the start date; the same month of a later year is not the first.
+					if(month == startIntervalDate.Month && year == startDate.Year)
 					{
 						day = startIntervalDate.DayOfSim;
 					}
@@ -2188,13 +2188,13 @@ namespace DBResultsGraph
 				int maxPosY = (rect.Height - rect2.Height);
 
 				//check x bounds
-				if (CalibrationMetricsX > maxPosX)
+				if (CalibrationMetricsX > maxPosX + rect.Left)
 				{
 					CalibrationMetricsX = maxPosX + rect.Left;
 				}
 
 				//check y bounds
-				if (CalibrationMetricsY > maxPosY)
+				if (CalibrationMetricsY > maxPosY + rect.Top)
 				{
 					CalibrationMetricsY = maxPosY + rect.Top;
 				}
@@ -2207,7 +2207,7 @@ namespace DBResultsGraph
 			}
 		}
 
-		public void Dispose(bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing && components != null)
 			{

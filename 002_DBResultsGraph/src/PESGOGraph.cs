@@ -608,7 +608,7 @@ namespace DBResultsGraph
                 var startIndex = PeGrid.Zoom.MinX;
                 var endIndex = PeGrid.Zoom.MaxX;
                 var startArrayIndex = FindDataPoint(startIndex, true);
-                // One is subtracted from the zoomed span, unlike SetMarkDataPoints. If either
+                // One is subtracted from the zoomed span, unlike SetMarkDataPoints. If the lower
                 // bound is not found, FindDataPoint returns -1 and the span is wrong.
                 max = FindDataPoint(endIndex, false) - startArrayIndex - 1;
             }
@@ -621,8 +621,8 @@ namespace DBResultsGraph
 
         /// <summary>
         /// This returns the index of the first timestep above the limit for a lower bound, or the
-        /// index just before it for an upper bound. It returns -1 if every timestep is at or below
-        /// the limit.
+        /// index just before it for an upper bound. If every timestep is at or below the limit, it
+        /// returns -1 for a lower bound and the last index for an upper bound.
         /// </summary>
         private int FindDataPoint(double limit, bool isLowerLimit)
         {
@@ -633,7 +633,7 @@ namespace DBResultsGraph
                     return isLowerLimit ? count : count - 1;
                 count++;
             }
-            return -1;
+            return isLowerLimit ? -1 : count - 1;
         }
 
         public void LocaliseGraph()

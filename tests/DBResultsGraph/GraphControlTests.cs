@@ -142,6 +142,20 @@ namespace DBResults.Tests.DBResultsGraph
         }
 
         [Fact]
+        public void DisposingTheControlReleasesTheChartsHandlers()
+        {
+            RunSta(() =>
+            {
+                PESGOGraph chart;
+                using (var form = new Form())
+                {
+                    chart = NewControl(form).Controls.OfType<PESGOGraph>().Single();
+                }
+                Assert.Null(typeof(Gigasoft.ProEssentials.Pesgo).GetField("PeCustomMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chart));
+            });
+        }
+
+        [Fact]
         public void GraphSetSavesAndLoadsAsXml()
         {
             RunSta(() =>

@@ -105,6 +105,22 @@ namespace DBResults.Tests.DBResultsGraph
         }
 
         [Fact]
+        public void RightClickOnARowHeaderSelectsItsRow()
+        {
+            GraphControlTests.RunSta(() =>
+            {
+                using (var form = new Form { ClientSize = new Size(600, 300) })
+                {
+                    var grid = ShowGrid(form, Variables());
+                    // As the grid's CellMouseDown handler gets a right-click on the row header.
+                    typeof(VariableGrid).GetMethod("OnCellMouseDown", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(object), typeof(DataGridViewCellMouseEventArgs) }, null)
+                        .Invoke(grid, new object[] { grid, new DataGridViewCellMouseEventArgs(-1, 2, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)) });
+                    Assert.Equal("Electricity", grid.SelectedReportType);
+                }
+            });
+        }
+
+        [Fact]
         public void ColumnWidthsAreKeptInTheUserSettingsFile()
         {
             GraphControlTests.RunSta(() =>

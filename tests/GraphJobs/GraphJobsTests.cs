@@ -339,6 +339,13 @@ namespace DBResults.Tests.GraphJobs
                 control.Display();
                 Assert.Equal(new[] { 744.0, 672 }, control.ConvertedGraphSet.GetAllPlots()[0].Results.Select(r => Math.Round(r, 6)));
                 Assert.Equal("kWh", control.ConvertedGraphSet.GetAllPlots()[0].Unit);
+
+                // A first month of 10 days is partial in its own year only.
+                control.GraphSet = new CGraphSet(FrequencyType.Monthly);
+                control.AddNewGraph(false);
+                Plot(control, "Heating", "W", new IntervalDate(FrequencyType.Monthly, 10, 1) { IntervalCount = 13 }, Enumerable.Repeat(1000.0, 13).ToArray());
+                control.Display();
+                Assert.Equal(new[] { 240.0, 744 }, new[] { 0, 12 }.Select(i => Math.Round(control.ConvertedGraphSet.GetAllPlots()[0].Results[i], 6)));
             });
         }
 
@@ -464,6 +471,13 @@ namespace DBResults.Tests.GraphJobs
                 control.Display();
                 Assert.False(control.IsZoomed());
                 Assert.Equal(3, grid.RowCount);
+
+                // A zoom up to the last date shows more points than the markers' threshold (0), so they go.
+                control.MarkDataPoints = control.MarkDataPointsUseThreshold = true;
+                Mouse(chart, "OnMouseDown", At(chart, 1, 0.4, 0.5));
+                Mouse(chart, "OnMouseMove", At(chart, 1, 1.2, 0.5));
+                Mouse(chart, "OnMouseUp", At(chart, 1, 1.2, 0.5));
+                Assert.False(chart.PePlot.MarkDataPoints);
             });
         }
 

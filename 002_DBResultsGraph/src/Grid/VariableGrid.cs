@@ -1016,8 +1016,8 @@ namespace DBResultsGraph.Grid
                 {
                     // Moving the current cell before raising the event means SelectedGridRow and
                     // the Selected* properties already point at the clicked row when listeners
-                    // read them.
-                    CurrentCell = Rows[e.RowIndex].Cells[e.ColumnIndex];
+                    // read them. A click on the row header takes the row's first cell.
+                    CurrentCell = Rows[e.RowIndex].Cells[Math.Max(e.ColumnIndex, 0)];
                     Rows[e.RowIndex].Selected = true;
                     GridCellClicked?.Invoke(this, new GridCellClickEventArgs { Row = e.RowIndex });
                 }
@@ -1126,7 +1126,7 @@ namespace DBResultsGraph.Grid
         ///     Disposes the specified disposing.
         /// </summary>
         /// <param name="disposing">if set to <c>true</c> [disposing].</param>
-        public void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing && components != null)
             {
