@@ -86,7 +86,7 @@ namespace RVFileHandling
             {
                 Log.Add($"Import failed: {e}");
             }
-            return _newFiles;
+            return _cancelled ? new List<string>() : _newFiles;
         }
 
         private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -98,6 +98,7 @@ namespace RVFileHandling
             {
                 return;
             }
+            _newFiles.Clear();
 
             using (new CenterWinDialog(Owner))
             {
@@ -131,9 +132,15 @@ namespace RVFileHandling
                     }
                     foreach (var process in processes)
                     {
-                        // MainModule can throw for protected or already exited processes. An
-                        // exception here escapes the handler.
-                        msg += process?.MainModule?.ModuleName + "\r\n";
+                        // MainModule can throw for protected or already exited processes; such a
+                        // process is left out of the message.
+                        try
+                        {
+                            msg += process?.MainModule?.ModuleName + "\r\n";
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                     msg += "\r\n" + LocalisedText.Current["14005", "RV"];
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,6 +11,7 @@ using DBUtil;
 using RVFileHandling;
 using RVFileHandling.DRB;
 using RVFileHandling.ESO;
+using RVFileHandling.SQL;
 using Xunit;
 
 namespace DBResults.Tests.RVFileHandling
@@ -26,10 +28,10 @@ namespace DBResults.Tests.RVFileHandling
         /// <summary>
         /// Runs an import as a host does: an open main form, the UI thread's context, the blocking call.
         /// </summary>
-        private static List<string> Import(Func<Importer, string, string, List<string>> import, string source, string dest)
+        private static List<string> Import(Func<Importer, string, string, List<string>> import, string source, string dest, SynchronizationContext ui = null)
         {
             var context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(ui ?? new WindowsFormsSynchronizationContext());
             try
             {
                 using (var owner = new Form { ShowInTaskbar = false })
@@ -90,10 +92,23 @@ namespace DBResults.Tests.RVFileHandling
             var hours = Enumerable.Range(1, 24).ToArray();
             drb.Check("Hourly", LocalisedText.Current["14706", "RV"], area, "C", new[] { 1, 1, 1, 0, 0, 0, 60 }, new[] { 1, 1, 1, 0, 23, 0, 60 },
                 hours.Select(h => -6.0 + 0.5 * h).ToArray());
-            // The dew point of hour 5 holds its missing value 99.9.
-            drb.Check("Hourly", LocalisedText.Current["14707", "RV"], area, "C", null, null,
-                hours.Select(h => h == 5 ? double.MinValue : -10.0 + 0.25 * h).ToArray());
+            // The dew point of hour 5, 99.90, holds its missing value 99.9.
+            var dewPoints = hours.Select(h => h == 5 ? double.MinValue : -10.0 + 0.25 * h).ToArray();
+            drb.Check("Hourly", LocalisedText.Current["14707", "RV"], area, "C", null, null, dewPoints);
             drb.Check("Hourly", LocalisedText.Current["14708", "RV"], area, "%", null, null, hours.Select(h => 70.0 + h).ToArray());
+
+            // The same under a comma-decimal culture.
+            dest = Path.Combine(_dir, "comma.drb");
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Import((i, s, d) => i.ImportEpw(s, d), Sample("OneDay.epw"), dest);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+            new Drb(dest).Check("Hourly", LocalisedText.Current["14707", "RV"], area, "C", null, null, dewPoints);
         }
 
         [Fact]
@@ -149,6 +164,7 @@ namespace DBResults.Tests.RVFileHandling
                 {
                     Exec(con, "INSERT INTO ReportData VALUES (@p0, @p1, @p2, @p3)", n + 1, data[n, 0], data[n, 1], data[n, 2]);
                 }
+                Assert.Equal(1, new SQLData(con).GetSQLEnvironmentsCount());
             }
 
             var dest = Path.Combine(_dir, "results.drb");
@@ -169,6 +185,37 @@ namespace DBResults.Tests.RVFileHandling
             Assert.Equal(new[] { 4, 1 }, new[] { file.DstStartDate.Month, file.DstStartDate.DayOfMonth });
             Assert.Null(file.DstEndDate);
             file.Close();
+        }
+
+        [Fact]
+        public void CancelledEsoWriteReturnsNoFiles()
+        {
+            // The worker is held as it writes the second environment's file, after the first one
+            // is listed; Cancel is clicked then.
+            var ui = new HoldingContext();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    if (ui.Held.IsSet)
+                    {
+                        timer.Stop();
+                        ((Button)Application.OpenForms["LoadProgress"].Controls["ButtonCancel"]).PerformClick();
+                    }
+                };
+                timer.Start();
+                // Else the progress dialog puts a context of its own in place of this one.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                try
+                {
+                    Assert.Empty(Import((i, s, d) => i.ImportEso(s, d), Sample("TwoDays.eso"), Path.Combine(_dir, "out.drb"), ui));
+                }
+                finally
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                    ui.Release.Set();
+                }
+            }
         }
 
         [Fact]
@@ -193,6 +240,26 @@ namespace DBResults.Tests.RVFileHandling
                     cmd.Parameters.AddWithValue("@p" + n, values[n] ?? DBNull.Value);
                 }
                 cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Passes posts on to the UI thread, but holds the worker at its first progress report on
+        /// the second environment's file until released.
+        /// </summary>
+        private class HoldingContext : SynchronizationContext
+        {
+            internal readonly ManualResetEventSlim Held = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+            private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                if (!Held.IsSet && (state as ProgressChangedEventArgs)?.UserState is string status && status.Contains("(SUMMER DAY).drb"))
+                {
+                    Held.Set();
+                    Release.Wait();
+                }
+                _ui.Post(callback, state);
             }
         }
 

@@ -117,7 +117,7 @@ namespace RVFileHandling.CSV
       }
 
       // Interval type not specified - work it out
-      if (CSVInterval == DRB.IntervalType.Unknown)
+      if (CSVInterval == DRB.IntervalType.Unknown && data.Rows.Count > 0)
         GetIntervalType(data);
     }
 

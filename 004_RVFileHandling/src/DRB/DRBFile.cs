@@ -238,9 +238,7 @@ namespace RVFileHandling.DRB
             Status = $@"Generating DRB file {Path.GetFileName(fn)}";
             try
             {
-                // OpenOrCreate does not truncate the file, so if the existing file was longer, its
-                // old trailing bytes remain after the new data.
-                using (var fs = new FileStream(_drbFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (var fs = new FileStream(_drbFileName, FileMode.Create, FileAccess.ReadWrite))
                 using (var dw = _drbOut = new BinaryWriter(fs))
                 {
                     WriteHeader();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using DBUtil;
@@ -191,12 +192,10 @@ namespace RVFileHandling.EPW
 										var input = dataRow[name].ToString();
 
 										double result;
-										// This check uses the current culture, while the
-										// conversion below uses the invariant culture.
-										var parsedSuccessfully = double.TryParse(input, out result);
+										var parsedSuccessfully = double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
 
 										double missingValue;
-										var missingValueParsedSuccefully = double.TryParse(field.MissingValue, out missingValue);
+										var missingValueParsedSuccefully = double.TryParse(field.MissingValue, NumberStyles.Float, CultureInfo.InvariantCulture, out missingValue);
 										// Compares numerically, so "99.90" still matches the
 										// missing value "99.9". A field without a missing value
 										// never matches.

@@ -93,9 +93,8 @@ namespace RVFileHandling.ESO {
         private int _currentProgress;
         internal List<DRBFile> ConvertToDRB(BackgroundWorker worker) {
             int currentProgress = 0;
-            // Throws DivideByZeroException when there are no runs. With more than 40 runs the
-            // integer division gives 0.
-            _progressPerEnvironment = 40 / _data.Environments.Count;
+            // With more than 40 runs the integer division gives 0.
+            _progressPerEnvironment = 40 / Math.Max(1, _data.Environments.Count);
             _totalResultCount =
                  _data.TimestepResults.Count +
                  _data.HourlyResults.Count +

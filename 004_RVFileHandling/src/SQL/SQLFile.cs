@@ -61,7 +61,7 @@ namespace RVFileHandling.SQL
         internal int GetSQLEnvironmentsCount()
         {
             var result = 0;
-            using (var cmd = new SQLiteCommand(@"SELECT COUNT(EnvironmentPeriodIndex) FROM EnvironmentPeriod", _con))
+            using (var cmd = new SQLiteCommand(@"SELECT COUNT(EnvironmentPeriodIndex) FROM EnvironmentPeriods", _con))
             {
                 using (var rdr = cmd.ExecuteReader())
                 {
