@@ -440,10 +440,10 @@ namespace DBResultsGraph
             // array is bigger than it needs to be as some are interpolated
             if (interpolate)
             {
-                // Linear steps from result1 towards result2; with count 3 the fillers are result1,
-                // +1/3 and +2/3 of the gap. The first filler repeats result1.
-                var diff = (result2 - result1) / count;
-                for (var i = 0; i < count; i++)
+                // Linear steps from result1 towards result2; with count 3 the fillers are result1
+                // +1/4, +2/4 and +3/4 of the gap.
+                var diff = (result2 - result1) / (count + 1);
+                for (var i = 1; i <= count; i++)
                 {
                     results.Add(result1 + diff * i);
                 }
@@ -616,13 +616,12 @@ namespace DBResultsGraph
                 case FrequencyType.Step:
                     // The start reads the end of the first step: the start date plus EndMinute.
                     var mindatestart = MyGetDate(Start?.StartDate.AddMinutes(Start.EndMinute) ?? MinEndDate, true);
-                    // Once End is set, the end date is taken from Start, not from End.
-                    end = MyGetDate(End != null ? Start.EndDate : MaxEndDate, true);
+                    end = MyGetDate(End?.EndDate ?? MaxEndDate, true);
                     start = mindatestart + " - " + end;
                     break;
                 case FrequencyType.Hours:
                     var begintime = MyGetDate(Start?.StartDate.AddHours(1) ?? MinEndDate, true);
-                    end = MyGetDate(End != null ? Start.EndDate : MaxEndDate, true);
+                    end = MyGetDate(End?.EndDate ?? MaxEndDate, true);
                     start = begintime + " - " + end;
                     break;
                 case FrequencyType.Days:
@@ -631,14 +630,14 @@ namespace DBResultsGraph
                     var start1 = MyGetDate(Start?.StartDate ?? MinEndDate, Frequency < FrequencyType.Days);
                     // The end date is exclusive, so one day is taken off; otherwise the range
                     // would show a day too many.
-                    end = MyGetDate((End != null ? Start.EndDate : MaxEndDate).AddDays(-1), Frequency < FrequencyType.Days);
+                    end = MyGetDate((End?.EndDate ?? MaxEndDate).AddDays(-1), Frequency < FrequencyType.Days);
                     start = start1 + " - " + end;
                     break;
                 case FrequencyType.Months:
                     var startDate = Start?.StartDate ?? MinEndDate;
                     string startDateString = startDate.ToString("MMMM, ") + YearToYearOffset(startDate.Year);
 
-                    var date = (End != null ? Start.EndDate : MaxEndDate).AddDays(-1);
+                    var date = (End?.EndDate ?? MaxEndDate).AddDays(-1);
                     string endDateString = date.ToString("MMMM, ") + YearToYearOffset(date.Year);
                     start = startDateString + " - " + endDateString;
                     break;

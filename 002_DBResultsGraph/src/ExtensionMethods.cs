@@ -174,28 +174,31 @@ namespace DBResultsGraph
                 // object returns the half-built copy and does not recurse again.
                 copies.Add(original, result);
 
-                // Deep copy each field that can be assigned an object (recursively).
-                type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)
-                    .Where(fieldInfo => !fieldInfo.Name.StartsWith("Owner")) // Prevent infinite recursion
-                    .ToList()
-                    .ForEach(fieldInfo =>
-                    {
-                        var value = fieldInfo.GetValue(original);
-                        var fieldInfoFieldType = fieldInfo.FieldType;
-                        
-                        if (value != null && !fieldInfoFieldType.IsValueType && fieldInfoFieldType != typeof(string))
+                // Deep copy each field that can be assigned an object (recursively), base classes'
+                // private fields too.
+                for (var declaringType = type; declaringType != null; declaringType = declaringType.BaseType)
+                    declaringType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .Where(fieldInfo => !fieldInfo.Name.StartsWith("Owner")) // Prevent infinite recursion
+                        .ToList()
+                        .ForEach(fieldInfo =>
                         {
-                            value = DeepClone(value, copies);
-                        }
+                            var value = fieldInfo.GetValue(original);
+                            var fieldInfoFieldType = fieldInfo.FieldType;
+                            
+                            if (value != null && !fieldInfoFieldType.IsValueType && fieldInfoFieldType != typeof(string))
+                            {
+                                value = DeepClone(value, copies);
+                            }
 
-                        fieldInfo.SetValue(result, value);
-                    });
+                            fieldInfo.SetValue(result, value);
+                        });
             }
             else
             {
                 //Clone the array
                 var array         = (Array)(object)original;
-                // Array.Clone is shallow; reference elements are replaced one by one below.
+                // Array.Clone is shallow; reference elements other than strings are replaced one by
+                // one below.
                 var copied        = (Array)array.Clone();
 
                 copies.Add(original, copied);
@@ -223,7 +226,7 @@ namespace DBResultsGraph
                             // Inner array items
                             var oldVal = copied.GetValue(indices);
                             
-                            if (oldVal != null)
+                            if (oldVal != null && !(oldVal is string))
                             {
                                 copied.SetValue(DeepClone(oldVal, copies), indices);
                             }

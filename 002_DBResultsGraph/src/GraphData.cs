@@ -120,8 +120,8 @@ namespace DBResultsGraph
             {
                 var index = _plots.FindIndex(p => p == plot);
                 SelectedPlotByIndex = index;
-                // Returns true even when the plot is not found and the selection is cleared.
-                return true;
+                // A plot not in the list gives -1, which clears the selection and returns false.
+                return SelectedPlotByIndex > -1;
             }
             catch (Exception)
             {
@@ -166,6 +166,8 @@ namespace DBResultsGraph
                 SelectedPlotByIndex = -1;
             }
 
+            // A kept selection follows its plot to its index in the new list.
+            _selectedPlotByIndex = list.IndexOf(SelectedPlot);
             _plots = list;
             
             SetPlotsPerAxis();
@@ -178,9 +180,10 @@ namespace DBResultsGraph
                 return false;
             }
             
-            // RemovePlot leaves SelectedPlotByIndex unchanged, so afterwards it may point at
-            // another plot or past the end.
+            // The selection follows its plot to its new index, or is cleared with the plot.
+            var selected = SelectedPlot;
             _plots.Remove(plot);
+            _selectedPlotByIndex = _plots.IndexOf(selected);
             
             SetPlotsPerAxis();
             

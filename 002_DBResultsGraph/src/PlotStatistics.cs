@@ -69,13 +69,14 @@ namespace DBResultsGraph
                 Median = CalcMedian(sortedResults);
 
                 // Now calculate Q1 by looking at the lower 'half' of the sorted numbers
-                var loHalf = sortedResults.Count / 2;
+                var loHalf = Math.Max(sortedResults.Count / 2, 1);
                 // Q1 is the median of the lower half, leaving out the middle value when the count
-                // is odd. With 7 values, it is the median of the first 3.
+                // is odd. With 7 values, it is the median of the first 3; a single value is both
+                // halves.
                 Q1 = CalcMedian(sortedResults.GetRange(0, loHalf));
 
                 // And finally Q3 by looking at the upper 'half'
-                var extra = sortedResults.Count % 2 == 0 ? 0 : 1;
+                var extra = sortedResults.Count - 2 * loHalf;
 
                 // This skips the middle value for odd counts. With 7 values, Q3 is the median of
                 // items 4 to 6.

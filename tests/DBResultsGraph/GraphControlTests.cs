@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -128,17 +129,62 @@ namespace DBResults.Tests.DBResultsGraph
                     AddPlot(control, "Run2", "Air Temperature", "C", Hourly(0, 2), 18, 19);
                     control.Display();
 
+                    var selected = control.GraphSet.CurrentGraph.Plots[2];
+                    control.GraphSet.CurrentGraph.SelectedPlotByIndex = 2;
                     // The grid passes the shown (converted) units; the stored area has the source ones.
                     Assert.True(control.RemovePlotFromCurrentGraph("Run1", "Heating", "Zone 1 [kW]", "", "kW", "W"));
+                    Assert.Same(selected, control.GraphSet.CurrentGraph.SelectedPlot);
                     Assert.False(control.RemovePlotFromCurrentGraph("Run1", "Heating", "Zone 1 [kW]", "", "kW", "W"));
                     Assert.Equal(new[] { "C" }, control.GraphSet.CurrentGraph.Axes.Select(a => a.Units));
 
                     control.GraphSet.RemoveThesePlots("Run1");
                     Assert.Equal(new[] { "Run2" }, control.GraphSet.GetAllPlots().Select(p => p.ResultsSetId));
+                    Assert.Same(selected, control.GraphSet.CurrentGraph.SelectedPlot);
                     control.Display();
                     Assert.Single(control.ConvertedGraphSet.GetAllPlots());
                 }
             });
+        }
+
+        private static IntervalDate Dates(FrequencyType frequency, int minutes, int count) =>
+            new IntervalDate(frequency, 1, 1, 1, 0, 0, 0, minutes, "Tuesday") { IntervalCount = count };
+
+        private static PlotData AddPlot(CGraphSet set, IntervalDate dates, params double[] results) =>
+            set.CurrentGraph.AddPlot("Run1", "Heating", "Zone", "", "W", dates, dates.StartDate, null, null, null, results.ToList(), Color.Red);
+
+        /// <summary>
+        /// The subtitle runs from the first plotted step to the end of the End range.
+        /// </summary>
+        [Theory]
+        [InlineData(FrequencyType.Step, 15, "1 January, Year 1 [00:15] - 1 January, Year 1 [01:00]")]
+        [InlineData(FrequencyType.Hours, 60, "1 January, Year 1 [01:00] - 1 January, Year 1 [04:00]")]
+        [InlineData(FrequencyType.Days, 60, "1 January, Year 1 - 4 January, Year 1")]
+        [InlineData(FrequencyType.Months, 60, "January, Year 1 - April, Year 1")]
+        public void SubtitleEndsWhereTheEndRangeEnds(FrequencyType frequency, int minutes, string subtitle)
+        {
+            var set = new CGraphSet(frequency);
+            set.Add(false);
+            AddPlot(set, Dates(frequency, minutes, 8), 1, 2, 3, 4, 5, 6, 7, 8);
+            set.End = Dates(frequency, minutes, 4);
+            Assert.Equal(subtitle, set.SubTitle);
+        }
+
+        [Fact]
+        public void CoarseStepPlotIsInterpolatedBetweenItsValues()
+        {
+            var set = new CGraphSet(FrequencyType.Step);
+            set.Add(false);
+            AddPlot(set, Dates(FrequencyType.Step, 15, 8), 1, 2, 3, 4, 5, 6, 7, 8);
+            var halfHourly = AddPlot(set, Dates(FrequencyType.Step, 30, 4), 10, 20, 30, 40);
+            set.GetPlotCounts();
+            Assert.Equal(new[] { double.MinValue, 10, 15, 20, 25, 30, 35, 40 }, set.GetAllPlotResults(true).Results[halfHourly]);
+        }
+
+        [Fact]
+        public void DeepCloneCopiesStringArraysAndBaseClassFields()
+        {
+            Assert.Equal(new[] { "Zone 1", "Zone 2" }, new[] { "Zone 1", "Zone 2" }.DeepClone());
+            Assert.Equal(new[] { 1.0, 2 }, new ObservableCollection<double> { 1, 2 }.DeepClone());
         }
 
         [Fact]

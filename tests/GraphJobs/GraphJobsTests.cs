@@ -410,6 +410,21 @@ namespace DBResults.Tests.GraphJobs
         }
 
         [Fact]
+        public void OnePointCalibrationIsItsOwnMedianAndQuartiles()
+        {
+            WithHost(FrequencyType.Hourly, (control, chart) =>
+            {
+                Plot(control, "Measured", "C", Dates(FrequencyType.Hourly, 1), 10);
+                Plot(control, "Simulated", "C", Dates(FrequencyType.Hourly, 1), 9);
+                // Turned on while the data grid is shown.
+                control.GraphMode = false;
+                control.SetCalibration(true);
+                var stats = control.GraphSet.MyGraphs[1].Plots.Single().Statistics;
+                Assert.Equal(new[] { 1.0, 1, 1 }, new[] { stats.Median, stats.Q1, stats.Q3 });
+            });
+        }
+
+        [Fact]
         public void MouseSelectsShowsFollowsAndZooms()
         {
             WithHost(FrequencyType.Hourly, (control, chart) =>
