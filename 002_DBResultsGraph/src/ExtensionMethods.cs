@@ -176,22 +176,24 @@ namespace DBResultsGraph
 
                 // Deep copy each field that can be assigned an object (recursively), base classes'
                 // private fields too.
+                var fields = new List<FieldInfo>();
                 for (var declaringType = type; declaringType != null; declaringType = declaringType.BaseType)
-                    declaringType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(fieldInfo => !fieldInfo.Name.StartsWith("Owner")) // Prevent infinite recursion
-                        .ToList()
-                        .ForEach(fieldInfo =>
+                    fields.AddRange(declaringType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+                fields
+                    .Where(fieldInfo => !fieldInfo.Name.StartsWith("Owner")) // Prevent infinite recursion
+                    .ToList()
+                    .ForEach(fieldInfo =>
+                    {
+                        var value = fieldInfo.GetValue(original);
+                        var fieldInfoFieldType = fieldInfo.FieldType;
+                        
+                        if (value != null && !fieldInfoFieldType.IsValueType && fieldInfoFieldType != typeof(string))
                         {
-                            var value = fieldInfo.GetValue(original);
-                            var fieldInfoFieldType = fieldInfo.FieldType;
-                            
-                            if (value != null && !fieldInfoFieldType.IsValueType && fieldInfoFieldType != typeof(string))
-                            {
-                                value = DeepClone(value, copies);
-                            }
+                            value = DeepClone(value, copies);
+                        }
 
-                            fieldInfo.SetValue(result, value);
-                        });
+                        fieldInfo.SetValue(result, value);
+                    });
             }
             else
             {

@@ -720,9 +720,9 @@ namespace DBResultsGraph
                 if (IsCalibrationHeatMapVisible && pesgoWorkingSubsetIndex == 2)
                 {
                     PePlot.Methods[pesgoWorkingSubsetIndex] = SGraphPlottingMethods.Bar;
-                    // The bar width is the spacing of the first two timesteps, so at least two
-                    // timesteps are needed here.
-                    var barWidth = Math.Round(x[1] - x[0], 4);
+                    // The bar width is the spacing of the first two timesteps; a single timestep
+                    // gets the default width, as a bar graph does.
+                    var barWidth = x.Count > 1 ? Math.Round(x[1] - x[0], 4) : 0.0;
                     PePlot.Option.BarWidth = barWidth;
                     PePlot.SubsetForPointColors[0] = 2;
                     PeLegend.SubsetsToLegend[0] = 0;

@@ -416,8 +416,6 @@ namespace DBResults.Tests.GraphJobs
             {
                 Plot(control, "Measured", "C", Dates(FrequencyType.Hourly, 1), 10);
                 Plot(control, "Simulated", "C", Dates(FrequencyType.Hourly, 1), 9);
-                // Turned on while the data grid is shown.
-                control.GraphMode = false;
                 control.SetCalibration(true);
                 var stats = control.GraphSet.MyGraphs[1].Plots.Single().Statistics;
                 Assert.Equal(new[] { 1.0, 1, 1 }, new[] { stats.Median, stats.Q1, stats.Q3 });
