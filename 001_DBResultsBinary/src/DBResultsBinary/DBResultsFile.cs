@@ -897,7 +897,7 @@ namespace DBResultsBinary
             TimeStep, Hourly, Daily, Monthly, RunPeriod, Annual
         }
         
-        private readonly WriterDataset[] _writerDatasets = new WriterDataset[6];
+        private readonly WriterDataset[] _writerDatasets = new WriterDataset[FrequencyCount];
 
 
         private class WriterResultsVariable : ResultsVariable
