@@ -405,15 +405,15 @@ namespace DBResultsBinary
             }
             var areaIndex = _areas.GetIndex(area);
             var reportTypeIndex = _reportTypes.GetIndex(reportType);    
-            var items = string.Empty;
+            var unit = string.Empty;
             // The schedule is ignored here, so the unit comes from the first variable with this
             // area and report type.
             var item = reportFreqObject.Variables.FirstOrDefault(i=>i.AreaIndex==areaIndex && i.ReportTypeIndex==reportTypeIndex);
             if (item != null)
             {
-                items = Units[item.UnitIndex];
+                unit = Units[item.UnitIndex];
             }
-            return items;
+            return unit;
         }
 
         public void InitialiseDRB(string file)
