@@ -210,12 +210,12 @@ namespace DBResultsBinary
                                 intervalCount = _resultsIn.ReadInt32(),
                                 dataSize = _resultsIn.ReadInt32();
                             tw.WriteLine("***** Report Frequency(offset={4:X}) {0}: variables={1}, intervals={2}, data size={3}", (FrequencyType)i, variableCount, intervalCount, dataSize, currentOffset);
-                            var date = new IntervalDate(FrequencyType.Annual, _resultsIn);
-                            tw.WriteLine("***** Start Date = " + date);
+                            var startDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
+                            tw.WriteLine("***** Start Date = " + startDate);
                             if (version > 1)
                             {
-                                var date2 = new IntervalDate(FrequencyType.Annual, _resultsIn);
-                                tw.WriteLine("***** End Date = " + date2);
+                                var endDate = new IntervalDate(FrequencyType.Annual, _resultsIn);
+                                tw.WriteLine("***** End Date = " + endDate);
                             }
                             for (var j = 0; j < variableCount; j++)
                             {
