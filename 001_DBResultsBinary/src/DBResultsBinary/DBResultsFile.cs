@@ -1492,15 +1492,15 @@ namespace DBResultsBinary
             var bang = record.Split(new[] { '!' });
             // A comma is appended so the last field becomes a slot that the text after "!" then
             // replaces.
-            var l = (bang[0] + ",").Split(new[] { ',' });
-            _epReportCode = StrToInt32(l[0]);
+            var fields = (bang[0] + ",").Split(new[] { ',' });
+            _epReportCode = StrToInt32(fields[0]);
             if (bang.Length > 1)
             {
                 // The part after "!" (the interval and any bracketed names) becomes the final
                 // field.
-                l[l.Length - 1] = bang[1];
+                fields[fields.Length - 1] = bang[1];
             }
-            _fields = l;
+            _fields = fields;
         }
 
         private bool ReadNextMainLine()
