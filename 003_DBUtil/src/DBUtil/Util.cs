@@ -19,8 +19,7 @@ namespace DBUtil
             {
                 // Yields "" when the value is absent. Registry.GetValue returns null if the key
                 // itself is missing.
-                var path = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\SyraTix\Init", "Path", "");
-                return path;
+                return (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\SyraTix\Init", "Path", "");
             }
         }
 
@@ -55,8 +54,7 @@ namespace DBUtil
             get
             {
                 // DoNotVerify returns the path even when the folder does not exist yet.
-                var userPath = DevRights ? SyraTixFolder : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify) + @"\DesignBuilder";
-                return userPath;
+                return DevRights ? SyraTixFolder : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify) + @"\DesignBuilder";
             }
         }
 
@@ -65,8 +63,7 @@ namespace DBUtil
         {
             get
             {
-                var rootPath = DevRights ? SyraTixFolder : CommonApplicationPath;
-                return rootPath;
+                return DevRights ? SyraTixFolder : CommonApplicationPath;
             }
         }
 
