@@ -79,13 +79,13 @@ namespace DBUtil
         public static string NL => Environment.NewLine;
 
         // Log an exception
-        public static bool LogException(string msg1, Exception e, string outFolder)
+        public static bool LogException(string message, Exception e, string outFolder)
         {
             // Exception parameters
-            var m = e != null ? NL + NL + "System message is '" + e.Message + "'" : "";
+            var systemMessage = e != null ? NL + NL + "System message is '" + e.Message + "'" : "";
 
             // Error message
-            var msg = msg1 + m;
+            var msg = message + systemMessage;
 
             // Logs go into an "Errors" subfolder, which is created on demand below.
             outFolder = Path.Combine(outFolder, "Errors");
