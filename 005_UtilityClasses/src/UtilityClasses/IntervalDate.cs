@@ -178,7 +178,7 @@ namespace UtilityClasses
         public static string StrDate(DateTime dt, FrequencyType freq)
         {
             string monthName = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(dt.Month);
-            string yearString = ((LocalisedBase)LocalisedText.Current)["14680", Constants.LocalisationPrefix] + " " + (dt.Year - BaseYear + 1);
+            string yearString = LocalisedText.Current["14680", Constants.LocalisationPrefix] + " " + (dt.Year - BaseYear + 1);
             switch (freq)
             {
                 case FrequencyType.TimeStep:
@@ -371,7 +371,7 @@ namespace UtilityClasses
                 Console.WriteLine(e);
                 throw;
             }
-            while ((int)dt.DayOfWeek != (int)DayOfWeek.Sunday)
+            while (dt.DayOfWeek != DayOfWeek.Sunday)
             {
                 dt = dt.AddDays(-1);
             }
