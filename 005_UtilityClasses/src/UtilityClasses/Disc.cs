@@ -51,20 +51,20 @@ namespace UtilityClasses
         public static string GetFileNameWithoutExtension(string path)
         {
             string fileName = "";
-            string t = Path.GetFileName(path);
-            if (t != null)
+            string nameWithExtension = Path.GetFileName(path);
+            if (nameWithExtension != null)
             {
                 // note first-last of .abc.xyz == .abc, which we don't want
-                int index = t.LastIndexOf('.');
+                int index = nameWithExtension.LastIndexOf('.');
                 if (index >= 0)
                 {
-                    fileName = t.Substring(0, index);
+                    fileName = nameWithExtension.Substring(0, index);
                 }
                 else
                 {
-                    fileName = t;
+                    fileName = nameWithExtension;
                 }
-                Console.WriteLine("Path ({0}), filename ({1}), name ({2})", path, t, fileName);
+                Console.WriteLine("Path ({0}), filename ({1}), name ({2})", path, nameWithExtension, fileName);
             }
             return fileName;
         }

@@ -342,8 +342,8 @@ namespace UtilityClasses
         public int SundayInMonth(DateTime date)
         {
             int sundayInMonth = 0;
-            DateTime lastSundayOfMonth = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0);
-            while (lastSundayOfMonth.Month == date.Month)
+            DateTime start = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0);
+            while (start.Month == date.Month)
             {
                 sundayInMonth++;
                 date = date.AddDays(-7);

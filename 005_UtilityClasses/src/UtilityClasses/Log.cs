@@ -100,7 +100,7 @@ namespace UtilityClasses
                     _method = caller.Name;
 
                     // A bad format string throws to the caller. Only file errors are caught below.
-                    string f = string.Format(format, p);
+                    string message = string.Format(format, p);
 
                     // Columns are time, process id, class, method and message, tab-separated and
                     // padded.
@@ -108,7 +108,7 @@ namespace UtilityClasses
                         now,
                         _callerName,
                         _method,
-                        f,
+                        message,
                         ProcessId);
 
                     try
