@@ -102,7 +102,7 @@ namespace RVFileHandling.CSV
           }
 
           // Only update whenever a percentage changes (40 forced steps rather than whoopy number!)
-          int newPercent = (int)(streamReader.BaseStream.Position * 40 / end);
+          int newPercent = (int)(streamReader.BaseStream.Position * Importer.ProgressLoadPercentage / end);
           if (newPercent != lastPercent)
           {
             worker.ReportProgress(newPercent, Status);
@@ -337,7 +337,7 @@ namespace RVFileHandling.CSV
       // empty or not numbers are skipped.
       foreach (DataRow dataRow in CsvFileData.Tables["Data"].DefaultView.ToTable().Rows)
       {
-        int dfp = 40 + rowNo++ * 40 / rowCount;
+        int dfp = Importer.ProgressLoadPercentage + rowNo++ * Importer.ProgressConvertPercentage / rowCount;
         if (dfp != lastPercent)
         {
           worker.ReportProgress(dfp, Status);

@@ -221,7 +221,7 @@ namespace RVFileHandling.DRB
             // Writing is reported as the last 20 percent of progress (80 to 100). If there are no
             // results at all the count is zero and this divides by zero, but that only happens
             // when there is nothing to write.
-            _currentProgress = (int)(80 + (20 * _overallResultsIndex / _overallResultsCount));
+            _currentProgress = (int)(Importer.ProgressLoadPercentage + Importer.ProgressConvertPercentage + (Importer.ProgressDrbWritePercentage * _overallResultsIndex / _overallResultsCount));
             // Only reports when the whole percentage changes, so the worker is not flooded with
             // messages.
             if (worker != null && _currentProgress != _oldProgress)

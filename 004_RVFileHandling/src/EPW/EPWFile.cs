@@ -79,7 +79,7 @@ namespace RVFileHandling.EPW
 					// Progress is bytes read scaled to 0..40, e.g. 5,000 of 10,000 bytes gives 20.
 					// An empty file gives length 0 and a division by zero on the first line, but
 					// ReadLine returns null first, so the loop never runs.
-					var p = (int)(sr.BaseStream.Position * 40/ length);
+					var p = (int)(sr.BaseStream.Position * Importer.ProgressLoadPercentage/ length);
 
 					// Reports only when the integer percentage changes, to avoid flooding the UI
 					// with one call per line.
@@ -122,7 +122,7 @@ namespace RVFileHandling.EPW
 				foreach (DataRow dataRow in EpwFileData.Tables["PeriodData"].Rows)
 				{
 					// For 8760 rows, row 4380 gives 40 + 4380*40/8760 = 60.
-					var p = 40 + ((i++ * 40) / dataRowCount);
+					var p = Importer.ProgressLoadPercentage + ((i++ * Importer.ProgressConvertPercentage) / dataRowCount);
 					if (p != lastProgress)
 					{
 						

@@ -40,7 +40,7 @@ namespace RVFileHandling.ESO {
                     ProcessLine(line);
                     // The stream position is buffered ahead of ReadLine, so this progress can run
                     // slightly ahead of the line actually being parsed.
-                    int progress = (int)(((sr.BaseStream.Position * 40) / fileLength));
+                    int progress = (int)(((sr.BaseStream.Position * Importer.ProgressLoadPercentage) / fileLength));
                     if(progress != _oldProgress) {
                         worker.ReportProgress(progress, Status);
                         _oldProgress = progress;
@@ -94,7 +94,7 @@ namespace RVFileHandling.ESO {
         internal List<DRBFile> ConvertToDRB(BackgroundWorker worker) {
             int currentProgress = 0;
             // With more than 40 runs the integer division gives 0.
-            _progressPerEnvironment = 40 / Math.Max(1, _data.Environments.Count);
+            _progressPerEnvironment = Importer.ProgressConvertPercentage / Math.Max(1, _data.Environments.Count);
             _totalResultCount =
                  _data.TimestepResults.Count +
                  _data.HourlyResults.Count +
@@ -213,7 +213,7 @@ namespace RVFileHandling.ESO {
 
         private void UpdateProgress(BackgroundWorker worker, string status, long overallResultIndex, long overallResultCount, long intervalResultIndex, long intervalResultCount) {
             // For example, with 500 of 1000 results done this gives 40 + 20000 / 1000 = 60.
-            _currentProgress = (int)(40 + ((40 * overallResultIndex) / overallResultCount));
+            _currentProgress = (int)(Importer.ProgressLoadPercentage + ((Importer.ProgressConvertPercentage * overallResultIndex) / overallResultCount));
             if(_currentProgress != _oldProgress) {
                 _oldProgress = _currentProgress;
                 worker.ReportProgress(_currentProgress, $"{status} : {intervalResultIndex} of {intervalResultCount}");

@@ -145,7 +145,7 @@ public class SQLFile
         {
             return;
         }
-        worker.ReportProgress(40, "SQL Loading complete");
+        worker.ReportProgress(Importer.ProgressLoadPercentage, "SQL Loading complete");
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public class SQLFile
         // Reset so the first conversion report is not suppressed by the last Load value.
         _oldProgress = -1;
         // Integer share of the 40-point conversion band per period, e.g. 3 periods give 13 each.
-        _progressPerEnvironment = 40 / _data.EnvironmentPeriods.Count;
+        _progressPerEnvironment = Importer.ProgressConvertPercentage / _data.EnvironmentPeriods.Count;
         _totalRecordCount = _data.GetTotalResultsCount();
         foreach (var env in _data.EnvironmentPeriods)
         {
@@ -376,7 +376,7 @@ public class SQLFile
     private void UpdateLoadProgress(System.ComponentModel.BackgroundWorker worker)
     {
         // Load is 40% 
-        int progress = _curRecord++ * 40 / _totalRecordCount;
+        int progress = _curRecord++ * Importer.ProgressLoadPercentage / _totalRecordCount;
         if (progress != _oldProgress)
         {
             _oldProgress = progress;
@@ -391,7 +391,7 @@ public class SQLFile
     {
         // Maps overall conversion into the 40-80 band, e.g. 250 of 1000 results gives 50. Long
         // arithmetic avoids overflow of 40 times the index.
-        _currentProgress = (int) (40 + (40 * overallResultIndex / overallResultCount));
+        _currentProgress = (int) (Importer.ProgressLoadPercentage + (Importer.ProgressConvertPercentage * overallResultIndex / overallResultCount));
         if (_currentProgress == _oldProgress)
         {
             return;
