@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using RVFileHandling.DRB;
@@ -205,7 +204,7 @@ namespace RVFileHandling.ESO {
 
                     // Stored interval indices are 1-based, so 1 is subtracted; time records are
                     // added before values so the index has a target.
-                    drb.AddVariable(type, iType - 1, reportType, area, units, schedule, Convert.ToDouble(rec.Value, CultureInfo.InvariantCulture));
+                    drb.AddVariable(type, iType - 1, reportType, area, units, schedule, rec.Value);
                 }
             }
             Log.Add($"After Add Variables - {DateTime.Now - Importer.TimeStampStart}");

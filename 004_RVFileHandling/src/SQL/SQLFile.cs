@@ -274,7 +274,7 @@ public class SQLFile
                     drb.AddVariable(ConvertIntervalType(type), 
                         intervalIndex, did.Name, did.KeyValue, 
                         did.Units, did.ScheduleName, 
-                        Convert.ToDouble(result.Value, System.Globalization.CultureInfo.InvariantCulture));
+                        result.Value);
                 }
             }
             // Advances even for intervals with no results, keeping positions aligned with the
