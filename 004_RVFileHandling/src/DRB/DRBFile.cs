@@ -239,7 +239,7 @@ namespace RVFileHandling.DRB
             try
             {
                 using (var fs = new FileStream(_drbFileName, FileMode.Create, FileAccess.ReadWrite))
-                using (var dw = _drbOut = new BinaryWriter(fs))
+                using (_drbOut = new BinaryWriter(fs))
                 {
                     WriteHeader();
                     WriteOffsetBlocks();
@@ -297,36 +297,6 @@ namespace RVFileHandling.DRB
         private void WriteOffsetBlock(List<ResultsRecord> results, List<TimeRecord> times)
         {
             var numRes = results.Count;
-            var numVars = results.DistinctBy(
-                r => new
-                {
-                    r.ReportType,
-                    r.Area,
-                    r.Units,
-                    r.Schedule
-                }).Count();
-
-            var numReportTypes =
-                results.DistinctBy(r => r.ReportType).Count();
-
-            var numAreas =
-                results.DistinctBy(r => r.Area).Count();
-
-            var numUnits =
-                results.DistinctBy(r => r.Units).Count();
-
-            var numNschedules =
-                results.DistinctBy(r => r.Schedule).Count();
-
-            var numParticipatingIntervals =
-                                results.GroupBy(
-                                    r => new
-                                    {
-                                        r.ReportType,
-                                        r.Area,
-                                        r.Units,
-                                        r.Schedule
-                                    }).Count();
 
             if (numRes > 0)
             {

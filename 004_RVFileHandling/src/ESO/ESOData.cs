@@ -355,8 +355,7 @@ namespace RVFileHandling.ESO {
 
         private void CreateMonthlyRecord(string[] fields) {
             int fieldIndex = 1;
-            DataTimeRecord tr;
-            MonthlyTimes.Add(tr = new DataTimeRecord {
+            MonthlyTimes.Add(new DataTimeRecord {
                 Id            = ++_monthlyIndex,
                 EnvironmentId = _currentEnvironment,
                 DayOfSim      = int.Parse((   fields[fieldIndex++])),
@@ -366,8 +365,7 @@ namespace RVFileHandling.ESO {
 
         private void CreateAnnualRecord(string[] fields) {
             int fieldIndex = 1;
-            DataTimeRecord tr;
-            AnnualTimes.Add(tr = new DataTimeRecord {
+            AnnualTimes.Add(new DataTimeRecord {
                 Id            = ++_annualIndex,
                 EnvironmentId = _currentEnvironment,
                 CalendarYear  = int.Parse((fields[fieldIndex]))

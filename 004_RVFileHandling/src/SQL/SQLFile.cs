@@ -322,7 +322,6 @@ public class SQLFile
         int month = 0;
         int day = 0;
         int simDays = 0;
-        int simHours = 0;
         int hour = 0;
         int startMin = 0;
         int endMin = 0;
