@@ -54,7 +54,7 @@ namespace RVFileHandling
                 _progressDlg.SetFileName(sourceFile);
                 _progressDlg.Show();
 
-                _sourceFile = sourceFile; ;
+                _sourceFile = sourceFile;
                 _destFile = destFile;
                 _cancelled = false;
                 _complete = false;

@@ -139,7 +139,7 @@ namespace RVFileHandling.EPW
 					// gives 0 to 23 so the first reading starts the day.
 					var h = Convert.ToInt32(dataRow["Hour"])-1;
 
-					var installation = 60;
+					var endMinute = 60;
 
 					// Uses the start year rather than the row's year, so rows from a different
 					// year still map into one year. Feb 29 throws here when the start year is not
@@ -148,7 +148,7 @@ namespace RVFileHandling.EPW
 					// Jan 1 against a Jan 1 start gives 0 days, so doy 1.
 					var doy = days.Days + 1;
 
-					var timestamp = drb.AddInterval(DRB.IntervalType.Hourly, y, m, doy, d, h, 0, 0, installation);
+					var timestamp = drb.AddInterval(DRB.IntervalType.Hourly, y, m, doy, d, h, 0, 0, endMinute);
 
 					
 					// Add variables with non null values
@@ -183,11 +183,11 @@ namespace RVFileHandling.EPW
 
 										// Variable name codes are the column ordinal offset by 14700. See epw_vocab_data strings in the language files.
 										var code = 14700 + ordinal;
-										var code2 = 14699;
+										var unitsCode = 14699;
 
 										var localisedVariableName = LocalisedText.Current[code.ToString(), "RV"];
 										// This is a special, reusable unit code that is not specific to epw weather data.
-										var localisedUnitsName = LocalisedText.Current[code2.ToString(), "RV"];
+										var localisedUnitsName = LocalisedText.Current[unitsCode.ToString(), "RV"];
 
 										var input = dataRow[name].ToString();
 

@@ -18,7 +18,7 @@ namespace RVFileHandling.EPW
 		{
 			MyTable = table;
 
-			var strillList = new List<string>
+			var stringList = new List<string>
 			{
 				"Ground Depth",
 				"Soil Conductivity",
@@ -38,7 +38,7 @@ namespace RVFileHandling.EPW
 				"Dec"
 			};
 
-			foreach (var s in strillList)
+			foreach (var s in stringList)
 			{
 				table.Columns.Add(s);
 				table.Columns[s].DataType = typeof(double);

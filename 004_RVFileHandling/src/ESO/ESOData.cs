@@ -149,11 +149,10 @@ namespace RVFileHandling.ESO {
                                         // A non-numeric first field has already thrown in
                                         // IsHourlyData, so this parse repeats a check that has
                                         // passed.
-                                        int intervalIndex            = int.Parse(fields[0]);
                                         HourlyResults.Add(new DataResultRecord {
                                             EnvironmentId = _currentEnvironment,
                                             IntervalIndex = _hourlyIndex,
-                                            DataId        = intervalIndex,
+                                            DataId        = int.Parse(fields[0]),
                                             Value         = double.Parse(fields[1], CultureInfo.InvariantCulture)
                                         });
                                     } else {
@@ -326,11 +325,11 @@ namespace RVFileHandling.ESO {
             TimestepTimes.Add(tr = new DataTimeRecord {
                 Id            = ++_timestepIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse(    fields[fieldIndex++]),
-                Month         = int.Parse(    fields[fieldIndex++]),
-                DayOfMonth    = int.Parse(    fields[fieldIndex++]),
+                DayOfSim      = int.Parse(fields[fieldIndex++]),
+                Month         = int.Parse(fields[fieldIndex++]),
+                DayOfMonth    = int.Parse(fields[fieldIndex++]),
                 DST           = fields[fieldIndex++].Trim().Equals("1"),
-                Hour          = int.Parse(    fields[fieldIndex++]),
+                Hour          = int.Parse(fields[fieldIndex++]),
                 StartMinute   = double.Parse( fields[fieldIndex++], CultureInfo.InvariantCulture),
                 EndMinute     = double.Parse( fields[fieldIndex++], CultureInfo.InvariantCulture),
                 DayType       = fields[fieldIndex]
@@ -344,9 +343,9 @@ namespace RVFileHandling.ESO {
             DailyTimes.Add(tr = new DataTimeRecord {
                 Id            = ++_dailyIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse(    fields[fieldIndex++]),
-                Month         = int.Parse(    fields[fieldIndex++]),
-                DayOfMonth    = int.Parse(    fields[fieldIndex++]),
+                DayOfSim      = int.Parse(fields[fieldIndex++]),
+                Month         = int.Parse(fields[fieldIndex++]),
+                DayOfMonth    = int.Parse(fields[fieldIndex++]),
                 DST           = fields[fieldIndex++].Trim().Equals("1"),
                 DayType       = fields[fieldIndex]
             });
@@ -358,8 +357,8 @@ namespace RVFileHandling.ESO {
             MonthlyTimes.Add(new DataTimeRecord {
                 Id            = ++_monthlyIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse((   fields[fieldIndex++])),
-                Month         = int.Parse((   fields[fieldIndex]))
+                DayOfSim      = int.Parse(fields[fieldIndex++]),
+                Month         = int.Parse(fields[fieldIndex])
             });
         }
 
@@ -368,7 +367,7 @@ namespace RVFileHandling.ESO {
             AnnualTimes.Add(new DataTimeRecord {
                 Id            = ++_annualIndex,
                 EnvironmentId = _currentEnvironment,
-                CalendarYear  = int.Parse((fields[fieldIndex]))
+                CalendarYear  = int.Parse(fields[fieldIndex])
             });
         }
 
@@ -377,7 +376,7 @@ namespace RVFileHandling.ESO {
             RunPeriodTimes.Add(new DataTimeRecord {
                 Id            = ++_runPeriodIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse((fields[fieldIndex]))
+                DayOfSim      = int.Parse(fields[fieldIndex])
             });
         }
 

@@ -192,9 +192,7 @@ namespace RVFileHandling.ESO {
                 if(worker.CancellationPending) {
                     return;
                 }
-                int iType = rec.IntervalIndex;
-                int dataId = rec.DataId;
-                DataDictionaryRecord ddRecord = _dataDictionary.GetDataDictionaryRecord(dataId);
+                DataDictionaryRecord ddRecord = _dataDictionary.GetDataDictionaryRecord(rec.DataId);
                 // Values whose id has no catalogue entry are skipped without notice.
                 if(ddRecord != null) {
                     string units = ddRecord.Units;
@@ -204,7 +202,7 @@ namespace RVFileHandling.ESO {
 
                     // Stored interval indices are 1-based, so 1 is subtracted; time records are
                     // added before values so the index has a target.
-                    drb.AddVariable(type, iType - 1, reportType, area, units, schedule, rec.Value);
+                    drb.AddVariable(type, rec.IntervalIndex - 1, reportType, area, units, schedule, rec.Value);
                 }
             }
             Log.Add($"After Add Variables - {DateTime.Now - Importer.TimeStampStart}");

@@ -38,8 +38,8 @@ namespace RVFileHandling.ESO
       // 9.2.0-aa4c4e9176	YMD=3235-08-16 07
       string[] parts = Version.Split('-');
       string fullversion = parts[0];
-      int parte = fullversion.LastIndexOf(".", StringComparison.Ordinal);
-      string simpleVersion = fullversion.Substring(0, parte);
+      int lastDot = fullversion.LastIndexOf(".", StringComparison.Ordinal);
+      string simpleVersion = fullversion.Substring(0, lastDot);
 
       double version = double.Parse(simpleVersion, CultureInfo.InvariantCulture);
 

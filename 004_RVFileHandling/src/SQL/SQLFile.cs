@@ -266,14 +266,14 @@ public class SQLFile
                 {
                     return;
                 }
-                var did = result.DictionaryItem;
+                var dictionaryItem = result.DictionaryItem;
                 // Results with no dictionary item are skipped, but they still count toward
                 // progress.
-                if (did != null)
+                if (dictionaryItem != null)
                 {
                     drb.AddVariable(ConvertIntervalType(type), 
-                        intervalIndex, did.Name, did.KeyValue, 
-                        did.Units, did.ScheduleName, 
+                        intervalIndex, dictionaryItem.Name, dictionaryItem.KeyValue, 
+                        dictionaryItem.Units, dictionaryItem.ScheduleName, 
                         result.Value);
                 }
             }
