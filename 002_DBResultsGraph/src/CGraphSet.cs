@@ -654,7 +654,7 @@ namespace DBResultsGraph
         public string YearToYearOffset(int year)
         {
             // Maps calendar years to year numbers counting from 2002 as year 1, e.g. 2004 gives 3.
-            return LocalisedText.Current["14680", Constants.LocalisationPrefix] + " " + (year - 2002 + 1);
+            return LocalisedText.Current["14680", Constants.LocalisationPrefix] + " " + (year - IntervalDate.BaseYear + 1);
         }
         #endregion
     }

@@ -395,7 +395,7 @@ namespace DBResultsGraph
 		{
             DateTime dt = DateTime.FromOADate(currentDate);
 			// The year shown counts 2002 as year 1. For example, a 2003 date appears as year 2.
-			return string.Format("{0} {1} {2}", _yearText, (dt.Year - 2002) + 1, dt.ToString("MMM dd", _culture)) +
+			return string.Format("{0} {1} {2}", _yearText, (dt.Year - IntervalDate.BaseYear) + 1, dt.ToString("MMM dd", _culture)) +
 					(displayTime ? " " + dt.ToShortTimeString() : string.Empty);
 		}
 
@@ -1497,7 +1497,7 @@ namespace DBResultsGraph
 					// Year numbers are shown relative to 2002 as year 1, the same as in
 					// StringDate.
 					string dateText = _graphSet.Frequency == FrequencyType.Annual
-						? yearStr + " " + (currentDate.Year - 2002 + 1)
+						? yearStr + " " + (currentDate.Year - IntervalDate.BaseYear + 1)
 						: IntervalDate.StrDate(currentDate, _convertedGraphSet.Frequency);
 
 					dateStr = resultsSetName + ": " + dateText;

@@ -514,11 +514,11 @@ namespace DBResultsGraph
             // dates. Either way, the year is given a number counted from 2002, so 2002 becomes 1.
             if (MyGraphSet.Frequency == FrequencyType.Sizing | singleDate)
             {
-                val = (int)year - 2002 + 1;
+                val = (int)year - IntervalDate.BaseYear + 1;
             }
             else
             {
-                val = DateTime.FromOADate(year).Year - 2002 + 1;
+                val = DateTime.FromOADate(year).Year - IntervalDate.BaseYear + 1;
             }
             if (e.AxisType == 6)
             {
@@ -550,7 +550,7 @@ namespace DBResultsGraph
             {
                 if (PeGrid.Zoom.Mode == false) PeGrid.Zoom.MinX = 0; // Fix for scalings different between black and very small zoomed values.
                 var d = DateTime.FromOADate(num);
-                var replace = year + " " + (d.Year - 2002 + 1);
+                var replace = year + " " + (d.Year - IntervalDate.BaseYear + 1);
                 // Only date labels that include the year and no time are rewritten. A label of
                 // exactly four characters is the year alone. A longer label has its trailing "
                 // yyyy" (five characters) replaced.
