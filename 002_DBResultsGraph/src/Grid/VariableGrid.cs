@@ -1,6 +1,7 @@
 #region Using directives
 
 using DBResultsGraph.Entry;
+using DBResultsGraph.Enums;
 using DBUtil;
 using System;
 using System.Collections.Generic;
@@ -263,7 +264,7 @@ namespace DBResultsGraph.Grid
                 if (SelectedGridRow == null) { return string.Empty; }
                 // Cells are read by position: 1 ReportType, 2 Area, 3 Schedule, 4 DisplayUnits and
                 // 5 Units. An empty string is returned when there is no current row.
-                return (string)SelectedGridRow.Cells[2].Value;
+                return (string)SelectedGridRow.Cells[(int)ColumnType.Area].Value;
             }
         }
 
@@ -276,7 +277,7 @@ namespace DBResultsGraph.Grid
             get
             {
                 if (SelectedGridRow == null) { return string.Empty; }
-                return (string)SelectedGridRow.Cells[3].Value;
+                return (string)SelectedGridRow.Cells[(int)ColumnType.Schedule].Value;
             }
         }
 
@@ -289,7 +290,7 @@ namespace DBResultsGraph.Grid
             get
             {
                 if (SelectedGridRow == null) { return string.Empty; }
-                return (string)SelectedGridRow.Cells[1].Value;
+                return (string)SelectedGridRow.Cells[(int)ColumnType.ReportType].Value;
             }
         }
 
@@ -302,7 +303,7 @@ namespace DBResultsGraph.Grid
             get
             {
                 if (SelectedGridRow == null) { return string.Empty; }
-                return (string)SelectedGridRow.Cells[4].Value;
+                return (string)SelectedGridRow.Cells[(int)ColumnType.DisplayUnits].Value;
             }
         }
 
@@ -311,7 +312,7 @@ namespace DBResultsGraph.Grid
             get
             {
                 if (SelectedGridRow == null) { return string.Empty; }
-                return (string)SelectedGridRow.Cells[5].Value;
+                return (string)SelectedGridRow.Cells[(int)ColumnType.Units].Value;
             }
         }
 
@@ -678,8 +679,8 @@ namespace DBResultsGraph.Grid
         public void UpdateFromOptions(FrequencyType frequency)
         {
             // Make sure columns are visible
-            Columns[5].Visible = Settings.GridUnitsVisible;
-            Columns[3].Visible = ScheduleVisibility;
+            Columns[(int)ColumnType.Units].Visible = Settings.GridUnitsVisible;
+            Columns[(int)ColumnType.Schedule].Visible = ScheduleVisibility;
 
             // Generate Columns Width
             SetDataGridColumnWidths(null);
@@ -692,7 +693,7 @@ namespace DBResultsGraph.Grid
                 // Cell 5 is the Units column and holds the source units. Cell 4 (DisplayUnits) is
                 // overwritten from them on every call, so running this again with new options
                 // starts from the same source value each time.
-                var sourceUnits = row.Cells[5].Value.ToString();
+                var sourceUnits = row.Cells[(int)ColumnType.Units].Value.ToString();
                 var isPower = false;
 
                 // Annual and RunPeriod share the yearly setting. A frequency not listed here
@@ -813,7 +814,7 @@ namespace DBResultsGraph.Grid
                 // to be relabelled.
                 if (performedConversion | conversionScaleFactor)
                 {
-                    var curepv = row.Cells[2].Value.ToString();
+                    var curepv = row.Cells[(int)ColumnType.Area].Value.ToString();
 
                     // Only the first bracketed segment of the Area text is read. Every identical
                     // bracketed segment is then replaced, so "Zone [kWh]" becomes "Zone [" plus
@@ -821,11 +822,11 @@ namespace DBResultsGraph.Grid
                     if (curepv.Contains('['))
                     {
                         var toScale = curepv.Substring(curepv.IndexOf('[') + 1, curepv.IndexOf(']') - curepv.IndexOf('[') - 1);
-                        row.Cells[2].Value = curepv.Replace(string.Concat("[", toScale, "]"), string.Concat("[", apppendRow, "]"));
+                        row.Cells[(int)ColumnType.Area].Value = curepv.Replace(string.Concat("[", toScale, "]"), string.Concat("[", apppendRow, "]"));
                     }
                 }
 
-                row.Cells[4].Value = apppendRow;
+                row.Cells[(int)ColumnType.DisplayUnits].Value = apppendRow;
             }
         }
 
@@ -844,13 +845,13 @@ namespace DBResultsGraph.Grid
         public void SetDataGridColumnWidths(string changedColumn)
         {
             // Just incase users have altered the grid from the constructor.
-            if (Columns.Count != 6) { return; }
-            var dataGridViewColumnCollection = Columns[0];
-            var dataGridViewColumnCollection1 = Columns[1];
-            var dataGridViewColumnCollection2 = Columns[2];
-            var dataGridViewColumnCollection3 = Columns[3];
-            var dataGridViewColumnCollection4 = Columns[4];
-            var dataGridViewColumnCollection5 = Columns[5];
+            if (Columns.Count != (int)ColumnType.Count) { return; }
+            var tickColumn = Columns[(int)ColumnType.Tick];
+            var reportTypeColumn = Columns[(int)ColumnType.ReportType];
+            var areaColumn = Columns[(int)ColumnType.Area];
+            var scheduleColumn = Columns[(int)ColumnType.Schedule];
+            var displayUnitsColumn = Columns[(int)ColumnType.DisplayUnits];
+            var unitsColumn = Columns[(int)ColumnType.Units];
 
             // Lock change events for events which get fired when updating width values.
             _columnWidthChangeSuspended = true;
@@ -866,21 +867,21 @@ namespace DBResultsGraph.Grid
             // Hidden Units and Schedule columns count as zero width here, so their stored widths
             // do not eat into the space given to the visible columns.
             var shiftWidth = Width - scrollbarWidth;
-            var includeUnitsColumn = Settings.GridUnitsVisible ? dataGridViewColumnCollection5.Width : 0;
-            var includeScheduleColumn = ScheduleVisibility ? dataGridViewColumnCollection3.Width : 0;
+            var includeUnitsColumn = Settings.GridUnitsVisible ? unitsColumn.Width : 0;
+            var includeScheduleColumn = ScheduleVisibility ? scheduleColumn.Width : 0;
 
             if (!string.IsNullOrEmpty(changedColumn))
             {
                 // Get the remaining space to distribute among the columns
-                var remainingWidth = shiftWidth - dataGridViewColumnCollection.Width;
+                var remainingWidth = shiftWidth - tickColumn.Width;
 
                 // The first part's easy: Horizontal padding adjustments apply to the Area column.
-                if (changedColumn == dataGridViewColumnCollection1.Name)
+                if (changedColumn == reportTypeColumn.Name)
                 {
                     // When ReportType was resized by hand, Area absorbs the difference so the
                     // visible columns still add up to the grid width. The recomputation below then
                     // hands ReportType back its own new width.
-                    dataGridViewColumnCollection2.Width = remainingWidth - dataGridViewColumnCollection1.Width - includeUnitsColumn - dataGridViewColumnCollection4.Width - includeScheduleColumn;
+                    areaColumn.Width = remainingWidth - reportTypeColumn.Width - includeUnitsColumn - displayUnitsColumn.Width - includeScheduleColumn;
                 }
             }
             else
@@ -889,25 +890,25 @@ namespace DBResultsGraph.Grid
                 // indexing or int.Parse throws. Entry 1 is never read back, because the ReportType
                 // column is always recomputed below from the space the others leave.
                 var setSize = Settings.GridColumnSizes.Split(',');
-                dataGridViewColumnCollection.Width = int.Parse(setSize[0]);
-                dataGridViewColumnCollection2.Width = int.Parse(setSize[2]);
-                dataGridViewColumnCollection3.Width = int.Parse(setSize[3]);
-                dataGridViewColumnCollection4.Width = int.Parse(setSize[4]);
-                dataGridViewColumnCollection5.Width = int.Parse(setSize[5]);
+                tickColumn.Width = int.Parse(setSize[0]);
+                areaColumn.Width = int.Parse(setSize[2]);
+                scheduleColumn.Width = int.Parse(setSize[3]);
+                displayUnitsColumn.Width = int.Parse(setSize[4]);
+                unitsColumn.Width = int.Parse(setSize[5]);
             }
 
             // ReportType takes whatever width is left over. For example, a grid 800 wide with no
             // vertical scrollbar gives shiftWidth 797. With widths 30, 200, 100, 80 and 80 and
             // both optional columns visible, this yields 797 - 30 - 200 - 100 - 80 - 80 = 307.
-            dataGridViewColumnCollection1.Width = shiftWidth - dataGridViewColumnCollection.Width - dataGridViewColumnCollection2.Width - includeScheduleColumn - dataGridViewColumnCollection4.Width - includeUnitsColumn;
+            reportTypeColumn.Width = shiftWidth - tickColumn.Width - areaColumn.Width - includeScheduleColumn - displayUnitsColumn.Width - includeUnitsColumn;
 
             // Release lock on change events for width
             _columnWidthChangeSuspended = false;
 
             // Save the settings for the width of the columns
-            Settings.GridColumnSizes = dataGridViewColumnCollection.Width + "," + dataGridViewColumnCollection1.Width + "," +
-                                       dataGridViewColumnCollection2.Width + "," + dataGridViewColumnCollection3.Width + "," +
-                                       dataGridViewColumnCollection4.Width + "," + dataGridViewColumnCollection5.Width;
+            Settings.GridColumnSizes = tickColumn.Width + "," + reportTypeColumn.Width + "," +
+                                       areaColumn.Width + "," + scheduleColumn.Width + "," +
+                                       displayUnitsColumn.Width + "," + unitsColumn.Width;
         }
 
         /// <summary>
@@ -919,7 +920,7 @@ namespace DBResultsGraph.Grid
         {
             // Ticked means the image cell holds any non-null value. An index outside the row range
             // counts as not ticked.
-            return row >= 0 && row < Rows.Count && Rows[row].Cells[0].Value != null;
+            return row >= 0 && row < Rows.Count && Rows[row].Cells[(int)ColumnType.Tick].Value != null;
         }
 
         /// <summary>
@@ -1067,7 +1068,7 @@ namespace DBResultsGraph.Grid
                 {
                     // A row is matched on report type, area and schedule together. Only the first
                     // match becomes the current cell again.
-                    if (row.Cells[1].Value.ToString().Equals(reportType) && row.Cells[2].Value.ToString().Equals(area) && row.Cells[3].Value.ToString().Equals(schedule))
+                    if (row.Cells[(int)ColumnType.ReportType].Value.ToString().Equals(reportType) && row.Cells[(int)ColumnType.Area].Value.ToString().Equals(area) && row.Cells[(int)ColumnType.Schedule].Value.ToString().Equals(schedule))
                     {
                         CurrentCell = row.Cells[0];
                         break;
