@@ -414,25 +414,25 @@ namespace DBResultsGraph.Grid
             // items. Items 6 and 7 have the same text whether one row or several are selected.
             if (SelectedRows.Count > 1)
             {
-                _contextMenuStrip1.Items[0].Text = LocalisedText.Current["14540", "RV"];
-                _contextMenuStrip1.Items[1].Text = LocalisedText.Current["14541", "RV"];
-                _contextMenuStrip1.Items[2].Text = LocalisedText.Current["14542", "RV"];
-                _contextMenuStrip1.Items[3].Text = LocalisedText.Current["14626", "RV"];
-                _contextMenuStrip1.Items[4].Text = LocalisedText.Current["14627", "RV"];
-                _contextMenuStrip1.Items[5].Text = LocalisedText.Current["14674", "RV"];
-                _contextMenuStrip1.Items[6].Text = LocalisedText.Current["14693", "RV"];
-                _contextMenuStrip1.Items[7].Text = LocalisedText.Current["14694", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddToCurrentGraph].Text = LocalisedText.Current["14540", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddNewGraph].Text = LocalisedText.Current["14541", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveFromCurrentGraph].Text = LocalisedText.Current["14542", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleCurrent].Text = LocalisedText.Current["14626", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleNew].Text = LocalisedText.Current["14627", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveMultiple].Text = LocalisedText.Current["14674", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddCompositeVariable].Text = LocalisedText.Current["14693", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.DeleteSelectedVariables].Text = LocalisedText.Current["14694", "RV"];
             }
             else
             {
-                _contextMenuStrip1.Items[0].Text = LocalisedText.Current["14628", "RV"];
-                _contextMenuStrip1.Items[1].Text = LocalisedText.Current["14629", "RV"];
-                _contextMenuStrip1.Items[2].Text = LocalisedText.Current["14630", "RV"];
-                _contextMenuStrip1.Items[3].Text = LocalisedText.Current["14631", "RV"];
-                _contextMenuStrip1.Items[4].Text = LocalisedText.Current["14632", "RV"];
-                _contextMenuStrip1.Items[5].Text = LocalisedText.Current["14673", "RV"];
-                _contextMenuStrip1.Items[6].Text = LocalisedText.Current["14693", "RV"];
-                _contextMenuStrip1.Items[7].Text = LocalisedText.Current["14694", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddToCurrentGraph].Text = LocalisedText.Current["14628", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddNewGraph].Text = LocalisedText.Current["14629", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveFromCurrentGraph].Text = LocalisedText.Current["14630", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleCurrent].Text = LocalisedText.Current["14631", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleNew].Text = LocalisedText.Current["14632", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveMultiple].Text = LocalisedText.Current["14673", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.AddCompositeVariable].Text = LocalisedText.Current["14693", "RV"];
+                _contextMenuStrip1.Items[(int)ContextMenuItems.DeleteSelectedVariables].Text = LocalisedText.Current["14694", "RV"];
             }
         }
 
@@ -450,14 +450,14 @@ namespace DBResultsGraph.Grid
         {
             // Enabled states are re-read from the properties every time the menu opens. Setting a
             // property takes effect at the next opening, not while the menu is shown.
-            _contextMenuStrip1.Items[0].Enabled = AddSelectedRowsEnabled;
-            _contextMenuStrip1.Items[1].Enabled = AddRowToNewGraphEnabled;
-            _contextMenuStrip1.Items[2].Enabled = DeleteSelectedRowsEnabled;
-            _contextMenuStrip1.Items[3].Enabled = MultiplePlotsOnCurrentGraphEnabled;
-            _contextMenuStrip1.Items[4].Enabled = MultiplePlotsOnNewGraphEnabled;
-            _contextMenuStrip1.Items[5].Enabled = RemoveMultiplePlotsEnabled;
-            _contextMenuStrip1.Items[6].Enabled = AddCompositeVariableEnabled;
-            _contextMenuStrip1.Items[7].Enabled = DeleteSelectedVariablesEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.AddToCurrentGraph].Enabled = AddSelectedRowsEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.AddNewGraph].Enabled = AddRowToNewGraphEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveFromCurrentGraph].Enabled = DeleteSelectedRowsEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleCurrent].Enabled = MultiplePlotsOnCurrentGraphEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.AddMultipleNew].Enabled = MultiplePlotsOnNewGraphEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.RemoveMultiple].Enabled = RemoveMultiplePlotsEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.AddCompositeVariable].Enabled = AddCompositeVariableEnabled;
+            _contextMenuStrip1.Items[(int)ContextMenuItems.DeleteSelectedVariables].Enabled = DeleteSelectedVariablesEnabled;
         }
 
         /// <summary>
