@@ -757,7 +757,7 @@ namespace DBResultsGraph.Grid
                         {
                             // Break Units into Amount and Kind, e.g., [ton] [Energy].
                             // Attempt to convert each part to the new system and merge afterwards.
-                            var uce = newUnitSystem.Replace(string.Concat("/", unit), string.Empty);
+                            var numerator = newUnitSystem.Replace(string.Concat("/", unit), string.Empty);
                             string unitA;
                             string unitK;
                             converter.DecomposeUnits(isPower ? Settings.PowerUnits : Settings.EnergyUnits, out unitA, out unitK);
@@ -765,16 +765,16 @@ namespace DBResultsGraph.Grid
                             string tempStringB = null;
                             // A NaN result means the converter could not map the part. In that
                             // case newUnitSystem keeps that part unchanged.
-                            if (!double.IsNaN(converter.Convert(uce, unitK, 1, out tempStringA)))
+                            if (!double.IsNaN(converter.Convert(numerator, unitK, 1, out tempStringA)))
                             {
                                 // Then perform the merge of the parts under the most basic assumptions.
-                                newUnitSystem = newUnitSystem.Replace(uce, tempStringA);
+                                newUnitSystem = newUnitSystem.Replace(numerator, tempStringA);
                             }
-                            else if (isSi != converter.IsSiUnit(unitK) && !double.IsNaN(converter.Convert(uce, null, 1, out tempStringA)))
+                            else if (isSi != converter.IsSiUnit(unitK) && !double.IsNaN(converter.Convert(numerator, null, 1, out tempStringA)))
                             {
                                 // Otherwise when u.s and si try converting only the amount
-                                converter.Convert(uce, null, 1, out tempStringA);
-                                newUnitSystem = newUnitSystem.Replace(uce, tempStringA);
+                                converter.Convert(numerator, null, 1, out tempStringA);
+                                newUnitSystem = newUnitSystem.Replace(numerator, tempStringA);
                             }
 
                             converter.DecomposeUnits(isPower ? Settings.PowerUnits : Settings.EnergyUnits, out unitA, out unitK);
@@ -803,10 +803,10 @@ namespace DBResultsGraph.Grid
                 }
                 var conversionScaleFactor = false;
                 var scaleUnits = isPower ? Settings.PowerUnits : Settings.EnergyUnits;
-                string apppendRow;
-                // apppendRow receives the unit text to display. It is written to DisplayUnits
+                string displayUnits;
+                // displayUnits receives the unit text to display. It is written to DisplayUnits
                 // whether or not any conversion or scaling happened.
-                var scale = converter.GetScaleFactor(isPower, newUnitSystem, scaleUnits, out apppendRow);
+                var scale = converter.GetScaleFactor(isPower, newUnitSystem, scaleUnits, out displayUnits);
 
                 if (!scale.Equals(1)) { conversionScaleFactor = true; }
 
@@ -814,19 +814,19 @@ namespace DBResultsGraph.Grid
                 // to be relabelled.
                 if (performedConversion | conversionScaleFactor)
                 {
-                    var curepv = row.Cells[(int)ColumnType.Area].Value.ToString();
+                    var area = row.Cells[(int)ColumnType.Area].Value.ToString();
 
                     // Only the first bracketed segment of the Area text is read. Every identical
                     // bracketed segment is then replaced, so "Zone [kWh]" becomes "Zone [" plus
-                    // apppendRow plus "]". Area text without "[" is left alone.
-                    if (curepv.Contains('['))
+                    // displayUnits plus "]". Area text without "[" is left alone.
+                    if (area.Contains('['))
                     {
-                        var toScale = curepv.Substring(curepv.IndexOf('[') + 1, curepv.IndexOf(']') - curepv.IndexOf('[') - 1);
-                        row.Cells[(int)ColumnType.Area].Value = curepv.Replace(string.Concat("[", toScale, "]"), string.Concat("[", apppendRow, "]"));
+                        var toScale = area.Substring(area.IndexOf('[') + 1, area.IndexOf(']') - area.IndexOf('[') - 1);
+                        row.Cells[(int)ColumnType.Area].Value = area.Replace(string.Concat("[", toScale, "]"), string.Concat("[", displayUnits, "]"));
                     }
                 }
 
-                row.Cells[(int)ColumnType.DisplayUnits].Value = apppendRow;
+                row.Cells[(int)ColumnType.DisplayUnits].Value = displayUnits;
             }
         }
 
