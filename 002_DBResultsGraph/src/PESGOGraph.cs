@@ -938,20 +938,20 @@ namespace DBResultsGraph
             if (MyGraphSet == null) return;
             var currentGroup = 0;
             var rowsPerGraph = DisplayGraphTitles ? 4 : 3;
-            foreach (var mya in MyGraphSet.MyGraphs)
+            foreach (var graph in MyGraphSet.MyGraphs)
             {
                 // While the heat map is shown, a graph holding a single plot gets no readout table
                 // and does not move currentGroup on, so the next graph reuses its slot and
                 // position.
-                if (IsCalibrationHeatMapVisible && mya.Plots.Count == 1) continue; // skip empty heat map graph
+                if (IsCalibrationHeatMapVisible && graph.Plots.Count == 1) continue; // skip empty heat map graph
                 // Same block layout as EnableCrosshairCursor: the readout table is the last table
                 // of the graph's block. For example, with titles shown, graph 1 (0-based) writes
                 // to table 1*4+4-1 = 7.
                 PeAnnotation.Table.Working = currentGroup * rowsPerGraph + rowsPerGraph - 1;
-                PeAnnotation.Table.Rows = mya.Plots.Count;
+                PeAnnotation.Table.Rows = graph.Plots.Count;
                 PeAnnotation.Table.Columns = 1;
                 PeAnnotation.Table.Border = TABorder.Flat;
-                PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                 PeAnnotation.Table.Font = TableFont;
                 PeAnnotation.Table.TextSize = 95;
                 PeAnnotation.Table.FontSizeFixed = true;
@@ -960,14 +960,14 @@ namespace DBResultsGraph
                 PeAnnotation.Table.Location = _graphAxisLocation[currentGroup];
                 PeAnnotation.Table.AxisLocation = SGraphTAAxisLocation.FromPlotLeft;
                 var row = 0;
-                foreach (var plot in mya.Plots)
+                foreach (var plot in graph.Plots)
                 {
                     CreateCrossHairRow(row++, plot);
                 }
-                if (mya.SelectedPlotByIndex != -1)
+                if (graph.SelectedPlotByIndex != -1)
                 {
                     // The selected plot's readout row is picked out in red.
-                    PeAnnotation.Table.Color[mya.SelectedPlotByIndex, 0] = Color.Red;
+                    PeAnnotation.Table.Color[graph.SelectedPlotByIndex, 0] = Color.Red;
                 }
                 PeAnnotation.Table.Show = true;
                 PeFunction.DrawTable(PeAnnotation.Table.Working);
@@ -988,11 +988,11 @@ namespace DBResultsGraph
             var graphRow = 0;
             var rowsPerGraph = DisplayGraphTitles ? 4 : 3;
             if (MyGraphSet == null || MyGraphSet.MyGraphs.Any() == false) return;
-            foreach (var mya in MyGraphSet.MyGraphs)
+            foreach (var graph in MyGraphSet.MyGraphs)
             {
                 // This must skip the same graphs that UpdateCrossHairData skips, so that legend
                 // tables and readout tables keep the same graphRow numbering.
-                if (IsCalibrationHeatMapVisible && mya.Plots.Count == 1) continue; // skip empty heat map graph
+                if (IsCalibrationHeatMapVisible && graph.Plots.Count == 1) continue; // skip empty heat map graph
                 // The title table (if shown) sits at the start of the graph's block, and the
                 // legend table comes right after it.
                 PeAnnotation.Table.Working = graphRow * rowsPerGraph;
@@ -1001,12 +1001,12 @@ namespace DBResultsGraph
                     PeAnnotation.Table.Rows = 1;
                     PeAnnotation.Table.Columns = 1;
                     PeAnnotation.Table.Font = TableFont;
-                    PeAnnotation.Table.Text[0, 0] = mya.Title;
+                    PeAnnotation.Table.Text[0, 0] = graph.Title;
                     PeAnnotation.Table.Justification[0, 0] = TAJustification.Center;
                     PeAnnotation.Table.Color[0, 0] = Color.Black;
                     PeAnnotation.Table.Border = TABorder.Flat;
                     PeAnnotation.Table.TextSize = 120;
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                     PeAnnotation.Table.Location = _graphAxisLocation[graphRow];
                     PeAnnotation.Table.AxisLocation = SGraphTAAxisLocation.FromPlotCenter;
                     PeAnnotation.Table.Show = true;
@@ -1014,10 +1014,10 @@ namespace DBResultsGraph
                     // takes the first slot of the block instead.
                     PeAnnotation.Table.Working++;
                 }
-                if (mya.Plots.Count == 0)
+                if (graph.Plots.Count == 0)
                 {
                     PeAnnotation.Table.Border = TABorder.Flat;
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                     PeAnnotation.Table.Rows = 1;
                     PeAnnotation.Table.Columns = 1;
                     PeAnnotation.Table.Type[0, 0] = 0;
@@ -1025,8 +1025,8 @@ namespace DBResultsGraph
                 else
                 {
                     PeAnnotation.Table.Border = TABorder.Flat;
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
-                    PeAnnotation.Table.Rows = mya.Plots.Count;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.Rows = graph.Plots.Count;
                     PeAnnotation.Table.Columns = 2;
                     PeAnnotation.Table.Font = TableFont;
                     PeAnnotation.Table.TextSize = 95;
@@ -1035,13 +1035,13 @@ namespace DBResultsGraph
                     PeAnnotation.Table.AxisLocation = SGraphTAAxisLocation.FromPlotCenter + Convert.ToInt32(SGraphTAAxisLocation.NewRow);
                     PeAnnotation.Table.Show = true;
                     var row = 0;
-                    foreach (var plot in mya.Plots)
+                    foreach (var plot in graph.Plots)
                     {
                         CreateLegendRow(row++, plot);
                     }
-                    if (mya.SelectedPlot != null)
+                    if (graph.SelectedPlot != null)
                     {
-                        PeAnnotation.Table.Bold[mya.SelectedPlotByIndex, 1] = true;
+                        PeAnnotation.Table.Bold[graph.SelectedPlotByIndex, 1] = true;
                     }
                     PeFunction.DrawTable(PeAnnotation.Table.Working);
                 }
@@ -1057,22 +1057,22 @@ namespace DBResultsGraph
         private void SetGraphBackground()
         {
             PeAnnotation.Table.Working = 0;
-            foreach (var mya in MyGraphSet.MyGraphs)
+            foreach (var graph in MyGraphSet.MyGraphs)
             {
                 if (DisplayGraphTitles)
                 {
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                     PeAnnotation.Table.Working++;
                 }
-                if (mya.Plots.Count != 0)
+                if (graph.Plots.Count != 0)
                 {
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                     // On past the spare table to the crosshair readout table, the block's last.
                     PeAnnotation.Table.Working += 2;
-                    PeAnnotation.Table.BackColor = mya == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
+                    PeAnnotation.Table.BackColor = graph == MyGraphSet.CurrentGraph ? _titleBackground : Color.Empty;
                 }
                 // The next graph's block is 4 tables on (3 without titles), empty graphs too.
-                PeAnnotation.Table.Working = (MyGraphSet.MyGraphs.IndexOf(mya) + 1) * (DisplayGraphTitles ? 4 : 3);
+                PeAnnotation.Table.Working = (MyGraphSet.MyGraphs.IndexOf(graph) + 1) * (DisplayGraphTitles ? 4 : 3);
             }
             PeAnnotation.Table.Working = 0;
         }
