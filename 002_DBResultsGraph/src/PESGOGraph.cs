@@ -541,29 +541,29 @@ namespace DBResultsGraph
             }
         }
 
-        private string ReplaceYear(double num, string numberString)
+        private string ReplaceYear(double oaDate, string numberString)
         {
-            var test = numberString.Trim('\x00');
-            var result = test;
+            var label = numberString.Trim('\x00');
+            var result = label;
             var year = LocalisedText.Current["14680", "RV"];
-            if (test.Contains(year) == false)
+            if (label.Contains(year) == false)
             {
                 if (PeGrid.Zoom.Mode == false) PeGrid.Zoom.MinX = 0; // Fix for scalings different between black and very small zoomed values.
-                var d = DateTime.FromOADate(num);
+                var d = DateTime.FromOADate(oaDate);
                 var replace = year + " " + (d.Year - IntervalDate.BaseYear + 1);
                 // Only date labels that include the year and no time are rewritten. A label of
                 // exactly four characters is the year alone. A longer label has its trailing "
                 // yyyy" (five characters) replaced.
-                if (test.Contains(d.Year.ToString()) && test.Contains(":") == false)
+                if (label.Contains(d.Year.ToString()) && label.Contains(":") == false)
                 {
-                    if (test.Length == 4)
+                    if (label.Length == 4)
                     {
                         result = replace;
                     }
-                    else if (test.Length > 4)
+                    else if (label.Length > 4)
                     {
-                        test = test.Substring(0, test.Length - 5) + ", " + replace;
-                        result = test;
+                        label = label.Substring(0, label.Length - 5) + ", " + replace;
+                        result = label;
                     }
                 }
             }
