@@ -585,9 +585,7 @@ namespace DBResultsGraph
                     // Hours includes MaxEndDate itself; the other frequencies stop before it.
                     for (var item = MinEndDate; item.CompareTo(MaxEndDate) < (Frequency == FrequencyType.Hours ? 1 : 0); item = item.AddDays(IntervalDate.OLETimestep(item, Frequency, MinTimestep)))
                     {
-                        var dateTime = item;
-                        var oaDate = dateTime.ToOADate();
-                        dates.Add(oaDate);
+                        dates.Add(item.ToOADate());
                     }
                     break;
             }

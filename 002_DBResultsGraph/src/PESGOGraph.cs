@@ -286,8 +286,7 @@ namespace DBResultsGraph
                         }
                         else
                         {
-                            var fadeTo = FadePercentage;
-                            PeColor.SubsetColors[plot.PESubsetIndex] = Color.FromArgb(fadeTo, plot.Colour.R, plot.Colour.G, plot.Colour.B);
+                            PeColor.SubsetColors[plot.PESubsetIndex] = Color.FromArgb(FadePercentage, plot.Colour.R, plot.Colour.G, plot.Colour.B);
                         }
                     }
                 }
@@ -823,7 +822,6 @@ namespace DBResultsGraph
             // double.MinValue marks missing samples, which leave gaps in the line. The crosshair
             // also treats this value as invalid.
             PeData.NullDataValue = double.MinValue;
-            PeData.NullDataValue = double.MinValue;
             PePlot.Option.NullDataGaps = true;
             PeData.UsingXDataii = true;
             PeData.UsingYDataii = true;
@@ -1213,8 +1211,7 @@ namespace DBResultsGraph
             for (var i = 0; i < count; i++)
             {
                 var a = MyGraphSet.MyGraphs[0].Plots[MeasuredPlotIndex].Results[i] - MyGraphSet.MyGraphs[0].Plots[SimulatedPlotIndex].Results[i];
-                var b = a * a;
-                sum += b;
+                sum += a * a;
             }
             return Math.Round(1 / measuredMean * Math.Sqrt(sum / (count - 1)) * 100, 2);
         }
