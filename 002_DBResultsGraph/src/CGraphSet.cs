@@ -96,13 +96,13 @@ namespace DBResultsGraph
             get
             {
                 string title;
-                var num = 1;
+                var number = 1;
                 while (true)
                 {
-                    title = "Graph " + num;
+                    title = "Graph " + number;
                     if (_myGraphs.Find(x => x.Title == title) == null)
                         break;
-                    num++;
+                    number++;
                 }
                 return title;
             }
@@ -376,9 +376,9 @@ namespace DBResultsGraph
 
         public void SetPlotsPerAxisAllGraphs()
         {
-            foreach (GraphData MyGraphData in MyGraphs)
+            foreach (GraphData graph in MyGraphs)
             {
-                MyGraphData.SetPlotsPerAxis();
+                graph.SetPlotsPerAxis();
             }
         }
 
@@ -561,7 +561,7 @@ namespace DBResultsGraph
                         count = timestep;
                     }
 
-                    var num = MinEndDate;
+                    var date = MinEndDate;
 
                     // Gives TotalHours times TimestepsUsed.Count dates, the same as
                     // TotalTimesteps, so the dates line up with the result rows.
@@ -569,9 +569,9 @@ namespace DBResultsGraph
                     {
                         foreach (var interval in intervals)
                         {
-                            dates.Add(num.ToOADate());
+                            dates.Add(date.ToOADate());
 
-                            num = num.AddMinutes(interval);
+                            date = date.AddMinutes(interval);
                         }
                     }
                     break;
@@ -625,11 +625,11 @@ namespace DBResultsGraph
                 case FrequencyType.Days:
                 case FrequencyType.DaysOfMonth:
                     // Frequency is at least Days in this branch, so the time is never shown.
-                    var start1 = MyGetDate(Start?.StartDate ?? MinEndDate, Frequency < FrequencyType.Days);
+                    var startDay = MyGetDate(Start?.StartDate ?? MinEndDate, Frequency < FrequencyType.Days);
                     // The end date is exclusive, so one day is taken off; otherwise the range
                     // would show a day too many.
                     end = MyGetDate((End?.EndDate ?? MaxEndDate).AddDays(-1), Frequency < FrequencyType.Days);
-                    start = start1 + " - " + end;
+                    start = startDay + " - " + end;
                     break;
                 case FrequencyType.Months:
                     var startDate = Start?.StartDate ?? MinEndDate;

@@ -876,7 +876,7 @@ namespace DBResultsGraph
 				int month = currentDateTime.Month;
 				// This holds the day count of the month, not a day of the month. It is passed on
 				// as the period length for the power/energy conversion.
-				int day = DateTime.DaysInMonth(currentDateTime.Year, currentDateTime.Month); // the number of days in the month. 
+				int daysInMonth = DateTime.DaysInMonth(currentDateTime.Year, currentDateTime.Month); // the number of days in the month. 
 
 				// overcome preview bug if aggregation was done. due to how the results are timestamped.
 				// there is one result per period, so the date could be incorrect depending on the
@@ -891,7 +891,7 @@ namespace DBResultsGraph
 					// the start date; the same month of a later year is not the first.
 					if(month == startIntervalDate.Month && year == startDate.Year)
 					{
-						day = startIntervalDate.DayOfSim;
+						daysInMonth = startIntervalDate.DayOfSim;
 					}
 					else if(endIntervalDate != null && currentDateTime.Year == endYear && month == endIntervalDate.Month)
 					{
@@ -903,13 +903,13 @@ namespace DBResultsGraph
 						{
 							totalDays += DateTime.DaysInMonth(currentDateTime.Year, j);
 						}
-						day = endIntervalDate.DayOfSim - totalDays;
+						daysInMonth = endIntervalDate.DayOfSim - totalDays;
 					}
 				}
 
 				// The converter can change powerOrEnergyUnits (for example from energy to power).
 				// Every later unit test uses that updated value, not the original units.
-				double convertedResult = uc.ConvertToPowerOrEnergy(year, month, day, wantPowerPlot, orignalUnits, result, timestepsPerHour, plot.Interval, out powerOrEnergyUnits);
+				double convertedResult = uc.ConvertToPowerOrEnergy(year, month, daysInMonth, wantPowerPlot, orignalUnits, result, timestepsPerHour, plot.Interval, out powerOrEnergyUnits);
 				convertedResults.Add(convertedResult);
 				c++;
 			}
@@ -1518,10 +1518,10 @@ namespace DBResultsGraph
 
 			// Work out the width by getting longest string
 
-			string result1 = dateStr.Length > plotname.Length ?
+			string longest = dateStr.Length > plotname.Length ?
 					   (dateStr.Length > resultStr.Length ? dateStr : resultStr) :
 					   (plotname.Length > resultStr.Length ? plotname : resultStr);
-			textBoxSubsetHotspot.Width = TextRenderer.MeasureText(result1, textBoxSubsetHotspot.Font).Width + 4;
+			textBoxSubsetHotspot.Width = TextRenderer.MeasureText(longest, textBoxSubsetHotspot.Font).Width + 4;
 			// Height is 3 times the height of the text, so compare with dropping tooltip down, if not enough room below the point, then draw upwards from the point location
 			textBoxSubsetHotspot.Height = (textBoxSubsetHotspot.Font.Height + 3) * 3;
 			Rectangle graph = _myPesgo.PeFunction.GetRectGraph();
