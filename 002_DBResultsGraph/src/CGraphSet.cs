@@ -477,7 +477,7 @@ namespace DBResultsGraph
             if (allTimesteps == null)
                 return alignedResults;
 
-            int counter1 = 0, counter2 = 0;
+            int resultsUsed = 0, gapCount = 0;
 
             // Walks the grid hour after hour until every result is used; a plot with no results
             // reads past the list's end and throws.
@@ -491,23 +491,23 @@ namespace DBResultsGraph
                     // and filled in later.
                     if (next != start)
                     {
-                        counter2++;
+                        gapCount++;
                         continue;
                     }
 
-                    counter1++;
+                    resultsUsed++;
 
                     // The last value has nothing after it to interpolate towards, so it is added
                     // alone and ends the row.
-                    if (counter1 == plot.Results.Count)
+                    if (resultsUsed == plot.Results.Count)
                     {
-                        alignedResults.Add(plot.Results[counter1 - 1]);
+                        alignedResults.Add(plot.Results[resultsUsed - 1]);
                         return alignedResults;
                     }
 
-                    AlignResults(alignedResults, plot.Results[counter1 - 1], plot.Results[counter1], counter2, interpolate);
+                    AlignResults(alignedResults, plot.Results[resultsUsed - 1], plot.Results[resultsUsed], gapCount, interpolate);
 
-                    counter2 = 0;
+                    gapCount = 0;
                     // This is the next minute the plot has a value; it goes past 60, so later
                     // hours match no grid entry.
                     start += plot.Interval.Timestep;

@@ -108,8 +108,8 @@ namespace DBResultsGraph
             double sum = 0;
             foreach (var current in results)
             {
-                var mean = current - Mean;
-                var currVar = mean * mean;
+                var deviation = current - Mean;
+                var currVar = deviation * deviation;
                 sum = sum + currVar;
 
             }
