@@ -413,7 +413,7 @@ namespace DBResultsGraph
 
         private void DoPlots()
         {
-            var plotCounter = 0;
+            var graphIndex = 0;
             // Empty graphs get one placeholder result set, sized to the total timesteps.
             // int.MinValue stands for an unknown count, which falls back to 1.
             var emptyPlot = MyGraphSet.EmptyGraphs == 0
@@ -447,7 +447,7 @@ namespace DBResultsGraph
                     // as 1.
                     PeGrid.MultiAxesSubsets[axis.PEAxisIndex] = axis.Plots?.Count ?? 1;
                 }
-                PeGrid.OverlapMultiAxes[plotCounter++] = item.Axes.Count;
+                PeGrid.OverlapMultiAxes[graphIndex++] = item.Axes.Count;
             }
             SetMarkDataPoints();
             SetPagingSize();
