@@ -192,7 +192,7 @@ namespace RVFileHandling.CSV
 
         int y1 = int.Parse(dt.Substring(x, y - x));
 
-        result = DateTime.Parse(dt.Replace(dt.Substring(0, y), (2002 + y1 - 1).ToString()));
+        result = DateTime.Parse(dt.Replace(dt.Substring(0, y), (IntervalDate.BaseYear + y1 - 1).ToString()));
       }
       else
         result = DateTime.Parse(dt);

@@ -239,14 +239,14 @@ namespace RVFileHandling.ESO {
                     endMin      = (int)row.EndMinute;
                     // Timestep, hourly and daily records carry a fixed calendar year; monthly,
                     // annual and run-period records leave it at 0.
-                    year        = 2002;
+                    year        = IntervalDate.BaseYear;
                     break;
                 case DRB.IntervalType.Daily :
                     month       = row.Month;
                     day         = row.DayOfMonth;
                     dayOfSim    = row.DayOfSim;
                     dst         = row.DST ? 1 : 0;
-                    year        = 2002;
+                    year        = IntervalDate.BaseYear;
                     break;
                 case DRB.IntervalType.Monthly :
                     month       = row.Month;
