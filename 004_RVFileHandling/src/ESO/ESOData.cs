@@ -325,11 +325,11 @@ namespace RVFileHandling.ESO {
             TimestepTimes.Add(tr = new DataTimeRecord {
                 Id            = ++_timestepIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse(fields[fieldIndex++]),
-                Month         = int.Parse(fields[fieldIndex++]),
-                DayOfMonth    = int.Parse(fields[fieldIndex++]),
+                DayOfSim      = int.Parse(    fields[fieldIndex++]),
+                Month         = int.Parse(    fields[fieldIndex++]),
+                DayOfMonth    = int.Parse(    fields[fieldIndex++]),
                 DST           = fields[fieldIndex++].Trim().Equals("1"),
-                Hour          = int.Parse(fields[fieldIndex++]),
+                Hour          = int.Parse(    fields[fieldIndex++]),
                 StartMinute   = double.Parse( fields[fieldIndex++], CultureInfo.InvariantCulture),
                 EndMinute     = double.Parse( fields[fieldIndex++], CultureInfo.InvariantCulture),
                 DayType       = fields[fieldIndex]
@@ -343,9 +343,9 @@ namespace RVFileHandling.ESO {
             DailyTimes.Add(tr = new DataTimeRecord {
                 Id            = ++_dailyIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse(fields[fieldIndex++]),
-                Month         = int.Parse(fields[fieldIndex++]),
-                DayOfMonth    = int.Parse(fields[fieldIndex++]),
+                DayOfSim      = int.Parse(    fields[fieldIndex++]),
+                Month         = int.Parse(    fields[fieldIndex++]),
+                DayOfMonth    = int.Parse(    fields[fieldIndex++]),
                 DST           = fields[fieldIndex++].Trim().Equals("1"),
                 DayType       = fields[fieldIndex]
             });
@@ -357,8 +357,8 @@ namespace RVFileHandling.ESO {
             MonthlyTimes.Add(new DataTimeRecord {
                 Id            = ++_monthlyIndex,
                 EnvironmentId = _currentEnvironment,
-                DayOfSim      = int.Parse(fields[fieldIndex++]),
-                Month         = int.Parse(fields[fieldIndex])
+                DayOfSim      = int.Parse(    fields[fieldIndex++]),
+                Month         = int.Parse(    fields[fieldIndex])
             });
         }
 
